@@ -263,9 +263,9 @@ namespace MeltaVik.Standalone {
         internal static bool VerifyMainKey(byte[] data, byte[] sig) { return Verify(Keys, data, sig); }
 
         private static bool Verify(string[][] keys, byte[] data, byte[] sig) {
-            // Builds a CNG RSA key from the base64 modulus and exponent of each entry and checks a
+            // Builds an RSA key from the base64 modulus and exponent of each entry and checks a
             // SHA-256 PKCS#1 v1.5 signature. It returns true at the first key that accepts.
-            foreach (string[] k in keys) using (RSACng r = new RSACng()) {
+            foreach (string[] k in keys) using (RSA r = RSA.Create()) {
                 r.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(k[0]), Exponent = Convert.FromBase64String(k[1]) });
                 if (r.VerifyData(data, sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) return true;
             }

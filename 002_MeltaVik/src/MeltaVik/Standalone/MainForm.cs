@@ -1,0 +1,48 @@
+/*
+ * The editor's main window: its log, its title with the licence state, its menu and the licence
+ * reminder at the start.
+ */
+using System;
+using System.Globalization;
+using System.IO;
+using System.Windows.Forms;
+
+namespace MeltaVik.Standalone {
+    public partial class MainForm : Form {
+        /// <summary>the folder of the editor's own files: the log, settings.json, testplc.txt</summary>
+        internal static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeltaVik", "Standalone");
+        public static string LogFile => Path.Combine(Folder, "MeltaVik.log");
+        static readonly object logGate = new object();
+
+        /// <summary>appends a line to the log file; callable from any thread, never throws</summary>
+        public static void Log(string line) {
+            lock (logGate) {
+                try {
+                    Directory.CreateDirectory(Folder);
+                    File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "  " + line + Environment.NewLine);
+                } catch (Exception) { }
+            }
+        }
+
+        internal readonly MenuStrip menu = new MenuStrip();
+        internal readonly ToolStripMenuItem fileMenu = new ToolStripMenuItem("&File");
+        internal readonly ToolStripMenuItem toolsMenu = new ToolStripMenuItem("&Tools");
+        internal readonly ToolStripMenuItem helpMenu = new ToolStripMenuItem("&Help");
+
+        public MainForm() {
+            Width = 1280; Height = 800;
+            StartPosition = FormStartPosition.CenterScreen;
+            helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
+            menu.Items.AddRange(new ToolStripItem[] { fileMenu, toolsMenu, helpMenu });
+            MainMenuStrip = menu;
+            Controls.Add(menu);
+            ShowTitle();
+            Log("start " + Application.ProductVersion + ", " + Licence.AboutLine());
+            // The reminder comes once the window shows, so it has an owner to centre on.
+            Shown += (s, e) => { if (!Licence.Current.Ok) using (Form f = Licence.Dialog(true, ShowTitle)) f.ShowDialog(this); };
+            FormClosed += (s, e) => Log("end");
+        }
+
+        void ShowTitle() { Text = "MeltaVik" + Licence.TitleSuffix; }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeltaVik.Tests {
+    /// <summary>a temporary folder, deleted at the end</summary>
+    sealed class TempDir : IDisposable {
+        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mvtest-" + Guid.NewGuid().ToString("N").Substring(0, 10));
+        public TempDir() { Directory.CreateDirectory(Path); }
+        public string this[string name] => System.IO.Path.Combine(Path, name);
+        public void Dispose() { try { Directory.Delete(Path, true); } catch (Exception) { } }
+    }
+
+    static class Ui {
+        /// <summary>runs body on an STA thread (WinForms), rethrowing what it throws</summary>
+        public static void Run(Action body, int timeoutMs = 60000) {
+            Exception err = null;
+            var t = new Thread(() => { try { body(); } catch (Exception x) { err = x; } }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            Assert.True(t.Join(timeoutMs), "the UI thread did not end in time");
+            if (err != null) throw new Exception("on the UI thread: " + err.Message, err);
+        }
+        /// <summary>pumps messages until done() holds or the time runs out</summary>
+        public static bool Until(Func<bool> done, int timeoutMs = 10000) {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!done()) { if (DateTime.UtcNow > end) return false; System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
+            return true;
+        }
+    }
+
+    static class Net {
+        public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+    }
+}
