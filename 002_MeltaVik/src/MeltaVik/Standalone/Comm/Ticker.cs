@@ -104,8 +104,9 @@ namespace MeltaVik.Standalone.Comm
                 foreach (var t in fire) t.TrySetResult(true);
                 fire.Clear();
 
-                // With no deadline pending, the thread sleeps until At signals changed.
-                if (soon < 0) WaitForSingleObject(stop, INFINITE);
+                // With no deadline pending, the thread sleeps until At signals changed. The plain
+                // waits are the event's own, since kernel32 is not there on every system.
+                if (soon < 0) changed.WaitOne();
                 else if (timer != IntPtr.Zero)
                 {
                     // The negative value makes the wait relative; example: soon = 1.5 gives
@@ -115,9 +116,9 @@ namespace MeltaVik.Standalone.Comm
                     // fails, the wait is rounded up to whole milliseconds, so 1.2 becomes 2.
                     if (SetWaitableTimer(timer, ref due, 0, IntPtr.Zero, IntPtr.Zero, false))
                         WaitForMultipleObjects(2, hs, false, INFINITE);
-                    else WaitForSingleObject(stop, (uint)Math.Ceiling(soon));
+                    else changed.WaitOne((int)Math.Ceiling(soon));
                 }
-                else WaitForSingleObject(stop, (uint)Math.Ceiling(soon));
+                else changed.WaitOne((int)Math.Ceiling(soon));
             }
         }
 

@@ -68,7 +68,7 @@ namespace MeltaVik.Standalone.Comm
         public override async Task ConnectAsync(CancellationToken ct)
         {
             string u = (Cfg.Address ?? "").Trim();
-            if (!u.StartsWith("ws", StringComparison.OrdinalIgnoreCase)) u = "ws://" + u + (u.Contains("/") ? "" : ":8710/ws");
+            if (!u.StartsWith("ws", StringComparison.OrdinalIgnoreCase)) u = "ws://" + u + (u.Contains("/") ? "" : (u.Contains(":") ? "" : ":8710") + "/ws");
             ws = new ClientWebSocket();
             await WithTimeout(ws.ConnectAsync(new Uri(u), ct), 4000, "TwinLink " + u);
             // All per-session state is reset here, so a reconnect never shows values or problems

@@ -59,7 +59,7 @@ namespace MeltaVik.Standalone.TestPlc
 		/// A null argument leaves its field unchanged, but via is always overwritten. All fields
 		/// change under one lock, so a reader never sees half an update.
 		/// </summary>
-		public void FromModel(string from, double? y, bool? l, bool? r)
+		public void FromModel(string from, double? y, bool? l = null, bool? r = null)
 		{
 			lock (gate)
 			{
