@@ -35,7 +35,8 @@ namespace MeltaVik.Standalone.Comm
                 case "TwinLink": d = new TwinLinkDriver(); break;
                 case "ADS": d = new AdsDriver(); break;
                 case "Modbus TCP server": d = new ModbusServerDriver(); break;
-                default: throw new NotSupportedException("unknown protocol \"" + cfg.Protocol + "\": this program speaks TCP, UDP, TwinLink, ADS and Modbus TCP server");
+                case "S7": d = new S7Driver(); break;
+                default: throw new NotSupportedException("unknown protocol \"" + cfg.Protocol + "\": this program speaks TCP, UDP, TwinLink, ADS, Modbus TCP server and S7");
             }
             d.Cfg = cfg;
             return d;

@@ -126,7 +126,7 @@ namespace MeltaVik.Standalone.Comm
                 await plc.ReadMultipleVarsAsync(di, ct);
                 // Results are stored by signal name, so a later signal with the same name
                 // overwrites an earlier one. ForPage receives the signal type with each raw value.
-                for (int i = 0; i < part.Count; i++) vals[part[i].Name] = ForPage(part[i].Type, di[i].Value);
+                for (int i = 0; i < part.Count; i++) vals[part[i].Name] = ForPage(part[i].Type, part[i].Type == "SINT" && di[i].Value is byte ? (sbyte)(byte)di[i].Value : di[i].Value);
             }
             return vals;
         }
@@ -138,7 +138,7 @@ namespace MeltaVik.Standalone.Comm
                 // Item can throw FormatException for a bad address before anything is written.
                 var u = Item(kv.Key);
                 // Convert the value to the exact CLR type of the item's VarType, clamped to its range.
-                var di = new DataItem { DataType = u.DataType, DB = u.DB, StartByteAdr = u.StartByteAdr, BitAdr = u.BitAdr, VarType = u.VarType, Count = 1 };
+                var di = new DataItem { DataType = u.DataType, DB = u.DB, StartByteAdr = u.StartByteAdr, BitAdr = u.BitAdr, VarType = u.VarType, Count = u.Count };
                 // Math.Round uses banker's rounding, and values are then clamped. For example, 300
                 // becomes 255 as a Byte, 2.5 rounds to 2, -1.5 becomes 0 as a Word, and 40000
                 // becomes 32767 as an Int.
@@ -146,7 +146,7 @@ namespace MeltaVik.Standalone.Comm
                 switch (di.VarType)
                 {
                     case VarType.Bit: di.Value = Bool(kv.Value); break;
-                    case VarType.Byte: di.Value = (byte)Math.Max(0, Math.Min(255, Math.Round(n))); break;
+                    case VarType.Byte: di.Value = kv.Key.Type == "SINT" ? unchecked((byte)(sbyte)Math.Max(sbyte.MinValue, Math.Min(sbyte.MaxValue, Math.Round(n)))) : (byte)Math.Max(0, Math.Min(255, Math.Round(n))); break;
                     case VarType.Int: di.Value = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(n))); break;
                     case VarType.Word: di.Value = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(n))); break;
                     case VarType.DInt: di.Value = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(n))); break;
