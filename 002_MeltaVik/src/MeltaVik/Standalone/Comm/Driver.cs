@@ -36,7 +36,8 @@ namespace MeltaVik.Standalone.Comm
                 case "ADS": d = new AdsDriver(); break;
                 case "Modbus TCP server": d = new ModbusServerDriver(); break;
                 case "S7": d = new S7Driver(); break;
-                default: throw new NotSupportedException("unknown protocol \"" + cfg.Protocol + "\": this program speaks TCP, UDP, TwinLink, ADS, Modbus TCP server and S7");
+                case "OPC UA": d = new OpcUaDriver(); break;
+                default: throw new NotSupportedException("unknown protocol \"" + cfg.Protocol + "\": this program speaks OPC UA, S7, ADS, TwinLink, TCP, UDP and Modbus TCP server");
             }
             d.Cfg = cfg;
             return d;
