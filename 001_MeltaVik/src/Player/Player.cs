@@ -193,9 +193,11 @@ internal sealed class Payload
 			catch (Exception) { if (!File.Exists(ready)) throw; try { Directory.Delete(tmp, true); } catch (Exception) { } } // a second Player is running: its folder unpacked the same bytes
 			Log.Write("unpacked " + Zip.Length + " bytes into " + dir + " in " + sw.ElapsedMilliseconds + " ms");
 		}
-		// Pruning runs on every call, including when the folder was already unpacked.
+		// Pruning runs on every call, including when the folder was already unpacked. Only this
+		// model's own folders, <name>-<12 hex> and their .part leftovers, not "<name>-Line-…".
 		foreach (string old in Directory.GetDirectories(models, safe + "-*"))
 			if (!string.Equals(old, dir, StringComparison.OrdinalIgnoreCase)
+				&& System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(old), "^" + System.Text.RegularExpressions.Regex.Escape(safe) + "-[0-9a-f]{12}(\\.part[0-9]+)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
 				&& (!Path.GetFileName(old).Contains(".part") || Directory.GetCreationTimeUtc(old) <= DateTime.UtcNow.AddHours(-1))) // not by another Player unpacking
 			{
 				// A folder that cannot be deleted stays, and deletion is tried again on a later
