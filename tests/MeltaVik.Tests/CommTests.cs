@@ -106,8 +106,7 @@ namespace MeltaVik.Tests {
                 m.Send(ModelLink.Config(new JArray(ModelLink.Block("M", "Modbus TCP server", "127.0.0.1:" + port, new { signals = sig }))));
                 m.Op("state", "M", o => (string)o["state"] == "connected");
                 ep.StartAsync("127.0.0.1", port, null).Wait();
-                JObject d = m.Op("data", "M", o => (double)o["d"]["angle"] == 33.5)["d"] as JObject;
-                Assert.True((bool)d["running"]);
+                m.Op("data", "M", o => (double)o["d"]["angle"] == 33.5 && (bool)o["d"]["running"]);
                 m.Send(new JObject { ["op"] = "write", ["b"] = "M", ["d"] = new JObject { ["yoke"] = 7.25 } });
                 Assert.True(SpinWait.SpinUntil(() => st.Yoke == 7.25, 5000));
                 Assert.Equal("Modbus TCP (client)", st.Via);

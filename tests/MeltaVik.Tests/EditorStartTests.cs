@@ -12,7 +12,7 @@ namespace MeltaVik.Tests {
             using (var dir = new TempDir()) {
                 Environment.SetEnvironmentVariable("MELTAVIK_LICENCE_DIR", dir.Path);
                 Licence.Reload();
-                long before = File.Exists(MainForm.LogFile) ? new FileInfo(MainForm.LogFile).Length : 0;
+                string before = File.Exists(MainForm.LogFile) ? File.ReadAllText(MainForm.LogFile) : "";
                 string title = null, button = null;
                 Ui.Run(() => {
                     var f = new MainForm();
@@ -27,7 +27,7 @@ namespace MeltaVik.Tests {
                 });
                 Assert.Equal("MeltaVik (trial version)", title);
                 Assert.Equal("Continue", button);
-                string log = File.ReadAllText(MainForm.LogFile).Substring((int)before);
+                string log = File.ReadAllText(MainForm.LogFile).Substring(before.Length);
                 Assert.Contains("start ", log);
                 Assert.Contains("Trial version: no licence", log);
                 Environment.SetEnvironmentVariable("MELTAVIK_LICENCE_DIR", null);

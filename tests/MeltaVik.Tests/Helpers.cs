@@ -17,13 +17,20 @@ namespace MeltaVik.Tests {
     }
 
     static class Ui {
-        /// <summary>runs body on an STA thread (WinForms), rethrowing what it throws</summary>
-        public static void Run(Action body, int timeoutMs = 60000) {
-            Exception err = null;
-            var t = new Thread(() => { try { body(); } catch (Exception x) { err = x; } }) { IsBackground = true };
+        // One STA thread for every window of the test run: Mono's WinForms keeps its
+        // synchronization context on the first thread that used it.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        static Ui() {
+            var t = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true, Name = "test UI" };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            Assert.True(t.Join(timeoutMs), "the UI thread did not end in time");
+        }
+        /// <summary>runs body on the UI thread (WinForms), rethrowing what it throws</summary>
+        public static void Run(Action body, int timeoutMs = 60000) {
+            Exception err = null;
+            var done = new ManualResetEventSlim();
+            work.Add(() => { try { body(); } catch (Exception x) { err = x; } finally { done.Set(); } });
+            Assert.True(done.Wait(timeoutMs), "the UI thread did not end in time");
             if (err != null) throw new Exception("on the UI thread: " + err.Message, err);
         }
         /// <summary>pumps messages until done() holds or the time runs out</summary>

@@ -36,6 +36,7 @@ namespace MeltaVik.Standalone {
             menu.Items.AddRange(new ToolStripItem[] { fileMenu, toolsMenu, helpMenu });
             MainMenuStrip = menu;
             Controls.Add(menu);
+            StartPage();
             ShowTitle();
             Log("start " + Application.ProductVersion + ", " + Licence.AboutLine());
             // The reminder comes once the window shows, so it has an owner to centre on.

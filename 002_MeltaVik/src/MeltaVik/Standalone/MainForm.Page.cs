@@ -1,0 +1,117 @@
+/*
+ * The editor's page and what it asks of the host. The page posts "kind\tid\tpayload"; the host
+ * answers "kind\tid\treply" and says "kind\t\tdetail" unasked. Each kind goes to the class written
+ * for it: the model's links to its CommHub, the versions to git, the licence, the tutorial, online
+ * media. The page names the model in front with "model\t\t<file>\t<title>", since the save, git
+ * and comm kinds work in its folder and under its title.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using MeltaVik.Standalone.Comm;
+using MeltaVik.Standalone.Versions;
+using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using VALVINOR.MeltaVik.Editor;
+
+namespace MeltaVik.Standalone {
+    public partial class MainForm {
+        public const string PageHost = "sim3d.local";
+        internal static string WebRoot => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
+        internal readonly WebView2 Web = new WebView2 { Dock = DockStyle.Fill };
+        internal CommHub Hub;
+        /// <summary>the model in front, as the page names it</summary>
+        internal string ModelFile = "", ModelTitle = "";
+        internal string ModelFolder => ModelFile.Length > 0 ? Path.GetDirectoryName(Path.GetFullPath(ModelFile)) : null;
+        readonly GitRun git = new GitRun();
+
+        void StartPage() {
+            Controls.Add(Web);
+            Web.BringToFront();
+            Hub = new CommHub(s => Tell("comm", s)) { Log = s => Log("comm: " + s), Title = () => ModelTitle.Length > 0 ? ModelTitle : "the model in the editor" };
+            Hub.AskNet = what => OnUi(() => MessageBox.Show(this, "The model's REST blocks use the network:\n\n" + what + "\n\nAllow it? Allow it only for a model you trust.",
+                "MeltaVik - network", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
+            Hub.AskTrust = q => OnUi(() => OpcUaDialogs.AskTrust(this, q));
+            Hub.AskLogin = q => OnUi(() => OpcUaDialogs.AskLogin(this, q));
+            FormClosed += (s, e) => Hub.Dispose();
+            Load += async (s, e) => {
+                await Web.EnsureCoreWebView2Async();
+                Web.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, WebRoot, Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+                Web.CoreWebView2.WebMessageReceived += (o, m) => OnPage(m.TryGetWebMessageAsString());
+                WebFrames.Attach(Web.CoreWebView2, Tell, Log);
+                string page = "http://" + PageHost + "/index.html";
+                Web.CoreWebView2.Navigate(page);
+                Log("page: " + page + " (" + WebRoot + ")");
+            };
+        }
+
+        /// <summary>says something to the page unasked: "kind\t\tdetail"; from any thread</summary>
+        internal void Tell(string kind, string detail) { Post(kind + "\t\t" + detail); }
+        void Post(string text) {
+            try { if (IsHandleCreated) BeginInvoke((Action)(() => { if (Web.CoreWebView2 != null) Web.CoreWebView2.PostWebMessageAsString(text); })); } catch (Exception) { }
+        }
+        /// <summary>runs a dialog on the window's thread for a worker's question</summary>
+        Task<T> OnUi<T>(Func<T> ask) {
+            var t = new TaskCompletionSource<T>();
+            BeginInvoke((Action)(() => { try { t.SetResult(ask()); } catch (Exception x) { t.SetException(x); } }));
+            return t.Task;
+        }
+
+        async void OnPage(string message) {
+            string[] m = (message ?? "").Split(new[] { '\t' }, 3);
+            string kind = m[0], id = m.Length > 1 ? m[1] : "", payload = m.Length > 2 ? m[2] : "";
+            string reply;
+            try { reply = await Answer(kind, payload); }
+            catch (Exception x) { Log(kind + ": " + x.Message); reply = "!" + x.Message; }
+            if (reply != null) Post(kind + "\t" + id + "\t" + reply);
+        }
+
+        /// <summary>the reply to one page message; null for none</summary>
+        async Task<string> Answer(string kind, string payload) {
+            switch (kind) {
+                case "model":
+                    string[] p = payload.Split('\t');
+                    ModelFile = p[0]; ModelTitle = p.Length > 1 ? p[1] : Path.GetFileNameWithoutExtension(p[0]);
+                    return null;
+                case "comm": Hub.OnMessage(payload); return null;
+                case "licence":
+                    if (payload == "dialog") using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this);
+                    return Licence.Json(Licence.Current);
+                case "tutorial": return Tutorial(payload);
+                case "media":
+                    MediaHost.For(this, Web.CoreWebView2, PageHost, Tell, Log).Handle(payload);
+                    return null;
+                case "git": {
+                    string why;
+                    string line = payload.Trim();
+                    if (line.StartsWith("git ")) line = line.Substring(4);
+                    List<string> args = Git.Split(line, out why);
+                    if (args == null) return "!" + why;
+                    why = Git.Refused(args);
+                    if (why != null) return "!" + why;
+                    return JsonConvert.SerializeObject(await git.Run(ModelFolder ?? Environment.CurrentDirectory, args));
+                }
+                case "gitstatus": {
+                    GitResult r = await new GitRun().Run(ModelFolder ?? Environment.CurrentDirectory, new[] { "status", "--porcelain=v2", "-z", "--branch", "--show-stash" });
+                    if (r.Exit != 0) return "!" + (r.Err.Trim().Length > 0 ? r.Err.Trim() : "git status failed");
+                    return JsonConvert.SerializeObject(GitStatus.Parse(r.Out));
+                }
+            }
+            return "!the host does not know \"" + kind + "\"";
+        }
+
+        /// <summary>"sample\tguide\ttitle\tplc": a lesson made from a sample model, written beside it; the reply is its path</summary>
+        static string Tutorial(string payload) {
+            string[] p = payload.Split('\t');
+            string sample = p[0];
+            string text = TutorialModel.FromSample(File.ReadAllText(sample), p.Length > 1 ? p[1] : "", p.Length > 2 ? p[2] : "", p.Length > 3 ? p[3] : "");
+            string to = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(sample)), Path.GetFileNameWithoutExtension(sample) + " - tutorial.sim3d");
+            File.WriteAllText(to, text);
+            return to;
+        }
+    }
+}
