@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class PlayerTests {
-        static string Bin => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "MeltaVik"));
+        internal static string Bin => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "MeltaVik"));
 
         /// <summary>a bundle as the editor saves it: player.json and the model's page</summary>
         internal static byte[] Bundle(string name, string comm = "[]", int format = 1, string page = "<html>model</html>", bool info = true) {

@@ -28,6 +28,9 @@ namespace MeltaVik.Standalone {
         internal string ModelFile = "", ModelTitle = "";
         internal string ModelFolder => ModelFile.Length > 0 ? Path.GetDirectoryName(Path.GetFullPath(ModelFile)) : null;
         readonly GitRun git = new GitRun();
+        readonly BinarySave save = new BinarySave();
+        readonly VideoTransfer video = new VideoTransfer();
+        readonly WebShots shots = new WebShots();
 
         void StartPage() {
             Controls.Add(Web);
@@ -37,7 +40,7 @@ namespace MeltaVik.Standalone {
                 "MeltaVik - network", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
             Hub.AskTrust = q => OnUi(() => OpcUaDialogs.AskTrust(this, q));
             Hub.AskLogin = q => OnUi(() => OpcUaDialogs.AskLogin(this, q));
-            FormClosed += (s, e) => Hub.Dispose();
+            FormClosed += (s, e) => { Hub.Dispose(); save.Dispose(); video.Dispose(); };
             Load += async (s, e) => {
                 await Web.EnsureCoreWebView2Async();
                 Web.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, WebRoot, Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
@@ -78,6 +81,17 @@ namespace MeltaVik.Standalone {
                     ModelFile = p[0]; ModelTitle = p.Length > 1 ? p[1] : Path.GetFileNameWithoutExtension(p[0]);
                     return null;
                 case "comm": Hub.OnMessage(payload); return null;
+                case "save": return save.Handle(this, payload, ModelFolder, Log);
+                case "video": return video.Handle(this, payload, ModelFolder, Log);
+                case "player": return PlayerExport.Run(this, WebRoot, payload, Resolve, Picture(), Log);
+                case "shot": {
+                    // "dx\tdy\tdw\tdh\tvw\tvh\tfull": the box and the view in CSS units
+                    int[] n = payload.Split('\t').Take(6).Select(x => (int)double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    if (shots.Busy) return "!busy";
+                    shots.Busy = true;
+                    try { return await shots.Take(Web.Handle, n[0], n[1], n[2], n[3], n[4], n[5], payload.EndsWith("\t1")); }
+                    finally { shots.Busy = false; }
+                }
                 case "licence":
                     if (payload == "dialog") using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this);
                     return Licence.Json(Licence.Current);
@@ -103,6 +117,11 @@ namespace MeltaVik.Standalone {
             }
             return "!the host does not know \"" + kind + "\"";
         }
+
+        /// <summary>a file the model names, in the model's folder; null when the model has none</summary>
+        string Resolve(string name) { return ModelFolder == null ? null : Path.Combine(ModelFolder, name); }
+        /// <summary>the model's picture, beside it as &lt;model&gt;.png, for the program's icon; null when there is none</summary>
+        string Picture() { string p = ModelFile.Length > 0 ? Path.ChangeExtension(ModelFile, ".png") : null; return p != null && File.Exists(p) ? p : null; }
 
         /// <summary>"sample\tguide\ttitle\tplc": a lesson made from a sample model, written beside it; the reply is its path</summary>
         static string Tutorial(string payload) {
