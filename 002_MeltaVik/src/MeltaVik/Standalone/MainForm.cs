@@ -6,9 +6,10 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
+using MeltaVik.Standalone.TestPlc;
 
 namespace MeltaVik.Standalone {
-    public partial class MainForm : Form {
+    public partial class MainForm : Form, ITestPlcHost {
         /// <summary>the folder of the editor's own files: the log, settings.json, testplc.txt</summary>
         internal static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeltaVik", "Standalone");
         public static string LogFile => Path.Combine(Folder, "MeltaVik.log");
@@ -32,9 +33,11 @@ namespace MeltaVik.Standalone {
         public MainForm() {
             Width = 1280; Height = 800;
             StartPosition = FormStartPosition.CenterScreen;
+            toolsMenu.DropDownItems.Add("Test &PLC…", null, (s, e) => TestPlcForm.Open(this));
             helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
             menu.Items.AddRange(new ToolStripItem[] { fileMenu, toolsMenu, helpMenu });
             MainMenuStrip = menu;
+            Controls.Add(TestPlcSide);
             Controls.Add(menu);
             StartPage();
             ShowTitle();
@@ -45,5 +48,11 @@ namespace MeltaVik.Standalone {
         }
 
         void ShowTitle() { Text = "MeltaVik" + Licence.TitleSuffix; }
+
+        /// <summary>the right-hand side the Test PLC docks into; hidden until it does</summary>
+        public Panel TestPlcSide { get; } = new Panel { Dock = DockStyle.Right, Width = 560, Visible = false };
+        public void ShowTestPlcSide(bool on) { TestPlcSide.Visible = on; }
+        /// <summary>true while a test drives the editor: the Test PLC's docked or floating choice is then not saved</summary>
+        public bool TestRun { get; internal set; }
     }
 }

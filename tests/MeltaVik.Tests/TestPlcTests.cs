@@ -1,0 +1,194 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using MeltaVik.Standalone;
+using MeltaVik.Standalone.Comm;
+using MeltaVik.Standalone.TestPlc;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MeltaVik.Tests {
+    public class TestPlcTests {
+        /// <summary>the editor with its Test PLC opened from Tools, handed to body</summary>
+        static void WithTestPlc(Action<MainForm, TestPlcForm> body) {
+            Editor.Run(f => {
+                f.TestRun = true;
+                f.toolsMenu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text.StartsWith("Test &PLC")).PerformClick();
+                TestPlcForm t = TestPlcForm.Current;
+                try { body(f, t); } finally { t.CloseTestPlc(); }
+            });
+        }
+        static string Start(TestPlcForm t, string key, int port, string option = null) {
+            var task = t.StartProtocol(key, "127.0.0.1", port, option);
+            Assert.True(Ui.Until(() => task.IsCompleted, 20000));
+            return task.Result;
+        }
+        static JObject State(TestPlcForm t) => JObject.Parse(t.State());
+        static JObject Sig(string name, string address, string dir = "read", string type = "REAL") =>
+            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
+
+        [Fact]
+        public void TheWindowDocksFloatsAndCloses() {
+            WithTestPlc((f, t) => {
+                Assert.True(t.Docked);
+                Assert.Same(f.TestPlcSide, t.Parent);
+                Assert.True(f.TestPlcSide.Visible);
+                t.FloatOut();
+                Assert.False(t.Docked); Assert.False(f.TestPlcSide.Visible); Assert.True(t.TopLevel);
+                t.DockIn();
+                Assert.True(t.Docked); Assert.True(f.TestPlcSide.Visible);
+                Assert.Equal(new[] { "opcua", "modbus", "mbclient", "tcp", "json", "udp", "erp" }, ((JObject)State(t)["protocols"]).Properties().Select(p => p.Name).ToArray());
+                t.CloseTestPlc();
+                Assert.False(f.TestPlcSide.Visible);
+            });
+        }
+
+        [Fact]
+        public void TheCrankReachesTheModelOverEveryProtocolTab() {
+            int opc = Net.FreePort(), tcp = Net.FreePort(), json = Net.FreePort(), udp = Net.FreePort(), udpBack = Net.FreePort(), mb = Net.FreePort();
+            WithTestPlc((f, t) => {
+                t.SetValue("Var1", 25); t.SetValue("Running", 1);
+                using (var hub = new CommHub(s => { }))
+                using (var m = new ModelLink(hub.LinkUrl)) {
+                    m.Send(ModelLink.Config(new JArray(
+                        ModelLink.Block("O", "OPC UA", "opc.tcp://127.0.0.1:" + opc, new { signals = new JArray(Sig("a", "ns=2;s=Var1", "read", "LREAL"), Sig("y", "ns=2;s=Var3", "write", "LREAL")) }),
+                        ModelLink.Block("T", "TCP", "127.0.0.1:" + tcp, new { frame = 8 }),
+                        ModelLink.Block("J", "TCP", "127.0.0.1:" + json, new { payload = "json" }),
+                        ModelLink.Block("U", "UDP", "127.0.0.1:" + udp, new { options = "listen=" + udpBack }),
+                        ModelLink.Block("M", "Modbus TCP server", "127.0.0.1:" + mb, new { signals = new JArray(Sig("a", "HR0"), Sig("r", "CO0", "read", "BOOL"), Sig("y", "IR0", "write")) }))));
+                    Assert.Equal("", Start(t, "opcua", opc));
+                    Assert.Equal("", Start(t, "tcp", tcp));
+                    Assert.Equal("", Start(t, "json", json));
+                    Assert.Equal("", Start(t, "udp", udp, "127.0.0.1:" + udpBack));
+                    Assert.Equal("", Start(t, "mbclient", mb));
+                    m.Op("data", "O", o => (double)o["d"]["a"] == 25);
+                    m.Op("data", "T", o => o["raw"] != null);
+                    Assert.Equal(25, (double)JObject.Parse((string)m.Op("data", "J", o => o["raw"] != null)["raw"])["payload"]["angle"]);
+                    m.Op("data", "U", o => o["raw"] != null);
+                    m.Op("data", "M", o => (double)o["d"]["a"] == 25 && (bool)o["d"]["r"]);
+                    Func<string, double, bool> shows = (via, v) => SpinWait.SpinUntil(() => { var s = State(t); return (string)s["via"] == via && (double?)s["var3"] == v; }, 8000);
+                    m.Send(new JObject { ["op"] = "write", ["b"] = "O", ["d"] = new JObject { ["y"] = 1.5 } });
+                    Assert.True(shows("OPC UA", 1.5));
+                    m.Send(new JObject { ["op"] = "write", ["b"] = "T", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x20, 0, 0, 1, 0, 0, 0 }), ["enc"] = "b64" });
+                    Assert.True(shows("TCP binary", 2.5));
+                    Assert.True((bool)State(t)["lamp"]);
+                    m.Send(new JObject { ["op"] = "write", ["b"] = "J", ["raw"] = "{\"cmd\":{\"yoke\":3.5,\"run\":true}}\n", ["enc"] = "text" });
+                    Assert.True(shows("TCP JSON", 3.5));
+                    Assert.True((bool)State(t)["run"]);
+                    m.Send(new JObject { ["op"] = "write", ["b"] = "U", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x90, 0, 0 }), ["enc"] = "b64" });
+                    Assert.True(shows("UDP", 4.5));
+                    m.Send(new JObject { ["op"] = "write", ["b"] = "M", ["d"] = new JObject { ["y"] = 5.5 } });
+                    Assert.True(shows("Modbus TCP (client)", 5.5));
+                    JObject p = (JObject)State(t)["protocols"];
+                    foreach (string k in new[] { "opcua", "tcp", "json", "udp", "mbclient" }) {
+                        Assert.True((bool)p[k]["running"], k);
+                        Assert.NotEqual("", t.Traffic(k));
+                    }
+                    Assert.Contains("write Var3", t.Traffic("opcua"));
+                }
+                // the tab's button stops its endpoint
+                TabControl tabs = Find<TabControl>(t);
+                TabPage tp = tabs.TabPages.Cast<TabPage>().First(x => x.Text.EndsWith("TCP binary"));
+                tabs.SelectedTab = tp;
+                Find<Button>(tp, b => b.Text == "Stop").PerformClick();
+                Assert.False((bool)State(t)["protocols"]["tcp"]["running"]);
+            });
+        }
+
+        static T Find<T>(Control c, Func<T, bool> fits = null) where T : Control {
+            var todo = new System.Collections.Generic.Stack<Control>(new[] { c });
+            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && (fits == null || fits(y))) return y; foreach (Control k in x.Controls) todo.Push(k); }
+            return null;
+        }
+
+        static byte[] Ask(NetworkStream s, byte[] pdu) {
+            var f = new byte[] { 0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1 }.Concat(pdu).ToArray();
+            s.Write(f, 0, f.Length);
+            var head = new byte[7]; int n = 0; while (n < 7) n += s.Read(head, n, 7 - n);
+            var body = new byte[head[5] - 1]; n = 0; while (n < body.Length) n += s.Read(body, n, body.Length - n);
+            return body;
+        }
+
+        [Fact]
+        public void TheModbusServerTabAnswersAMaster() {
+            int port = Net.FreePort();
+            WithTestPlc((f, t) => {
+                t.SetValue("Var1", 90); t.SetValue("Running", 1);
+                Assert.Equal("", Start(t, "modbus", port));
+                using (var c = new TcpClient("127.0.0.1", port)) {
+                    var s = c.GetStream();
+                    byte[] hr = Ask(s, new byte[] { 3, 0, 0, 0, 2 });
+                    Assert.Equal(new byte[] { 3, 4, 0x42, 0xB4, 0, 0 }, hr);
+                    Assert.Equal(new byte[] { 1, 1, 1 }, Ask(s, new byte[] { 1, 0, 0, 0, 1 }));
+                    Assert.Equal(16, Ask(s, new byte[] { 16, 0, 10, 0, 2, 4, 0x42, 0xC7, 0, 0 })[0]);
+                    Assert.Equal(5, Ask(s, new byte[] { 5, 0, 5, 0xFF, 0 })[0]);
+                    Assert.Equal(new byte[] { 0xAB, 1 }, Ask(s, new byte[] { 0x2B, 0x0E, 1, 0 }));
+                }
+                JObject st = State(t);
+                Assert.Equal(99.5, (double)st["var3"]);
+                Assert.True((bool)st["lamp"]);
+                Assert.Equal("Modbus TCP", (string)st["via"]);
+            });
+        }
+
+        [Fact]
+        public void GantryAndWaterJetAreReadOverOpcUa() {
+            int port = Net.FreePort();
+            WithTestPlc((f, t) => {
+                var start = t.StartServer("127.0.0.1", port);
+                Assert.True(Ui.Until(() => start.IsCompleted, 20000));
+                t.GantrySet("X", 10);
+                t.GantrySet("spindle", 1);
+                JObject s = JObject.Parse(t.WaterJetDo(new[] { "set", "X", "12.5" }));
+                t.WaterJetDo(new[] { "water", "1" });
+                using (var hub = new CommHub(x => { }))
+                using (var m = new ModelLink(hub.LinkUrl)) {
+                    m.Send(ModelLink.Config(new JArray(ModelLink.Block("G", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { signals = new JArray(
+                        Sig("x", "ns=2;s=Gantry.X", "read", "DINT"), Sig("sp", "ns=2;s=Gantry.Spindle", "read", "BOOL"),
+                        Sig("z", "ns=2;s=WaterJet.X", "read", "LREAL"), Sig("w", "ns=2;s=WaterJet.Water", "read", "BOOL")) }))));
+                    JObject d = (JObject)m.Op("data", "G", o => (double)o["d"]["x"] != 0 && (double)o["d"]["z"] == 12.5 && (bool)o["d"]["w"], 15000)["d"];
+                    Assert.Equal((int)State(t)["gantry"]["ix"], (int)(double)d["x"]);
+                    Assert.True((bool)d["sp"]);
+                }
+                t.GantryRun("Circle");
+                Assert.Equal("Circle", (string)State(t)["gantry"]["program"]);
+                t.GantryHome();
+                Assert.Equal(0, (int)JObject.Parse(t.WaterJetDo(new[] { "stop" }))["waterjet"]["runs"]);
+            });
+        }
+
+        [Fact]
+        public void TheErpBoardTakesOrdersThatReachTheMachine() {
+            using (var docs = new TempDir()) {
+                Environment.SetEnvironmentVariable("MELTAVIK_DOCS", docs.Path);
+                int erp = Net.FreePort(), machine = Net.FreePort();
+                WithTestPlc((f, t) => {
+                    using (var hub = new CommHub(s => { }))
+                    using (var m = new ModelLink(hub.LinkUrl)) {
+                        m.Send(ModelLink.Config(null, new JArray(
+                            new JObject { ["name"] = "Orders", ["protocol"] = "rest-server", ["address"] = "127.0.0.1:" + machine, ["base"] = "/api" },
+                            new JObject { ["name"] = "Erp", ["protocol"] = "rest-client", ["base"] = "http://127.0.0.1:" + erp + "/api" })));
+                        Assert.Equal("", Start(t, "erp", erp, "http://127.0.0.1:" + machine + "/api"));
+                        var http = new HttpClient();
+                        string page = http.GetStringAsync("http://127.0.0.1:" + erp + "/").Result;
+                        Assert.Contains("/ui/orders", page);
+                        var made = http.PostAsync("http://127.0.0.1:" + erp + "/ui/orders", new StringContent("{\"count\":1,\"customer\":\"Bo\",\"product\":\"Crate\"}", Encoding.UTF8, "application/json"));
+                        JObject rq = m.Op("rq", "Orders", o => (string)o["method"] == "POST");
+                        string id = (string)JObject.Parse((string)rq["body"])["id"];
+                        m.Send(new JObject { ["op"] = "rp", ["b"] = "Orders", ["id"] = rq["id"], ["status"] = 201, ["body"] = "{}" });
+                        Assert.True(made.Wait(8000));
+                        m.Send(new JObject { ["op"] = "rc", ["b"] = "Erp", ["id"] = 1, ["method"] = "PUT", ["path"] = "/orders/" + id + "/done", ["body"] = "{\"station\":\"S2\"}" });
+                        Assert.Equal("INV-" + id, (string)JObject.Parse((string)m.Op("rr", "Erp")["body"])["invoice"]);
+                        JArray orders = (JArray)JObject.Parse(http.GetStringAsync("http://127.0.0.1:" + erp + "/ui/state").Result)["orders"];
+                        Assert.Equal("Bo", (string)orders.First(o => (string)o["id"] == id)["customer"]);
+                    }
+                });
+                Environment.SetEnvironmentVariable("MELTAVIK_DOCS", null);
+            }
+        }
+    }
+}
