@@ -60,42 +60,47 @@ namespace MeltaVik.Tests {
                         ModelLink.Block("J", "TCP", "127.0.0.1:" + json, new { payload = "json" }),
                         ModelLink.Block("U", "UDP", "127.0.0.1:" + udp, new { options = "listen=" + udpBack }),
                         ModelLink.Block("M", "Modbus TCP server", "127.0.0.1:" + mb, new { signals = new JArray(Sig("a", "HR0"), Sig("r", "CO0", "read", "BOOL"), Sig("y", "IR0", "write")) }))));
-                    Assert.Equal("", Start(t, "opcua", opc));
-                    Assert.Equal("", Start(t, "tcp", tcp));
-                    Assert.Equal("", Start(t, "json", json));
-                    Assert.Equal("", Start(t, "udp", udp, "127.0.0.1:" + udpBack));
-                    Assert.Equal("", Start(t, "mbclient", mb));
-                    m.Op("data", "O", o => (double)o["d"]["a"] == 25);
-                    m.Op("data", "T", o => o["raw"] != null);
-                    Assert.Equal(25, (double)JObject.Parse((string)m.Op("data", "J", o => o["raw"] != null)["raw"])["payload"]["angle"]);
-                    m.Op("data", "U", o => o["raw"] != null);
-                    m.Op("data", "M", o => (double)o["d"]["a"] == 25 && (bool)o["d"]["r"]);
                     Func<string, double, bool> shows = (via, v) => SpinWait.SpinUntil(() => { var s = State(t); return (string)s["via"] == via && (double?)s["var3"] == v; }, 8000);
-                    m.Send(new JObject { ["op"] = "write", ["b"] = "O", ["d"] = new JObject { ["y"] = 1.5 } });
-                    Assert.True(shows("OPC UA", 1.5));
-                    m.Send(new JObject { ["op"] = "write", ["b"] = "T", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x20, 0, 0, 1, 0, 0, 0 }), ["enc"] = "b64" });
-                    Assert.True(shows("TCP binary", 2.5));
-                    Assert.True((bool)State(t)["lamp"]);
-                    m.Send(new JObject { ["op"] = "write", ["b"] = "J", ["raw"] = "{\"cmd\":{\"yoke\":3.5,\"run\":true}}\n", ["enc"] = "text" });
-                    Assert.True(shows("TCP JSON", 3.5));
-                    Assert.True((bool)State(t)["run"]);
-                    m.Send(new JObject { ["op"] = "write", ["b"] = "U", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x90, 0, 0 }), ["enc"] = "b64" });
-                    Assert.True(shows("UDP", 4.5));
-                    m.Send(new JObject { ["op"] = "write", ["b"] = "M", ["d"] = new JObject { ["y"] = 5.5 } });
-                    Assert.True(shows("Modbus TCP (client)", 5.5));
-                    JObject p = (JObject)State(t)["protocols"];
-                    foreach (string k in new[] { "opcua", "tcp", "json", "udp", "mbclient" }) {
-                        Assert.True((bool)p[k]["running"], k);
-                        Assert.NotEqual("", t.Traffic(k));
-                    }
-                    Assert.Contains("write Var3", t.Traffic("opcua"));
+                    // one tab at a time, each stopped by its own button, since every one of them sets the yoke
+                    Action<string, int, string, Action> tab = (key, port, option, play) => {
+                        Assert.Equal("", Start(t, key, port, option));
+                        Assert.True((bool)State(t)["protocols"][key]["running"], key);
+                        play();
+                        Assert.NotEqual("", t.Traffic(key));
+                        TabControl tabs = Find<TabControl>(t);
+                        tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(x => x.Text.StartsWith("● "));
+                        Find<Button>(tabs.SelectedTab, b => b.Text == "Stop").PerformClick();
+                        Assert.False((bool)State(t)["protocols"][key]["running"], key);
+                    };
+                    tab("opcua", opc, null, () => {
+                        m.Op("data", "O", o => (double)o["d"]["a"] == 25);
+                        m.Send(new JObject { ["op"] = "write", ["b"] = "O", ["d"] = new JObject { ["y"] = 1.5 } });
+                        Assert.True(shows("OPC UA", 1.5));
+                        Assert.Contains("write Var3", t.Traffic("opcua"));
+                    });
+                    tab("tcp", tcp, null, () => {
+                        m.Op("data", "T", o => o["raw"] != null);
+                        m.Send(new JObject { ["op"] = "write", ["b"] = "T", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x20, 0, 0, 1, 0, 0, 0 }), ["enc"] = "b64" });
+                        Assert.True(shows("TCP binary", 2.5));
+                        Assert.True((bool)State(t)["lamp"]);
+                    });
+                    tab("json", json, null, () => {
+                        Assert.Equal(25, (double)JObject.Parse((string)m.Op("data", "J", o => o["raw"] != null)["raw"])["payload"]["angle"]);
+                        m.Send(new JObject { ["op"] = "write", ["b"] = "J", ["raw"] = "{\"cmd\":{\"yoke\":3.5,\"run\":true}}\n", ["enc"] = "text" });
+                        Assert.True(shows("TCP JSON", 3.5));
+                        Assert.True((bool)State(t)["run"]);
+                    });
+                    tab("udp", udp, "127.0.0.1:" + udpBack, () => {
+                        m.Op("data", "U", o => o["raw"] != null);
+                        m.Send(new JObject { ["op"] = "write", ["b"] = "U", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x90, 0, 0 }), ["enc"] = "b64" });
+                        Assert.True(shows("UDP", 4.5));
+                    });
+                    tab("mbclient", mb, null, () => {
+                        m.Op("data", "M", o => (double)o["d"]["a"] == 25 && (bool)o["d"]["r"]);
+                        m.Send(new JObject { ["op"] = "write", ["b"] = "M", ["d"] = new JObject { ["y"] = 5.5 } });
+                        Assert.True(shows("Modbus TCP (client)", 5.5));
+                    });
                 }
-                // the tab's button stops its endpoint
-                TabControl tabs = Find<TabControl>(t);
-                TabPage tp = tabs.TabPages.Cast<TabPage>().First(x => x.Text.EndsWith("TCP binary"));
-                tabs.SelectedTab = tp;
-                Find<Button>(tp, b => b.Text == "Stop").PerformClick();
-                Assert.False((bool)State(t)["protocols"]["tcp"]["running"]);
             });
         }
 
