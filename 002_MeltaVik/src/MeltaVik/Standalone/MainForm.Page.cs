@@ -68,19 +68,20 @@ namespace MeltaVik.Standalone {
             string[] m = (message ?? "").Split(new[] { '\t' }, 3);
             string kind = m[0], id = m.Length > 1 ? m[1] : "", payload = m.Length > 2 ? m[2] : "";
             string reply;
-            try { reply = await Answer(kind, payload); }
+            try { reply = await Answer(kind, id, payload); }
             catch (Exception x) { Log(kind + ": " + x.Message); reply = "!" + x.Message; }
             if (reply != null) Post(kind + "\t" + id + "\t" + reply);
         }
 
         /// <summary>the reply to one page message; null for none</summary>
-        async Task<string> Answer(string kind, string payload) {
+        async Task<string> Answer(string kind, string id, string payload) {
             switch (kind) {
                 case "model":
                     string[] p = payload.Split('\t');
                     ModelFile = p[0]; ModelTitle = p.Length > 1 ? p[1] : Path.GetFileNameWithoutExtension(p[0]);
                     return null;
                 case "comm": Hub.OnMessage(payload); return null;
+                case "mcp": PageAnswered(id, payload); return null;
                 case "save": return save.Handle(this, payload, ModelFolder, Log);
                 case "video": return video.Handle(this, payload, ModelFolder, Log);
                 case "player": return PlayerExport.Run(this, WebRoot, payload, Resolve, Picture(), Log);

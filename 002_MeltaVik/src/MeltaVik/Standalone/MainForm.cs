@@ -34,6 +34,7 @@ namespace MeltaVik.Standalone {
             Width = 1280; Height = 800;
             StartPosition = FormStartPosition.CenterScreen;
             toolsMenu.DropDownItems.Add("Test &PLC…", null, (s, e) => TestPlcForm.Open(this));
+            toolsMenu.DropDownItems.Add("Connect an &AI agent…", null, (s, e) => Mcp.McpDialog.Open(this));
             helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
             menu.Items.AddRange(new ToolStripItem[] { fileMenu, toolsMenu, helpMenu });
             MainMenuStrip = menu;
@@ -44,7 +45,8 @@ namespace MeltaVik.Standalone {
             Log("start " + Application.ProductVersion + ", " + Licence.AboutLine());
             // The reminder comes once the window shows, so it has an owner to centre on.
             Shown += (s, e) => { if (!Licence.Current.Ok) using (Form f = Licence.Dialog(true, ShowTitle)) f.ShowDialog(this); };
-            FormClosed += (s, e) => Log("end");
+            Load += (s, e) => { if (McpOn) McpRestart(); };
+            FormClosed += (s, e) => { if (mcp != null) mcp.Dispose(); Log("end"); };
         }
 
         void ShowTitle() { Text = "MeltaVik" + Licence.TitleSuffix; }

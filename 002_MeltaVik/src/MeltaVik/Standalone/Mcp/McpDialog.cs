@@ -357,9 +357,10 @@ namespace MeltaVik.Standalone.Mcp
             // SkillRoots makes when forUser is checked.
             new ToolTip().SetToolTip(forUser, SkillInstaller.Root("claude", null) + "\n" + SkillInstaller.Root("agents", null) + "\n" + SkillInstaller.Root("copilot", null));
             notes.ScrollBars = ScrollBars.Vertical;
-            skills.Controls.Add(forUser);
+            // Both choices sit in one row, so checking one radio button unchecks the other.
             FlowLayoutPanel projectRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 2) };
             Button browse = Btn("Browse…");
+            projectRow.Controls.Add(forUser);
             projectRow.Controls.Add(forProject);
             projectRow.Controls.Add(projectBox);
             projectRow.Controls.Add(browse);
