@@ -5,6 +5,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using MeltaVik.Standalone.TestPlc;
 
@@ -33,6 +34,8 @@ namespace MeltaVik.Standalone {
         public MainForm() {
             Width = 1280; Height = 800;
             StartPosition = FormStartPosition.CenterScreen;
+            fileMenu.DropDownItems.Add("Import a &cell (.iphx)…", null, (s, e) => { string f = Pick("Import a cell", "Cell (*.iphx)|*.iphx|All files (*.*)|*.*"); if (f != null) ImportCell(f); });
+            fileMenu.DropDownItems.Add("Import &Parasolid (.x_t)…", null, async (s, e) => { string f = Pick("Import a Parasolid part", "Parasolid text (" + ParasolidImport.Filter + ")|" + ParasolidImport.Filter + "|All files (*.*)|*.*"); if (f != null) await ImportParasolid(f); });
             toolsMenu.DropDownItems.Add("Test &PLC…", null, (s, e) => TestPlcForm.Open(this));
             toolsMenu.DropDownItems.Add("Connect an &AI agent…", null, (s, e) => Mcp.McpDialog.Open(this));
             helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
@@ -47,6 +50,41 @@ namespace MeltaVik.Standalone {
             Shown += (s, e) => { if (!Licence.Current.Ok) using (Form f = Licence.Dialog(true, ShowTitle)) f.ShowDialog(this); };
             Load += (s, e) => { if (McpOn) McpRestart(); };
             FormClosed += (s, e) => { if (mcp != null) mcp.Dispose(); Log("end"); };
+        }
+
+        string Pick(string title, string filter) {
+            using (var d = new OpenFileDialog { Title = title, Filter = filter }) return d.ShowDialog(this) == DialogResult.OK ? d.FileName : null;
+        }
+
+        /// <summary>a cell into a GLB and a .sim3d beside it; the page opens the model</summary>
+        internal VALVINOR.MeltaVik.Editor.IphxResult ImportCell(string src) {
+            try {
+                var r = VALVINOR.MeltaVik.Editor.IphxImport.Convert(src, Path.ChangeExtension(src, ".glb"), null, null);
+                Log("import " + src + ": " + r.Summary);
+                foreach (string n in r.Notes) Log("import: " + n);
+                Tell("open", r.Sim3d);
+                MessageBox.Show(this, r.Summary + (r.Notes.Count > 0 ? "\n\nNot carried over:\n" + string.Join("\n", r.Notes.Take(20)) : ""), "MeltaVik - import", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return r;
+            } catch (Exception x) {
+                Log("import " + src + " failed: " + x.Message);
+                MessageBox.Show(this, Path.GetFileName(src) + " was not imported: " + x.Message, "MeltaVik - import", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return null;
+            }
+        }
+
+        /// <summary>a Parasolid part into a GLB beside it; the page opens the GLB</summary>
+        internal async System.Threading.Tasks.Task<ParasolidImport.Result> ImportParasolid(string xt) {
+            string glb = Path.ChangeExtension(xt, ".glb");
+            var r = await ParasolidImport.ConvertAsync(xt, glb, p => Log("parasolid: " + p), System.Threading.CancellationToken.None);
+            if (r.Ok) {
+                Log("parasolid " + xt + ": " + r.Note);
+                Tell("open", glb);
+                MessageBox.Show(this, string.Join("\n\n", new[] { r.Note, r.Warning, r.Detail }.Where(t => !string.IsNullOrEmpty(t))), "MeltaVik - Parasolid", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            } else {
+                Log("parasolid " + xt + " failed: " + r.Error);
+                MessageBox.Show(this, Path.GetFileName(xt) + " was not imported: " + r.Error, "MeltaVik - Parasolid", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            return r;
         }
 
         void ShowTitle() { Text = "MeltaVik" + Licence.TitleSuffix; }

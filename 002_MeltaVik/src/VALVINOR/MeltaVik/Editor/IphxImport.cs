@@ -67,7 +67,7 @@ namespace VALVINOR.MeltaVik.Editor
             return R;
         }
         // The binary encoding (<c>Format="b64"</c>) carries 32-bit floats or unsigned ints.
-        internal static List<double> MeshData(XElement tm, string tag, bool ints)
+        internal static List<double> MeshData(XElement tm, string tag, bool ints = false)
         {
             // A null element or a missing child tag gives an empty list rather than an error.
             XElement d = tm == null ? null : tm.Element(tag);
@@ -422,7 +422,7 @@ namespace VALVINOR.MeltaVik.Editor
             if (v is bool) { b.Append((bool)v ? "true" : "false"); return; }
             // int and long are written as integers. Other numeric types such as float or decimal
             // reach the exception below.
-            if (v is int || v is long) { b.Append(Convert.ToInt64(v).ToString(IC)); return; }
+            if (v is int || v is long) { b.Append(System.Convert.ToInt64(v).ToString(IC)); return; }
             // "R" formatting writes the shortest text that reads back as the same double.
             if (v is double) { b.Append(Rt((double)v)); return; }
             if (v is JObj)
