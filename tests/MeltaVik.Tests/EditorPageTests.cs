@@ -19,7 +19,7 @@ namespace MeltaVik.Tests {
             ep.StartAsync("127.0.0.1", port, null).Wait();
             string refused = null, data = null;
             Editor.Run(f => {
-                Assert.Equal("http://sim3d.local/index.html", f.Web.CoreWebView2.Source);
+                Assert.Equal("http://sim3d.local/index.html?link=" + Uri.EscapeDataString(f.Hub.LinkUrl), f.Web.CoreWebView2.Source);
                 Assert.Equal(MainForm.WebRoot, f.Web.CoreWebView2.FolderOf("sim3d.local"));
                 var cfg = ModelLink.Config(new JArray(ModelLink.Block("B", "TCP", "127.0.0.1:" + port, new { frame = 8 })),
                     new JArray(new JObject { ["name"] = "Api", ["protocol"] = "rest-server", ["address"] = "127.0.0.1:" + Net.FreePort() }));

@@ -157,5 +157,51 @@ namespace MeltaVik.Tests {
             }
             return null;
         }
+
+        static T Find<T>(Control c, Func<T, bool> fits) where T : Control {
+            var todo = new System.Collections.Generic.Stack<Control>(new[] { c });
+            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && fits(y)) return y; foreach (Control k in x.Controls) todo.Push(k); }
+            return null;
+        }
+
+        [Fact]
+        public void TheConnectionsWindowShowsTheInterfaceClearsAndLogsIn() {
+            string name = "Conn" + Guid.NewGuid().ToString("N").Substring(0, 8), api = "http://127.0.0.1:" + Net.FreePort() + "/api";
+            string doc = null, logBefore = null, logAfter = null;
+            Window(Info(name, "[{\"name\":\"B\",\"kind\":\"TCP\",\"address\":\"127.0.0.1:9\",\"doc\":\"8-byte frames: REAL angle\"},{\"name\":\"R\",\"kind\":\"REST client\",\"address\":\"" + api + "\"}]"), true, w => {
+                using (var m = new ModelLink(w.Comm.Hub.LinkUrl)) {
+                    m.Send(ModelLink.Config(new JArray(ModelLink.Block("B", "TCP", "127.0.0.1:9")),
+                        new JArray(new JObject { ["name"] = "R", ["protocol"] = "rest-client", ["base"] = api, ["auth"] = "bearer token" })));
+                    m.Op("sstate", "R");
+                }
+                using (var c = new ConnectionsForm(w.Comm, name)) {
+                    c.Show(); Ui.Until(() => false, 500);
+                    ListView list = Find<ListView>(c, x => true);
+                    TextBox log = Find<TextBox>(c, x => x.Multiline);
+                    var t = new System.Windows.Forms.Timer { Interval = 50 };
+                    t.Tick += (s, e) => {
+                        Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Interface of B" || x.Text == "MeltaVik - REST login");
+                        if (d == null) return;
+                        if (d.Text == "Interface of B") { doc = Find<TextBox>(d, x => true).Text; d.Close(); return; }
+                        Find<TextBox>(d, x => x.UseSystemPasswordChar).Text = "sekret";
+                        Find<Button>(d, x => x.Text == "OK").PerformClick();
+                    };
+                    t.Start();
+                    list.Items[0].Selected = true;
+                    Find<Button>(c, x => x.Text == "Interface…").PerformClick();
+                    list.Items[0].Selected = false; list.Items[1].Selected = true;
+                    Find<Button>(c, x => x.Text == "Login…").PerformClick();
+                    t.Stop();
+                    logBefore = log.Text;
+                    Find<Button>(c, x => x.Text == "Clear").PerformClick();
+                    logAfter = log.Text;
+                    c.Close();
+                }
+            });
+            Assert.Equal("8-byte frames: REAL angle", doc);
+            Assert.Equal("sekret", MeltaVik.Standalone.Comm.Logins.Get("rest:" + api, ""));
+            Assert.NotEqual("", logBefore);
+            Assert.Equal("", logAfter);
+        }
     }
 }

@@ -46,7 +46,8 @@ namespace MeltaVik.Standalone {
                 Web.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, WebRoot, Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
                 Web.CoreWebView2.WebMessageReceived += (o, m) => OnPage(m.TryGetWebMessageAsString());
                 WebFrames.Attach(Web.CoreWebView2, Tell, Log);
-                string page = "http://" + PageHost + "/index.html";
+                // The model's direct link to its hub goes to the page in the address, as in the player.
+                string page = "http://" + PageHost + "/index.html" + (Hub.LinkUrl != null ? "?link=" + Uri.EscapeDataString(Hub.LinkUrl) : "");
                 Web.CoreWebView2.Navigate(page);
                 Log("page: " + page + " (" + WebRoot + ")");
             };
