@@ -199,7 +199,7 @@ namespace MeltaVik.Tests {
                 }
             });
             Assert.Equal("8-byte frames: REAL angle", doc);
-            Assert.Equal("sekret", MeltaVik.Standalone.Comm.Logins.Get("rest:" + api, ""));
+            Assert.Equal("sekret", player::MeltaVik.Standalone.Comm.Logins.Get("rest:" + api, ""));
             Assert.NotEqual("", logBefore);
             Assert.Equal("", logAfter);
         }
