@@ -33,6 +33,12 @@ namespace MeltaVik.Tests {
             Assert.True(done.Wait(timeoutMs), "the UI thread did not end in time");
             if (err != null) throw new Exception("on the UI thread: " + err.Message, err);
         }
+        /// <summary>the first control of that kind under c that fits</summary>
+        public static T Find<T>(System.Windows.Forms.Control c, Func<T, bool> fits = null) where T : System.Windows.Forms.Control {
+            var todo = new System.Collections.Generic.Stack<System.Windows.Forms.Control>(new[] { c });
+            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && (fits == null || fits(y))) return y; foreach (System.Windows.Forms.Control k in x.Controls) todo.Push(k); }
+            return null;
+        }
         /// <summary>pumps messages until done() holds or the time runs out</summary>
         public static bool Until(Func<bool> done, int timeoutMs = 10000) {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);

@@ -50,7 +50,7 @@ namespace MeltaVik.Tests {
                 f.McpSetPort(Net.FreePort());
                 f.toolsMenu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text.StartsWith("Connect an")).PerformClick();
                 Form d = Application.OpenForms.Cast<Form>().First(x => x is McpDialog);
-                CheckBox on = Find<CheckBox>(d, c => c.Text.StartsWith("Run the MCP server") || c.Text.StartsWith("Let coding tools"));
+                CheckBox on = Ui.Find<CheckBox>(d, c => c.Text.StartsWith("Run the MCP server") || c.Text.StartsWith("Let coding tools"));
                 on.Checked = true;
                 Assert.True(f.McpOn);
                 Assert.StartsWith("Running", f.McpStatus(out bool running));
@@ -80,11 +80,6 @@ namespace MeltaVik.Tests {
             });
         }
 
-        static T Find<T>(Control c, Func<T, bool> fits) where T : Control {
-            var todo = new Stack<Control>(new[] { c });
-            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && fits(y)) return y; foreach (Control k in x.Controls) todo.Push(k); }
-            return null;
-        }
 
         sealed class Backend : IMcpBackend {
             public string ServerVersion => "9.9";

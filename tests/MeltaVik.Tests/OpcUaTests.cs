@@ -102,10 +102,8 @@ namespace MeltaVik.Tests {
                     Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "MeltaVik - OPC UA certificates");
                     if (f == null) return;
                     t.Stop();
-                    var all = new List<Control>(); var todo = new Stack<Control>(new[] { (Control)f });
-                    while (todo.Count > 0) { var c = todo.Pop(); all.Add(c); foreach (Control k in c.Controls) todo.Push(k); }
-                    rows = all.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + "|" + i.SubItems[1].Text).ToArray();
-                    info = all.OfType<TextBox>().Select(x => x.Text).ToArray();
+                    rows = Ui.Find<ListView>(f).Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + "|" + i.SubItems[1].Text).ToArray();
+                    info = new[] { Ui.Find<TextBox>(f, x => x.Text.Contains("Thumbprint")).Text };
                     f.Close();
                 };
                 t.Start();

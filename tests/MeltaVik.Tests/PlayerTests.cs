@@ -158,11 +158,6 @@ namespace MeltaVik.Tests {
             return null;
         }
 
-        static T Find<T>(Control c, Func<T, bool> fits) where T : Control {
-            var todo = new System.Collections.Generic.Stack<Control>(new[] { c });
-            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && fits(y)) return y; foreach (Control k in x.Controls) todo.Push(k); }
-            return null;
-        }
 
         [Fact]
         public void TheConnectionsWindowShowsTheInterfaceClearsAndLogsIn() {
@@ -176,24 +171,24 @@ namespace MeltaVik.Tests {
                 }
                 using (var c = new ConnectionsForm(w.Comm, name)) {
                     c.Show(); Ui.Until(() => false, 500);
-                    ListView list = Find<ListView>(c, x => true);
-                    TextBox log = Find<TextBox>(c, x => x.Multiline);
+                    ListView list = Ui.Find<ListView>(c, x => true);
+                    TextBox log = Ui.Find<TextBox>(c, x => x.Multiline);
                     var t = new System.Windows.Forms.Timer { Interval = 50 };
                     t.Tick += (s, e) => {
                         Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Interface of B" || x.Text == "MeltaVik - REST login");
                         if (d == null) return;
-                        if (d.Text == "Interface of B") { doc = Find<TextBox>(d, x => true).Text; d.Close(); return; }
-                        Find<TextBox>(d, x => x.UseSystemPasswordChar).Text = "sekret";
-                        Find<Button>(d, x => x.Text == "OK").PerformClick();
+                        if (d.Text == "Interface of B") { doc = Ui.Find<TextBox>(d, x => true).Text; d.Close(); return; }
+                        Ui.Find<TextBox>(d, x => x.UseSystemPasswordChar).Text = "sekret";
+                        Ui.Find<Button>(d, x => x.Text == "OK").PerformClick();
                     };
                     t.Start();
                     list.Items[0].Selected = true;
-                    Find<Button>(c, x => x.Text == "Interface…").PerformClick();
+                    Ui.Find<Button>(c, x => x.Text == "Interface…").PerformClick();
                     list.Items[0].Selected = false; list.Items[1].Selected = true;
-                    Find<Button>(c, x => x.Text == "Login…").PerformClick();
+                    Ui.Find<Button>(c, x => x.Text == "Login…").PerformClick();
                     t.Stop();
                     logBefore = log.Text;
-                    Find<Button>(c, x => x.Text == "Clear").PerformClick();
+                    Ui.Find<Button>(c, x => x.Text == "Clear").PerformClick();
                     logAfter = log.Text;
                     c.Close();
                 }

@@ -67,9 +67,9 @@ namespace MeltaVik.Tests {
                         Assert.True((bool)State(t)["protocols"][key]["running"], key);
                         play();
                         Assert.NotEqual("", t.Traffic(key));
-                        TabControl tabs = Find<TabControl>(t);
+                        TabControl tabs = Ui.Find<TabControl>(t);
                         tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(x => x.Text.StartsWith("● "));
-                        Find<Button>(tabs.SelectedTab, b => b.Text == "Stop").PerformClick();
+                        Ui.Find<Button>(tabs.SelectedTab, b => b.Text == "Stop").PerformClick();
                         Assert.False((bool)State(t)["protocols"][key]["running"], key);
                     };
                     tab("opcua", opc, null, () => {
@@ -104,11 +104,6 @@ namespace MeltaVik.Tests {
             });
         }
 
-        static T Find<T>(Control c, Func<T, bool> fits = null) where T : Control {
-            var todo = new System.Collections.Generic.Stack<Control>(new[] { c });
-            while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && (fits == null || fits(y))) return y; foreach (Control k in x.Controls) todo.Push(k); }
-            return null;
-        }
 
         static byte[] Ask(NetworkStream s, byte[] pdu) {
             var f = new byte[] { 0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1 }.Concat(pdu).ToArray();
