@@ -157,7 +157,26 @@ namespace MeltaVik.Tests {
                 t.GantryRun("Circle");
                 Assert.Equal("Circle", (string)State(t)["gantry"]["program"]);
                 t.GantryHome();
-                Assert.Equal(0, (int)JObject.Parse(t.WaterJetDo(new[] { "stop" }))["waterjet"]["runs"]);
+                JObject wj = (JObject)JObject.Parse(t.WaterJetDo(new[] { "at", "100", "200" }))["waterjet"];
+                Assert.Equal(new[] { 100.0, 200.0 }, wj["at"].Select(x => (double)x).ToArray());
+                Assert.Equal(1, (int)JObject.Parse(t.WaterJetDo(new[] { "plate", "1" }))["waterjet"]["plate"]);
+                Assert.True((bool)JObject.Parse(t.WaterJetDo(new[] { "abrasive", "1" }))["waterjet"]["abrasive"]);
+                t.WaterJetDo(new[] { "feed", "10000" });
+                wj = (JObject)JObject.Parse(t.WaterJetDo(new[] { "run" }))["waterjet"];
+                Assert.True((bool)wj["busy"]);
+                using (var hub = new CommHub(x => { }))
+                using (var m = new ModelLink(hub.LinkUrl)) {
+                    m.Send(ModelLink.Config(new JArray(ModelLink.Block("W", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { signals = new JArray(
+                        Sig("busy", "ns=2;s=WaterJet.Busy", "read", "BOOL"), Sig("program", "ns=2;s=WaterJet.Program", "read", "STRING")) }))));
+                    Assert.Equal((string)wj["program"], (string)m.Op("data", "W", o => (bool)o["d"]["busy"], 15000)["d"]["program"]);
+                }
+                wj = (JObject)JObject.Parse(t.WaterJetDo(new[] { "stop" }))["waterjet"];
+                Assert.False((bool)wj["busy"]);
+                Assert.False((bool)wj["water"]);
+                t.Turn(360);
+                double a = (double)State(t)["var1"];
+                Assert.True(Ui.Until(() => (double)State(t)["var1"] != a, 3000));
+                Assert.True((bool)State(t)["turning"]);
             });
         }
 
