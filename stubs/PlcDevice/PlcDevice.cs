@@ -185,7 +185,7 @@ namespace PlcDevice
                 if (v == null) return U32(NotFound);
                 uint n = BitConverter.ToUInt32(d, 8);
                 byte[] value = d.Skip(12).Take((int)n).ToArray();
-                if (value.Length < Math.Min(Size(v.Type), v.Type == "STRING" ? 1 : Size(v.Type))) return U32(0x705);
+                if (value.Length < (v.Type == "STRING" ? 1 : Size(v.Type))) return U32(0x705);
                 Set(v, FromBytes(v, value.Concat(new byte[Size(v.Type)]).ToArray()));
                 return U32(0);
             }

@@ -121,14 +121,15 @@ namespace MeltaVik.Standalone.Mcp
         {
             var errors = new List<string>();
             int done = 0;
-            foreach (Item it in BuiltIns())
+            List<Item> all = BuiltIns();
+            foreach (Item it in all)
             {
                 string e;
                 if (InstallFrom(Path.Combine(root, it.Name), it.Src, replace, Version, "MeltaVik", out e).Length > 0) done++;
                 if (e.Length > 0) errors.Add(e);
             }
             error = string.Join("; ", errors);
-            return done + " of " + BuiltIns().Count + " skills in " + root;
+            return done + " of " + all.Count + " skills in " + root;
         }
 
         static string KnownFile => Path.Combine(MainForm.Folder, "skill-roots.txt");
@@ -151,8 +152,9 @@ namespace MeltaVik.Standalone.Mcp
             var roots = File.Exists(KnownFile) ? File.ReadAllLines(KnownFile).ToList() : new List<string>();
             foreach (string place in new[] { "claude", "agents", "copilot" }) { roots.Add(Root(place, null)); if (project != null) roots.Add(Root(place, project)); }
             int n = 0;
+            List<Item> all = BuiltIns();
             foreach (string root in roots.Distinct())
-                foreach (Item it in BuiltIns())
+                foreach (Item it in all)
                 {
                     string dir = Path.Combine(root, it.Name), e;
                     if (OfFrom(dir, it.Src) == State.Older && InstallFrom(dir, it.Src, false, Version, "MeltaVik", out e).Length > 0) n++;

@@ -27,8 +27,8 @@ namespace VALVINOR.MeltaVik.Editor
         /// <summary>a file name: the extension kept, folders and characters a name may not hold dropped, never empty</summary>
         public static string SafeName(string name)
         {
-            string n = Path.GetFileName((name ?? "").Replace('\\', '/').Split('/').Last());
-            n = new string(n.Where(c => c >= ' ' && !Path.GetInvalidFileNameChars().Contains(c) && "<>:\"|?*\\/".IndexOf(c) < 0).ToArray()).Trim();
+            string n = (name ?? "").Replace('\\', '/').Split('/').Last();
+            n = new string(n.Where(c => c >= ' ' && !Path.GetInvalidFileNameChars().Contains(c) && "<>:\"|?*".IndexOf(c) < 0).ToArray()).Trim();
             if (Path.GetFileNameWithoutExtension(n).Trim().Trim('.').Length == 0) n = "model" + Path.GetExtension(n);
             return n;
         }
