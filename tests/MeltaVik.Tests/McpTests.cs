@@ -150,6 +150,30 @@ namespace MeltaVik.Tests {
         }
 
         [Fact]
+        public void ThePageRunsTheAgentDialogsSteps() {
+            using (var home = new TempDir()) {
+                Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", home.Path);
+                JObject before = null, added = null, skills = null;
+                string token = null, url = null;
+                try {
+                    Editor.Run(f => {
+                        f.McpNewToken();
+                        token = f.McpTokenNow; url = "http://127.0.0.1:" + f.McpPortNow + "/mcp";
+                        before = JObject.Parse(Editor.Ask(f, "script", "agent state claude"));
+                        added = JObject.Parse(Editor.Ask(f, "script", "agent add claude"));
+                        skills = JObject.Parse(Editor.Ask(f, "script", "skills list"));
+                    });
+                } finally { Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", null); }
+                Assert.Equal("None", (string)before["after"]);
+                Assert.Equal("Current", (string)added["after"]);
+                Assert.Equal(home[".claude.json"], (string)added["file"]);
+                Assert.Contains(url, File.ReadAllText(home[".claude.json"]));
+                Assert.Contains("Bearer " + token, File.ReadAllText(home[".claude.json"]));
+                Assert.Contains("meltavik", skills["skills"].Select(x => (string)x["name"]));
+            }
+        }
+
+        [Fact]
         public void SkillsFromMeltaVikAndAFolderSourceAreInstalledAndRemoved() {
             using (var home = new TempDir()) using (var src = new TempDir()) using (var project = new TempDir()) {
                 Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", home.Path);

@@ -105,6 +105,37 @@ namespace MeltaVik.Tests {
         }
 
 
+        [Fact]
+        public void ThePageDrivesTheTestPlcWithScriptCommands() {
+            int tcp = Net.FreePort();
+            Editor.Run(f => {
+                try {
+                    Assert.False((bool)JObject.Parse(Editor.Ask(f, "script", "testplc"))["protocols"]["tcp"]["running"]);
+                    Assert.True(TestPlcForm.Current.Docked);
+                    Assert.Equal("", Editor.Ask(f, "script", "testplc start tcp 127.0.0.1 " + tcp));
+                    Assert.Equal("no protocol s5", Editor.Ask(f, "script", "testplc start s5"));
+                    Editor.Ask(f, "script", "testplc set Var1 12.5");
+                    JObject s = JObject.Parse(Editor.Ask(f, "script", "testplc state"));
+                    Assert.Equal(12.5, (double)s["var1"]);
+                    Assert.True((bool)s["protocols"]["tcp"]["running"]);
+                    using (var c = new TcpClient("127.0.0.1", tcp)) {
+                        var b = new byte[8]; int n = 0;
+                        while (n < 8) n += c.GetStream().Read(b, n, 8 - n);
+                        Assert.Equal(new byte[] { 0x41, 0x48, 0, 0 }, b.Take(4).ToArray());
+                    }
+                    Assert.Equal("Circle", (string)JObject.Parse(Editor.Ask(f, "script", "gantry circle"))["gantry"]["program"]);
+                    Assert.Equal(10, (double)JObject.Parse(Editor.Ask(f, "script", "gantry set x 10"))["gantry"]["x"], 1);
+                    JObject wj = (JObject)JObject.Parse(Editor.Ask(f, "script", "waterjet run Bevel square"))["waterjet"];
+                    Assert.Equal("Bevel square", (string)wj["program"]);
+                    Assert.True((bool)wj["busy"]);
+                    Assert.False((bool)JObject.Parse(Editor.Ask(f, "script", "waterjet stop"))["waterjet"]["busy"]);
+                    Assert.StartsWith("!", Editor.Ask(f, "script", "crank 5"));
+                    Assert.StartsWith("!", Editor.Ask(f, "script", "testplc spin"));
+                    Assert.False(f.TestRun);
+                } finally { TestPlcForm.Current.CloseTestPlc(); }
+            });
+        }
+
         static byte[] Ask(NetworkStream s, byte[] pdu) {
             var f = new byte[] { 0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1 }.Concat(pdu).ToArray();
             s.Write(f, 0, f.Length);

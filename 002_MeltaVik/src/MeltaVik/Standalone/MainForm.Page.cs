@@ -7,11 +7,14 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MeltaVik.Standalone.Comm;
+using MeltaVik.Standalone.Mcp;
+using MeltaVik.Standalone.TestPlc;
 using MeltaVik.Standalone.Versions;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
@@ -116,8 +119,55 @@ namespace MeltaVik.Standalone {
                     if (r.Exit != 0) return "!" + (r.Err.Trim().Length > 0 ? r.Err.Trim() : "git status failed");
                     return JsonConvert.SerializeObject(GitStatus.Parse(r.Out));
                 }
+                case "script":
+                    TestRun = true;
+                    try { return await Script(payload.Trim()); }
+                    finally { TestRun = false; }
             }
             return "!the host does not know \"" + kind + "\"";
+        }
+
+        /// <summary>
+        /// One script command, on the window's thread: the Test PLC's entry points (testplc, gantry,
+        /// waterjet) and the agent dialog's steps from a program (skills, agent, skill, picture).
+        /// The reply is the command's own answer; numbers are read in the invariant culture.
+        /// </summary>
+        async Task<string> Script(string line) {
+            string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string verb = w.Length > 0 ? w[0] : "", op = w.Length > 1 ? w[1] : "", rest = line.Substring(verb.Length).Trim();
+            Func<int, string> word = i => w.Length > i ? w[i] : null;
+            Func<int, double> num = i => w.Length > i ? double.Parse(w[i], CultureInfo.InvariantCulture) : 0;
+            switch (verb) {
+                case "skills": return await McpDialog.SourceStep(this, rest);
+                case "agent": return McpDialog.AgentStep(op, word(2), "http://127.0.0.1:" + McpPortNow + "/mcp", McpTokenNow);
+                case "skill": return McpDialog.TestStep(op, word(2) ?? "user", word(3) ?? "no");
+                case "picture":
+                    McpDialog.Picture(this, rest);
+                    return System.Text.RegularExpressions.Regex.Replace(rest, "^(skills|install|grow):", "");
+                case "testplc": case "gantry": case "waterjet": break;
+                default: return "!the host does not know the command \"" + verb + "\"";
+            }
+            // A bare "testplc" opens the window or brings it forward; the other commands open it only when it is not open.
+            TestPlcForm t = w.Length == 1 || TestPlcForm.Current == null || TestPlcForm.Current.IsDisposed ? TestPlcForm.Open(this) : TestPlcForm.Current;
+            if (verb == "waterjet") return t.WaterJetDo(w.Skip(1).ToArray());
+            if (verb == "gantry") {
+                if (op == "set") t.GantrySet(word(2), num(3));
+                else if (op == "home") t.GantryHome();
+                else t.GantryRun(rest);
+                return t.State();
+            }
+            switch (op) {
+                case "start": return await t.StartProtocol(word(2), word(3), (int)num(4), word(5));
+                case "server": return await t.StartServer(word(2), (int)num(3));
+                case "stop": t.StopServer(); break;
+                case "set": t.SetValue(word(2), num(3)); break;
+                case "turn": t.Turn(num(2)); break;
+                case "tab": t.ShowTabOf(word(2)); break;
+                case "traffic": return t.Traffic(word(2));
+                case "": case "state": break;
+                default: return "!the Test PLC does not know \"" + op + "\"";
+            }
+            return t.State();
         }
 
         /// <summary>a file the model names, in the model's folder; null when the model has none</summary>
