@@ -40,19 +40,18 @@ namespace MeltaVik.Tests {
             Assert.True(Ui.Until(() => (got = f.Web.CoreWebView2.Posted.FirstOrDefault(p => p.StartsWith(kind + "\t\t") && fits(p.Substring(kind.Length + 2)))) != null, ms), "nothing told as " + kind);
             return got.Substring(kind.Length + 2);
         }
-        /// <summary>from now on, clicks the button of the next message box with that caption (a timer: it runs inside the box's own loop)</summary>
-        public static void Answer(string caption, string button) {
+        /// <summary>from now on, acts on the next window with that caption and clicks the button act returns, null to wait (a timer: it runs inside the window's own loop)</summary>
+        public static void On(string caption, Func<Form, Button> act) {
             var t = new Timer { Interval = 50 };
             t.Tick += (s, e) => {
                 Form q = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == caption);
-                if (q == null) return;
-                var all = new System.Collections.Generic.List<Control>(); var todo = new System.Collections.Generic.Stack<Control>(new[] { (Control)q });
-                while (todo.Count > 0) { var c = todo.Pop(); all.Add(c); foreach (Control k in c.Controls) todo.Push(k); }
-                Button b = all.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
+                Button b = q == null ? null : act(q);
                 if (b == null) return;
                 t.Stop(); b.PerformClick();
             };
             t.Start();
         }
+        /// <summary>from now on, clicks the button of the next message box with that caption</summary>
+        public static void Answer(string caption, string button) => On(caption, q => Ui.Find<Button>(q, x => x.Text.Replace("&", "") == button));
     }
 }

@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Windows.Forms;
 using MeltaVik.Standalone;
+using MeltaVik.Standalone.Comm;
 using MeltaVik.Standalone.TestPlc;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -31,6 +34,41 @@ namespace MeltaVik.Tests {
             ep.Stop();
             Assert.Equal("B", (string)JObject.Parse(data)["b"]);
             Assert.Contains("not allowed when the model opened", refused);
+        }
+
+        [Fact]
+        public void CertificatesAndPasswordFromThePageRelink() {
+            var ep = new OpcUaEndpoint(new PlcState());
+            int port = Net.FreePort();
+            ep.StartAsync("127.0.0.1", port, null).Wait();
+            X509Certificate2 c = OpcCerts.Own("Test server C", new TempDir().Path).Certificate;
+            OpcCerts.Reject(c);
+            string address = "opc.tcp://127.0.0.1:" + port, declined = null, login = null, connected = null, certs = null, same = null;
+            Editor.Run(f => {
+                Editor.Answer("MeltaVik - OPC UA login", "Cancel");
+                f.Web.CoreWebView2.DeliverFromPage("comm\t\t" + ModelLink.Config(new JArray(ModelLink.Block("L", "OPC UA", address, new { user = "test" }))).ToString(Newtonsoft.Json.Formatting.None));
+                declined = Editor.Told(f, "comm", t => t.Contains("(Cancel)"));
+                Editor.On("MeltaVik - OPC UA login", d => { Ui.Find<TextBox>(d, x => x.UseSystemPasswordChar).Text = "test"; return Ui.Find<Button>(d, x => x.Text == "OK"); });
+                login = Editor.Ask(f, "login", address + "\ttest");
+                connected = Editor.Told(f, "comm", t => t.Contains("\"connected\""));
+                Editor.On("MeltaVik - OPC UA certificates", d => {
+                    ListViewItem row = Ui.Find<ListView>(d).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == "Test server C");
+                    if (row == null) return null;
+                    row.Selected = true;
+                    Ui.Find<Button>(d, x => x.Text == "Trust").PerformClick();
+                    return Ui.Find<Button>(d, x => x.Text == "Close");
+                });
+                certs = Editor.Ask(f, "certs", "");
+                Editor.Answer("MeltaVik - OPC UA certificates", "Close");
+                same = Editor.Ask(f, "certs", "rest");
+            });
+            ep.Stop();
+            OpcCerts.Forget(c);
+            Assert.Contains("give it with Password... in the Connection block", declined);
+            Assert.Equal("changed", login);
+            Assert.Contains("user test", connected);
+            Assert.Equal("changed", certs);
+            Assert.Equal("unchanged", same);
         }
 
         static void Sh(string dir, string args) {
@@ -71,14 +109,26 @@ namespace MeltaVik.Tests {
                 Licence.Reload();
                 File.WriteAllText(d["Crank.sim3d"], "<MeltaVik Title=\"Crank\" Plc=\"\">\n  <Part Name=\"A\"/>\n  <Timeline>\n    <Key T=\"1\"/>\n  </Timeline>\n  <Guide/>\n</MeltaVik>\n");
                 File.WriteAllText(d["Broken.sim3d"], "<MeltaVik Title=\"Broken\">");
-                string licence = null, made = null, broken = null;
+                string licence = null, made = null, broken = null, badge = null, copied = null, title = null;
                 Editor.Run(f => {
                     licence = Editor.Ask(f, "licence", "");
+                    badge = Editor.Ask(f, "licence", "badge");
+                    // a licence file copied in while the editor runs is read once the window is activated
+                    File.WriteAllText(Licence.UserFile, "MeltaVik licence\nLicensee: Test Works\nSignature: AAAA\n");
+                    f.Text = "stale";
+                    // Xvfb has no window manager to activate the window: its activation, as the window would get it
+                    typeof(Form).GetMethod("OnActivated", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, new object[] { EventArgs.Empty });
+                    title = f.Text;
+                    copied = Editor.Ask(f, "licence", "");
                     made = Editor.Ask(f, "tutorial", d["Crank.sim3d"] + "\tguide.html\tCrank lesson\tOPC UA");
                     broken = Editor.Ask(f, "tutorial", d["Broken.sim3d"] + "\tguide.html\tB\t");
                 });
                 Environment.SetEnvironmentVariable("MELTAVIK_LICENCE_DIR", null);
+                Licence.Reload();
                 Assert.Equal("none", (string)JObject.Parse(licence)["state"]);
+                Assert.Contains("<b>Trial version</b>", badge);
+                Assert.Equal("invalid", (string)JObject.Parse(copied)["state"]);
+                Assert.Equal("MeltaVik (trial version)", title);
                 string text = File.ReadAllText(made);
                 Assert.DoesNotContain("Timeline", text);
                 Assert.Contains("Title=\"Crank lesson\"", text);

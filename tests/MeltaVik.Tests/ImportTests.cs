@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using MeltaVik.Standalone;
 using Newtonsoft.Json.Linq;
 using VALVINOR.MeltaVik.Editor;
@@ -109,6 +110,32 @@ namespace MeltaVik.Tests {
                     Assert.False(File.Exists(d[f + ".glb"]));
                 }
             }
+        }
+
+        static ToolStripMenuItem FileItem(MainForm f, string text) => f.fileMenu.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
+
+        [Fact]
+        public void TheParasolidMenuFollowsTheReaderAndKeepsTheDetailLevel() {
+            string reader = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ParasolidImport.Library);
+            bool hidden = false, shown = false;
+            string again = null;
+            Editor.Run(f => hidden = !FileItem(f, "Import &Parasolid").Available && !FileItem(f, "Parasolid &detail").Available);
+            File.Copy(Path.Combine(PlayerTests.Bin, ParasolidImport.Library), reader, true);
+            try {
+                Editor.Run(f => {
+                    shown = FileItem(f, "Import &Parasolid").Available;
+                    FileItem(f, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "coarse").PerformClick();
+                });
+                ParasolidImport.Setting = "auto";
+                Editor.Run(f => {
+                    again = ParasolidImport.Setting;
+                    FileItem(f, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "auto").PerformClick();
+                });
+            } finally { File.Delete(reader); }
+            Assert.True(hidden);
+            Assert.True(shown);
+            Assert.Equal("coarse", again);
+            Assert.Equal("auto", (string)JObject.Parse(File.ReadAllText(Path.Combine(MainForm.Folder, "settings.json")))["parasolidDetail"]);
         }
 
         [Fact]

@@ -81,6 +81,45 @@ namespace MeltaVik.Tests {
         }
 
 
+        [Fact]
+        public void TheServerStartsOnAFreePortChosenAfterARefusedOne() {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            int taken = ((IPEndPoint)busy.LocalEndpoint).Port, free = Net.FreePort();
+            string refused = null, running = null;
+            try {
+                Editor.Run(f => {
+                    f.McpSetPort(taken);
+                    f.McpSetEnabled(true);
+                    refused = f.McpStatus(out bool on);
+                    f.toolsMenu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text.StartsWith("Connect an")).PerformClick();
+                    Form d = Application.OpenForms.Cast<Form>().First(x => x is McpDialog);
+                    Ui.Find<NumericUpDown>(d).Value = free;
+                    running = f.McpStatus(out on);
+                    f.McpSetEnabled(false);
+                    d.Close();
+                });
+            } finally { busy.Stop(); }
+            Assert.StartsWith("Not running", refused);
+            Assert.Equal("Running: http://127.0.0.1:" + free + "/mcp", running);
+        }
+
+        [Fact]
+        public void SkillsInstalledByAnEarlierVersionAreBroughtUpToDateAtTheStart() {
+            using (var home = new TempDir()) using (var old = new TempDir()) {
+                Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", home.Path);
+                string dir = Path.Combine(SkillInstaller.Root("claude", null), "meltavik"), e;
+                File.WriteAllText(old["SKILL.md"], "---\nname: meltavik\n---\nAn earlier text.");
+                SkillInstaller.InstallFrom(dir, old.Path, false, "0.9.0", "MeltaVik", out e);
+                Assert.Equal(SkillInstaller.State.Older, SkillInstaller.Of(dir));
+                bool current = false;
+                try { Editor.Run(f => current = Ui.Until(() => SkillInstaller.Of(dir) == SkillInstaller.State.Current, 10000)); }
+                finally { Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", null); }
+                Assert.True(current);
+                Assert.Contains("mcp: skills: 1 skill brought up to " + SkillInstaller.Version, File.ReadAllText(MainForm.LogFile));
+            }
+        }
+
         sealed class Backend : IMcpBackend {
             public string ServerVersion => "9.9";
             public Task<string> Instructions() => Task.FromResult("hi");

@@ -163,6 +163,7 @@ namespace MeltaVik.Tests {
         public void TheConnectionsWindowShowsTheInterfaceClearsAndLogsIn() {
             string name = "Conn" + Guid.NewGuid().ToString("N").Substring(0, 8), api = "http://127.0.0.1:" + Net.FreePort() + "/api";
             string doc = null, logBefore = null, logAfter = null;
+            long logged = File.Exists(Log.File) ? new FileInfo(Log.File).Length : 0;
             Window(Info(name, "[{\"name\":\"B\",\"kind\":\"TCP\",\"address\":\"127.0.0.1:9\",\"doc\":\"8-byte frames: REAL angle\"},{\"name\":\"R\",\"kind\":\"REST client\",\"address\":\"" + api + "\"}]"), true, w => {
                 using (var m = new ModelLink(w.Comm.Hub.LinkUrl)) {
                     m.Send(ModelLink.Config(new JArray(ModelLink.Block("B", "TCP", "127.0.0.1:9")),
@@ -197,6 +198,10 @@ namespace MeltaVik.Tests {
             Assert.Equal("sekret", player::MeltaVik.Standalone.Comm.Logins.Get("rest:" + api, ""));
             Assert.NotEqual("", logBefore);
             Assert.Equal("", logAfter);
+            byte[] log = File.ReadAllBytes(Log.File);
+            string lines = Encoding.UTF8.GetString(log, (int)logged, log.Length - (int)logged);
+            Assert.Contains("the links are allowed on this PC", lines);
+            Assert.Contains("R: ", lines);
         }
     }
 }

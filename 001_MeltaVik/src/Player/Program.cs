@@ -79,6 +79,7 @@ namespace MeltaVik.Player
             StartPosition = FormStartPosition.CenterScreen;
             // Posts come from any thread, the hub's lock held: BeginInvoke, never a waiting Invoke.
             Comm = new PlayerComm(info, s => { if (IsHandleCreated) BeginInvoke((Action)(() => { if (Web.CoreWebView2 != null) Web.CoreWebView2.PostWebMessageAsString(s); })); });
+            Comm.Out = Log.Write;   // what the links say goes to player.log too
             Comm.Hub.AskTrust = q => OnUi(() => OpcUaDialogs.AskTrust(this, q));
             Comm.Hub.AskLogin = q => OnUi(() => OpcUaDialogs.AskLogin(this, q));
             var bar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };

@@ -45,7 +45,7 @@ namespace MeltaVik.Standalone {
             if (on && string.IsNullOrEmpty(McpTokenNow)) McpNewToken();
             McpRestart();
         }
-        public void McpSetPort(int port) { Store("mcpPort", port); if (mcp != null) McpRestart(); }
+        public void McpSetPort(int port) { Store("mcpPort", port); if (McpOn) McpRestart(); }
         public void McpNewToken() {
             var b = new byte[24];
             using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);

@@ -2,8 +2,9 @@
  * The editor's page and what it asks of the host. The page posts "kind\tid\tpayload"; the host
  * answers "kind\tid\treply" and says "kind\t\tdetail" unasked. Each kind goes to the class written
  * for it: the model's links to its CommHub, the versions to git, the licence, the tutorial, online
- * media. The page names the model in front with "model\t\t<file>\t<title>", since the save, git
- * and comm kinds work in its folder and under its title.
+ * media, a Connection block's certificates and logins, and the script commands that drive the Test
+ * PLC and the agent dialog. The page names the model in front with "model\t\t<file>\t<title>",
+ * since the save, git and comm kinds work in its folder and under its title.
  */
 using System;
 using System.Collections.Generic;
@@ -98,8 +99,21 @@ namespace MeltaVik.Standalone {
                     finally { shots.Busy = false; }
                 }
                 case "licence":
+                    if (payload == "badge") return Licence.StartBadge();
                     if (payload == "dialog") using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this);
                     return Licence.Json(Licence.Current);
+                case "certs": {
+                    // A Connection block's Certificates… and Password…, as in the player's Connections window: a change relinks.
+                    bool changed = OpcUaDialogs.Certificates(this);
+                    if (changed) Hub.Relink(payload == "rest" ? "rest:" : null);
+                    return changed ? "changed" : "unchanged";
+                }
+                case "login": {
+                    string[] l = payload.Split('\t');
+                    bool changed = OpcUaDialogs.EditLogin(this, l[0], l.Length > 1 ? l[1] : "");
+                    if (changed) Hub.Relink(l[0]);
+                    return changed ? "changed" : "unchanged";
+                }
                 case "tutorial": return Tutorial(payload);
                 case "media":
                     MediaHost.For(this, Web.CoreWebView2, PageHost, Tell, Log).Handle(payload);

@@ -1,6 +1,6 @@
 /*
  * The editor's main window: its log, its title with the licence state, its menu and the licence
- * reminder at the start.
+ * reminder at the start, where the skills installed by an earlier version are brought up to date.
  */
 using System;
 using System.Globalization;
@@ -35,7 +35,13 @@ namespace MeltaVik.Standalone {
             Width = 1280; Height = 800;
             StartPosition = FormStartPosition.CenterScreen;
             fileMenu.DropDownItems.Add("Import a &cell (.iphx)…", null, (s, e) => { string f = Pick("Import a cell", "Cell (*.iphx)|*.iphx|All files (*.*)|*.*"); if (f != null) ImportCell(f); });
-            fileMenu.DropDownItems.Add("Import &Parasolid (.x_t)…", null, async (s, e) => { string f = Pick("Import a Parasolid part", "Parasolid text (" + ParasolidImport.Filter + ")|" + ParasolidImport.Filter + "|All files (*.*)|*.*"); if (f != null) await ImportParasolid(f); });
+            fileMenu.DropDownItems.Add("Import &Parasolid (.x_t)…", null, async (s, e) => { string f = Pick("Import a Parasolid part", "Parasolid text (" + ParasolidImport.Filter + ")|" + ParasolidImport.Filter + "|All files (*.*)|*.*"); if (f != null) await ImportParasolid(f); }).Available = ParasolidImport.Available;
+            // The detail level a Parasolid part is read at, kept in settings.json; the ticked one is the stored one.
+            ParasolidImport.Setting = (string)Settings["parasolidDetail"] ?? "auto";
+            var detail = new ToolStripMenuItem("Parasolid &detail") { Available = ParasolidImport.Available };
+            foreach (string d in ParasolidImport.Details) detail.DropDownItems.Add(d, null, (s, e) => { ParasolidImport.Setting = d; Store("parasolidDetail", d); });
+            detail.DropDownOpening += (s, e) => { foreach (ToolStripMenuItem i in detail.DropDownItems) i.Checked = i.Text == ParasolidImport.Setting; };
+            fileMenu.DropDownItems.Add(detail);
             toolsMenu.DropDownItems.Add("Test &PLC…", null, (s, e) => TestPlcForm.Open(this));
             toolsMenu.DropDownItems.Add("Connect an &AI agent…", null, (s, e) => Mcp.McpDialog.Open(this));
             helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
@@ -46,6 +52,10 @@ namespace MeltaVik.Standalone {
             StartPage();
             ShowTitle();
             Log("start " + Application.ProductVersion + ", " + Licence.AboutLine());
+            // The skills installed by an earlier MeltaVik follow the program, off the window's thread.
+            System.Threading.Tasks.Task.Run(() => { string done = Mcp.SkillInstaller.UpdateInstalled(null); if (done.Length > 0) McpLog("skills: " + done); });
+            // A licence file copied in while the editor runs shows once the window is activated.
+            Activated += (s, e) => { if (Licence.Changed()) { Licence.Reload(); ShowTitle(); } };
             // The reminder comes once the window shows, so it has an owner to centre on.
             Shown += (s, e) => { if (!Licence.Current.Ok) using (Form f = Licence.Dialog(true, ShowTitle)) f.ShowDialog(this); };
             Load += (s, e) => { if (McpOn) McpRestart(); };
