@@ -4,8 +4,11 @@
  * line as name:TYPE. It answers
  *   - AMS/TCP (default port 48898): the port connect, ReadState, Read, Write and ReadWrite for a
  *     handle by name (0xF003), a value by handle (0xF005), symbol info by name (0xF007) and the
- *     symbol upload (0xF00F, 0xF00B); sum commands get "service not supported" (0x701) and an
- *     unknown name 0x710;
+ *     symbol upload (0xF00F, 0xF00B), and the sum commands that carry many of these at once: sum
+ *     read (0xF080, and 0xF083 with each value's length), sum write (0xF081) and sum read-write
+ *     (0xF082), each sub-request answered as its single request with a result of its own; an
+ *     unknown name gets 0x710. The first time it answers each sum command it says so on its
+ *     standard output;
  *   - a WebSocket (default port 8710, path /ws): the commands var.sub, var.writes, var.modules,
  *     var.list and role.plant, answered by id, and var.update events when a variable changes.
  * A line "set NAME VALUE" on its standard input changes a variable as the PLC program would.
@@ -163,10 +166,12 @@ namespace PlcDevice
         }
 
         const uint NotSupported = 0x701, NotFound = 0x710;
+        static readonly HashSet<uint> sumsSeen = new HashSet<uint>();
         static byte[] Answer(ushort cmd, byte[] d)
         {
             if (cmd == 4) return U32(0).Concat(new byte[] { 5, 0, 0, 0 }).ToArray();    // run
             uint group = d.Length >= 4 ? BitConverter.ToUInt32(d, 0) : 0, offset = d.Length >= 8 ? BitConverter.ToUInt32(d, 4) : 0;
+            if (cmd == 9 && group >= 0xF080 && group <= 0xF083) return Sum(group, (int)offset, d);
             if (cmd == 2)
             {
                 uint length = BitConverter.ToUInt32(d, 8);
@@ -200,9 +205,41 @@ namespace PlcDevice
                     byte[] got = group == 0xF003 ? U32(v.Handle) : U32(0xF005, v.Handle, (uint)Size(v.Type));
                     return U32(0, (uint)got.Length).Concat(got).ToArray();
                 }
-                return U32(NotSupported);     // the sum commands (0xF080-0xF083) among them
+                return U32(NotSupported);
             }
             return U32(NotSupported);
+        }
+
+        /// <summary>
+        /// A sum command of n sub-requests, each answered as its single request: the results (and,
+        /// for 0xF082 and 0xF083, the lengths) first, then the data. A sum read lays each value out
+        /// at the length asked for, a sum read-write at the length it has.
+        /// </summary>
+        static byte[] Sum(uint group, int n, byte[] d)
+        {
+            lock (sumsSeen) if (sumsSeen.Add(group)) Console.WriteLine("ADS sum command 0x" + group.ToString("X") + " answered (" + n + " sub-requests)");
+            int head = group == 0xF082 ? 16 : 12, data = 16 + n * head;
+            var results = new MemoryStream();
+            var values = new MemoryStream();
+            for (int i = 0; i < n; i++)
+            {
+                int at = 16 + i * head;
+                uint g = BitConverter.ToUInt32(d, at), o = BitConverter.ToUInt32(d, at + 4), length = BitConverter.ToUInt32(d, at + 8);
+                uint written = group == 0xF082 ? BitConverter.ToUInt32(d, at + 12) : group == 0xF081 ? length : 0;
+                byte[] value = d.Skip(data).Take((int)written).ToArray();
+                data += (int)written;
+                byte[] a = group == 0xF081 ? Answer(3, U32(g, o, length).Concat(value).ToArray())
+                    : group == 0xF082 ? Answer(9, U32(g, o, length, written).Concat(value).ToArray())
+                    : Answer(2, U32(g, o, length));
+                // A single answer is the result, then (when it holds data) the length and the data.
+                byte[] got = a.Length > 8 ? a.Skip(8).ToArray() : new byte[0];
+                results.Write(a, 0, 4);
+                if (group == 0xF082 || group == 0xF083) results.Write(BitConverter.GetBytes((uint)got.Length), 0, 4);
+                if (group == 0xF082) values.Write(got, 0, got.Length);
+                else if (group != 0xF081) values.Write(got.Concat(new byte[length]).Take((int)length).ToArray(), 0, (int)length);
+            }
+            byte[] all = results.ToArray().Concat(values.ToArray()).ToArray();
+            return U32(0, (uint)all.Length).Concat(all).ToArray();
         }
 
         /// <summary>the symbol upload: one entry per variable</summary>

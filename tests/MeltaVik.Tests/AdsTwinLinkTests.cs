@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MeltaVik.Standalone.Comm;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,16 +14,21 @@ namespace MeltaVik.Tests {
         sealed class Device : IDisposable {
             public readonly int Ads = Net.FreePort(), Ws = Net.FreePort();
             readonly Process p;
+            /// <summary>what the device said on its standard output</summary>
+            public readonly ConcurrentQueue<string> Said = new ConcurrentQueue<string>();
             public Device() {
                 p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(PlayerTests.Bin, "..", "PlcDevice", "PlcDevice.exe") + "\" --ads " + Ads + " --ws " + Ws + " MAIN.Speed:REAL MAIN.Run:BOOL GVL.Count:DINT")
                     { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-                Assert.StartsWith("PlcDevice: ADS on", p.StandardOutput.ReadLine());
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) Said.Enqueue(e.Data); };
+                p.BeginOutputReadLine();
+                Assert.True(SpinWait.SpinUntil(() => Said.Any(l => l.StartsWith("PlcDevice: ADS on")), 20000));
             }
-            public void Set(string name, string value) { p.StandardInput.WriteLine("set " + name + " " + value); p.StandardInput.Flush(); p.StandardOutput.ReadLine(); }
+            public void Set(string name, string value) {
+                p.StandardInput.WriteLine("set " + name + " " + value); p.StandardInput.Flush();
+                Assert.True(SpinWait.SpinUntil(() => Said.Contains(name + " = " + value), 5000));
+            }
             public void Dispose() { try { p.Kill(); } catch (Exception) { } }
         }
-        static JObject Sig(string name, string address, string type, string dir = "read") =>
-            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
 
         [Fact]
         public void AdsReadsWritesBrowsesAndPeeks() {
@@ -30,8 +37,8 @@ namespace MeltaVik.Tests {
             using (var m = new ModelLink(hub.LinkUrl)) {
                 dev.Set("GVL.Count", "-42");
                 m.Send(ModelLink.Config(new JArray(ModelLink.Block("A", "ADS", "127.0.0.1:" + dev.Ads, new { options = "port=851", signals = new JArray(
-                    Sig("speed", "MAIN.Speed", "REAL"), Sig("run", "MAIN.Run", "BOOL"), Sig("count", "GVL.Count", "DINT"), Sig("nope", "MAIN.Nope", "REAL"),
-                    Sig("setSpeed", "MAIN.Speed", "REAL", "write"), Sig("setRun", "MAIN.Run", "BOOL", "write")) }))));
+                    ModelLink.Sig("speed", "MAIN.Speed", "REAL"), ModelLink.Sig("run", "MAIN.Run", "BOOL"), ModelLink.Sig("count", "GVL.Count", "DINT"), ModelLink.Sig("nope", "MAIN.Nope", "REAL"),
+                    ModelLink.Sig("setSpeed", "MAIN.Speed", "REAL", "write"), ModelLink.Sig("setRun", "MAIN.Run", "BOOL", "write")) }))));
                 m.Op("state", "A", o => (string)o["state"] == "connected");
                 Assert.Contains("0x710", (string)m.Op("problems", "A", o => o["p"]["nope"] != null)["p"]["nope"]);
                 m.Op("data", "A", o => (double)o["d"]["count"] == -42);
@@ -43,6 +50,8 @@ namespace MeltaVik.Tests {
                 Assert.Equal(new[] { "Run BOOL", "Speed REAL" }, m.Op("browse", "A", o => (int)o["id"] == 2)["items"].Select(x => x["name"] + " " + x["type"]).ToArray());
                 m.Send(new JObject { ["op"] = "peek", ["b"] = "A", ["id"] = 3, ["items"] = new JArray(new JObject { ["address"] = "GVL.Count", ["type"] = "DINT" }) });
                 Assert.Equal(-42, (double)m.Op("peek", "A", o => (int)o["id"] == 3)["v"]["GVL.Count"]);
+                // the handles, the reads and the writes went as sum commands
+                foreach (string sum in new[] { "0xF082", "0xF083", "0xF081" }) Assert.Contains(dev.Said, l => l.StartsWith("ADS sum command " + sum));
             }
         }
 
@@ -52,8 +61,8 @@ namespace MeltaVik.Tests {
             using (var hub = new CommHub(s => { }))
             using (var m = new ModelLink(hub.LinkUrl)) {
                 m.Send(ModelLink.Config(new JArray(
-                    ModelLink.Block("T", "TwinLink", "127.0.0.1:" + dev.Ws, new { signals = new JArray(Sig("speed", "MAIN.Speed", "REAL"), Sig("nope", "MAIN.Nope", "REAL"), Sig("setCount", "GVL.Count", "DINT", "write")) }),
-                    ModelLink.Block("A", "ADS", "127.0.0.1:" + dev.Ads, new { signals = new JArray(Sig("count", "GVL.Count", "DINT")) }))));
+                    ModelLink.Block("T", "TwinLink", "127.0.0.1:" + dev.Ws, new { signals = new JArray(ModelLink.Sig("speed", "MAIN.Speed", "REAL"), ModelLink.Sig("nope", "MAIN.Nope", "REAL"), ModelLink.Sig("setCount", "GVL.Count", "DINT", "write")) }),
+                    ModelLink.Block("A", "ADS", "127.0.0.1:" + dev.Ads, new { signals = new JArray(ModelLink.Sig("count", "GVL.Count", "DINT")) }))));
                 m.Op("state", "T", o => (string)o["state"] == "connected");
                 Assert.Contains("not on the PLC", (string)m.Op("problems", "T", o => o["p"]["nope"] != null)["p"]["nope"]);
                 dev.Set("MAIN.Speed", "7.5");

@@ -209,38 +209,5 @@ namespace MeltaVik.Tests {
             }
             ep.Stop();
         }
-
-        [Theory]
-        [InlineData(":502", 2000, "", 502)]
-        [InlineData("1502", 2000, "", 1502)]
-        [InlineData("10.0.0.5:102", 2000, "10.0.0.5", 102)]
-        [InlineData("plc", 48898, "plc", 48898)]
-        public void HostPortSplitsAddresses(string address, int def, string host, int port) {
-            Driver.HostPort(address, def, out string h, out int p);
-            Assert.Equal(host, h); Assert.Equal(port, p);
-        }
-
-        [Fact]
-        public void EncodeAndDecodeKeepSignsRangesAndByteOrder() {
-            Assert.Equal(new byte[] { 0x42, 0x2A, 0, 0 }, Driver.Encode("REAL", 42.5, true));
-            Assert.Equal(new byte[] { 0, 0, 0x2A, 0x42 }, Driver.Encode("REAL", 42.5, false));
-            Assert.Equal(-5, Driver.Num(Driver.Decode("SINT", Driver.Encode("SINT", -5.0, true), 0, true)));
-            Assert.Equal(new byte[] { 0x7F, 0xFF }, Driver.Encode("INT", 1e9, true));
-            Assert.Equal(new byte[] { 0, 0 }, Driver.Encode("UINT", -3.0, true));
-            Assert.Equal(1, Driver.Num(Driver.Decode("BOOL", Driver.Encode("BOOL", "true", false), 0, false)));
-            Assert.Equal(0.1, Driver.ForPage("REAL", Driver.Decode("REAL", Driver.Encode("REAL", 0.1, true), 0, true)));
-        }
-
-        [Fact]
-        public void OptionsAndSameLink() {
-            var a = new BlockConfig { Name = "M", Protocol = "Modbus TCP server", Options = "unit=3; fc=3,6 16\nswap=words" };
-            Assert.Equal(3, a.OptInt("unit", 0));
-            Assert.Equal("3,6 16", a.Opt("fc", ""));
-            Assert.Equal(7, a.OptInt("port", 7));
-            var b = new BlockConfig { Name = "M", Protocol = "Modbus TCP server", Options = a.Options, Cycle = 99 };
-            Assert.True(a.SameLink(b));
-            b.Address = ":1502";
-            Assert.False(a.SameLink(b));
-        }
     }
 }

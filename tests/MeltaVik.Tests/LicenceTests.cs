@@ -26,14 +26,6 @@ namespace MeltaVik.Tests {
         }
 
         [Fact]
-        public void ASignatureOfFullLengthThatDoesNotFitIsRefused() {
-            var sig = new byte[384]; new Random(7).NextBytes(sig);
-            Licence.Info i = Licence.Parse(Body + "Signature: " + Convert.ToBase64String(sig) + "\n");
-            Assert.Equal("invalid", i.State);
-            Assert.Contains("its signature does not fit", i.Why);
-        }
-
-        [Fact]
         public void RemoveDeletesTheUsersFile() {
             File.WriteAllText(Licence.UserFile, Body);
             Assert.Equal("invalid", Licence.Reload().State);

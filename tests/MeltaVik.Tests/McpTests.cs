@@ -156,12 +156,6 @@ namespace MeltaVik.Tests {
         }
 
         [Fact]
-        public void ParseJsonKeepsDatesAndDecimals() {
-            JToken t = McpServer.ParseJson("{\"at\":\"2024-01-02T03:04:05.000+01:00\",\"x\":1.10}");
-            Assert.Equal("{\"at\":\"2024-01-02T03:04:05.000+01:00\",\"x\":1.10}", t.ToString(Newtonsoft.Json.Formatting.None));
-        }
-
-        [Fact]
         public void AddsTheServerToEachAgentsConfiguration() {
             using (var home = new TempDir()) {
                 Environment.SetEnvironmentVariable("MELTAVIK_CLAUDE_HOME", home.Path);

@@ -52,6 +52,8 @@ namespace MeltaVik.Tests {
             if (more != null) b.Merge(JObject.FromObject(more));
             return b;
         }
+        public static JObject Sig(string name, string address, string type = "REAL", string dir = "read") =>
+            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
         public static JObject Config(JArray blocks, JArray streams = null) =>
             new JObject { ["op"] = "config", ["blocks"] = blocks ?? new JArray(), ["streams"] = streams ?? new JArray() };
     }

@@ -12,8 +12,6 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class OpcUaTests {
-        static JObject Sig(string name, string address, string dir = "read", string type = "LREAL") =>
-            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
 
         static OpcUaEndpoint Plc(PlcState st, out int port) {
             port = Net.FreePort();
@@ -30,7 +28,7 @@ namespace MeltaVik.Tests {
             using (var m = new ModelLink(hub.LinkUrl)) {
                 m.Send(ModelLink.Config(new JArray(
                     ModelLink.Block("U", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { signals = new JArray(
-                        Sig("a", "ns=2;s=Var1"), Sig("b", "nsu=urn:example:opcua:slider-server;s=Var2"), Sig("y", "ns=2;s=Var3", "write"), Sig("x", "ns=2;s=Nope")) }),
+                        ModelLink.Sig("a", "ns=2;s=Var1", "LREAL"), ModelLink.Sig("b", "nsu=urn:example:opcua:slider-server;s=Var2", "LREAL"), ModelLink.Sig("y", "ns=2;s=Var3", "LREAL", "write"), ModelLink.Sig("x", "ns=2;s=Nope", "LREAL")) }),
                     ModelLink.Block("S", "OPC UA", "127.0.0.1:" + port, new { security = "Sign", trust = "any" }))));
                 m.Op("state", "U", o => (string)o["state"] == "connected");
                 Assert.Equal(20, (double)m.Op("data", "U", o => (double)o["d"]["a"] == 10)["d"]["b"]);
@@ -53,7 +51,7 @@ namespace MeltaVik.Tests {
             using (var hub = new CommHub(s => { }))
             using (var m = new ModelLink(hub.LinkUrl)) {
                 hub.AskLogin = q => { lock (asked) asked.Add(q); return Task.FromResult(new LoginAnswer { Password = asked.Count == 1 ? "wrong" : "test" }); };
-                m.Send(ModelLink.Config(new JArray(ModelLink.Block("L", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { user = "test", signals = new JArray(Sig("a", "ns=2;s=Var1")) }))));
+                m.Send(ModelLink.Config(new JArray(ModelLink.Block("L", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { user = "test", signals = new JArray(ModelLink.Sig("a", "ns=2;s=Var1", "LREAL")) }))));
                 Assert.Contains("refused user test", (string)m.Op("state", "L", o => (string)o["state"] == "error")["msg"]);
                 Assert.Contains("user test", (string)m.Op("state", "L", o => (string)o["state"] == "connected", 10000)["msg"]);
                 Assert.Equal(2, asked.Count);

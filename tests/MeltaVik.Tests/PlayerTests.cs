@@ -82,9 +82,7 @@ namespace MeltaVik.Tests {
                     Form q = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != w && f.Text == info.Title);
                     if (q != null) {
                         asked = true;
-                        var all = new System.Collections.Generic.List<Control>(); var todo = new System.Collections.Generic.Stack<Control>(new[] { (Control)q });
-                        while (todo.Count > 0) { var c = todo.Pop(); all.Add(c); foreach (Control k in c.Controls) todo.Push(k); }
-                        all.OfType<Button>().First(b => b.Text.Replace("&", "") == (answer == true ? "Yes" : "No")).PerformClick();
+                        Ui.Find<Button>(q, b => b.Text.Replace("&", "") == (answer == true ? "Yes" : "No")).PerformClick();
                         return;
                     }
                     if (++ticks < 20) return;
@@ -148,15 +146,8 @@ namespace MeltaVik.Tests {
             Assert.Contains(rows, r => r.StartsWith("S|TCP server|:2700  (yours)|"));
         }
 
-        static string[] Rows(Control c) {
-            var todo = new System.Collections.Generic.Stack<Control>(new[] { c });
-            while (todo.Count > 0) {
-                var x = todo.Pop();
-                if (x is ListView lv) return lv.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(y => y.Text))).ToArray();
-                foreach (Control k in x.Controls) todo.Push(k);
-            }
-            return null;
-        }
+        static string[] Rows(Control c) =>
+            Ui.Find<ListView>(c).Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(y => y.Text))).ToArray();
 
 
         [Fact]

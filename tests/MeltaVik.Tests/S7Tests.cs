@@ -8,8 +8,6 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class S7Tests {
-        static JObject Sig(string name, string address, string type, string dir) =>
-            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
 
         [Fact]
         public void WritesAndReadsBackThePlcsMemory() {
@@ -18,7 +16,7 @@ namespace MeltaVik.Tests {
                 new[] { "DB1.DBX0.0", "BOOL" }, new[] { "DB1.DBW2", "INT" }, new[] { "DB1.DBD4", "REAL" },
                 new[] { "DB1.DBB8", "SINT" }, new[] { "DB1.DBB10", "STRING" }, new[] { "M10.3", "BOOL" }, new[] { "QW4", "WORD" } };
             var sigs = new JArray();
-            for (int i = 0; i < pairs.Length; i++) { sigs.Add(Sig("w" + i, pairs[i][0], pairs[i][1], "write")); sigs.Add(Sig("r" + i, pairs[i][0], pairs[i][1], "read")); }
+            for (int i = 0; i < pairs.Length; i++) { sigs.Add(ModelLink.Sig("w" + i, pairs[i][0], pairs[i][1], "write")); sigs.Add(ModelLink.Sig("r" + i, pairs[i][0], pairs[i][1], "read")); }
             using (var hub = new CommHub(s => { }))
             using (var m = new ModelLink(hub.LinkUrl)) {
                 m.Send(ModelLink.Config(new JArray(ModelLink.Block("P", "S7", "127.0.0.1:" + port, new { options = "cpu=300;rack=0;slot=2", signals = sigs }))));
@@ -48,7 +46,7 @@ namespace MeltaVik.Tests {
             using (var hub = new CommHub(s => { }))
             using (var m = new ModelLink(hub.LinkUrl)) {
                 m.Send(ModelLink.Config(new JArray(
-                    ModelLink.Block("Bad", "S7", "127.0.0.1:" + Net.FreePort(), new { signals = new JArray(Sig("x", "DB1.XYZ", "REAL", "read")) }),
+                    ModelLink.Block("Bad", "S7", "127.0.0.1:" + Net.FreePort(), new { signals = new JArray(ModelLink.Sig("x", "DB1.XYZ", "REAL", "read")) }),
                     ModelLink.Block("Far", "S7", "192.0.2.1"))));
                 Assert.Contains("\"DB1.XYZ\" is not an S7 address", (string)m.Op("state", "Bad", o => (string)o["state"] == "error")["msg"]);
                 Assert.Contains("cannot reach 192.0.2.1:102", (string)m.Op("state", "Far", o => (string)o["state"] == "error")["msg"]);

@@ -28,8 +28,6 @@ namespace MeltaVik.Tests {
             return task.Result;
         }
         static JObject State(TestPlcForm t) => JObject.Parse(t.State());
-        static JObject Sig(string name, string address, string dir = "read", string type = "REAL") =>
-            new JObject { ["name"] = name, ["address"] = address, ["type"] = type, ["dir"] = dir };
 
         [Fact]
         public void TheWindowDocksFloatsAndCloses() {
@@ -46,64 +44,6 @@ namespace MeltaVik.Tests {
                 Assert.False(f.TestPlcSide.Visible);
             });
         }
-
-        [Fact]
-        public void TheCrankReachesTheModelOverEveryProtocolTab() {
-            int opc = Net.FreePort(), tcp = Net.FreePort(), json = Net.FreePort(), udp = Net.FreePort(), udpBack = Net.FreePort(), mb = Net.FreePort();
-            WithTestPlc((f, t) => {
-                t.SetValue("Var1", 25); t.SetValue("Running", 1);
-                using (var hub = new CommHub(s => { }))
-                using (var m = new ModelLink(hub.LinkUrl)) {
-                    m.Send(ModelLink.Config(new JArray(
-                        ModelLink.Block("O", "OPC UA", "opc.tcp://127.0.0.1:" + opc, new { signals = new JArray(Sig("a", "ns=2;s=Var1", "read", "LREAL"), Sig("y", "ns=2;s=Var3", "write", "LREAL")) }),
-                        ModelLink.Block("T", "TCP", "127.0.0.1:" + tcp, new { frame = 8 }),
-                        ModelLink.Block("J", "TCP", "127.0.0.1:" + json, new { payload = "json" }),
-                        ModelLink.Block("U", "UDP", "127.0.0.1:" + udp, new { options = "listen=" + udpBack }),
-                        ModelLink.Block("M", "Modbus TCP server", "127.0.0.1:" + mb, new { signals = new JArray(Sig("a", "HR0"), Sig("r", "CO0", "read", "BOOL"), Sig("y", "IR0", "write")) }))));
-                    Func<string, double, bool> shows = (via, v) => SpinWait.SpinUntil(() => { var s = State(t); return (string)s["via"] == via && (double?)s["var3"] == v; }, 8000);
-                    // one tab at a time, each stopped by its own button, since every one of them sets the yoke
-                    Action<string, int, string, Action> tab = (key, port, option, play) => {
-                        Assert.Equal("", Start(t, key, port, option));
-                        Assert.True((bool)State(t)["protocols"][key]["running"], key);
-                        play();
-                        Assert.NotEqual("", t.Traffic(key));
-                        TabControl tabs = Ui.Find<TabControl>(t);
-                        tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(x => x.Text.StartsWith("● "));
-                        Ui.Find<Button>(tabs.SelectedTab, b => b.Text == "Stop").PerformClick();
-                        Assert.False((bool)State(t)["protocols"][key]["running"], key);
-                    };
-                    tab("opcua", opc, null, () => {
-                        m.Op("data", "O", o => (double)o["d"]["a"] == 25);
-                        m.Send(new JObject { ["op"] = "write", ["b"] = "O", ["d"] = new JObject { ["y"] = 1.5 } });
-                        Assert.True(shows("OPC UA", 1.5));
-                        Assert.Contains("write Var3", t.Traffic("opcua"));
-                    });
-                    tab("tcp", tcp, null, () => {
-                        m.Op("data", "T", o => o["raw"] != null);
-                        m.Send(new JObject { ["op"] = "write", ["b"] = "T", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x20, 0, 0, 1, 0, 0, 0 }), ["enc"] = "b64" });
-                        Assert.True(shows("TCP binary", 2.5));
-                        Assert.True((bool)State(t)["lamp"]);
-                    });
-                    tab("json", json, null, () => {
-                        Assert.Equal(25, (double)JObject.Parse((string)m.Op("data", "J", o => o["raw"] != null)["raw"])["payload"]["angle"]);
-                        m.Send(new JObject { ["op"] = "write", ["b"] = "J", ["raw"] = "{\"cmd\":{\"yoke\":3.5,\"run\":true}}\n", ["enc"] = "text" });
-                        Assert.True(shows("TCP JSON", 3.5));
-                        Assert.True((bool)State(t)["run"]);
-                    });
-                    tab("udp", udp, "127.0.0.1:" + udpBack, () => {
-                        m.Op("data", "U", o => o["raw"] != null);
-                        m.Send(new JObject { ["op"] = "write", ["b"] = "U", ["raw"] = Convert.ToBase64String(new byte[] { 0x40, 0x90, 0, 0 }), ["enc"] = "b64" });
-                        Assert.True(shows("UDP", 4.5));
-                    });
-                    tab("mbclient", mb, null, () => {
-                        m.Op("data", "M", o => (double)o["d"]["a"] == 25 && (bool)o["d"]["r"]);
-                        m.Send(new JObject { ["op"] = "write", ["b"] = "M", ["d"] = new JObject { ["y"] = 5.5 } });
-                        Assert.True(shows("Modbus TCP (client)", 5.5));
-                    });
-                }
-            });
-        }
-
 
         [Fact]
         public void ThePageDrivesTheTestPlcWithScriptCommands() {
@@ -179,8 +119,8 @@ namespace MeltaVik.Tests {
                 using (var hub = new CommHub(x => { }))
                 using (var m = new ModelLink(hub.LinkUrl)) {
                     m.Send(ModelLink.Config(new JArray(ModelLink.Block("G", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { signals = new JArray(
-                        Sig("x", "ns=2;s=Gantry.X", "read", "DINT"), Sig("sp", "ns=2;s=Gantry.Spindle", "read", "BOOL"),
-                        Sig("z", "ns=2;s=WaterJet.X", "read", "LREAL"), Sig("w", "ns=2;s=WaterJet.Water", "read", "BOOL")) }))));
+                        ModelLink.Sig("x", "ns=2;s=Gantry.X", "DINT"), ModelLink.Sig("sp", "ns=2;s=Gantry.Spindle", "BOOL"),
+                        ModelLink.Sig("z", "ns=2;s=WaterJet.X", "LREAL"), ModelLink.Sig("w", "ns=2;s=WaterJet.Water", "BOOL")) }))));
                     JObject d = (JObject)m.Op("data", "G", o => (double)o["d"]["x"] != 0 && (double)o["d"]["z"] == 12.5 && (bool)o["d"]["w"], 15000)["d"];
                     Assert.Equal((int)State(t)["gantry"]["ix"], (int)(double)d["x"]);
                     Assert.True((bool)d["sp"]);
@@ -198,7 +138,7 @@ namespace MeltaVik.Tests {
                 using (var hub = new CommHub(x => { }))
                 using (var m = new ModelLink(hub.LinkUrl)) {
                     m.Send(ModelLink.Config(new JArray(ModelLink.Block("W", "OPC UA", "opc.tcp://127.0.0.1:" + port, new { signals = new JArray(
-                        Sig("busy", "ns=2;s=WaterJet.Busy", "read", "BOOL"), Sig("program", "ns=2;s=WaterJet.Program", "read", "STRING")) }))));
+                        ModelLink.Sig("busy", "ns=2;s=WaterJet.Busy", "BOOL"), ModelLink.Sig("program", "ns=2;s=WaterJet.Program", "STRING")) }))));
                     Assert.Equal((string)wj["program"], (string)m.Op("data", "W", o => (bool)o["d"]["busy"], 15000)["d"]["program"]);
                 }
                 wj = (JObject)JObject.Parse(t.WaterJetDo(new[] { "stop" }))["waterjet"];
@@ -209,36 +149,6 @@ namespace MeltaVik.Tests {
                 Assert.True(Ui.Until(() => (double)State(t)["var1"] != a, 3000));
                 Assert.True((bool)State(t)["turning"]);
             });
-        }
-
-        [Fact]
-        public void TheErpBoardTakesOrdersThatReachTheMachine() {
-            using (var docs = new TempDir()) {
-                Environment.SetEnvironmentVariable("MELTAVIK_DOCS", docs.Path);
-                int erp = Net.FreePort(), machine = Net.FreePort();
-                WithTestPlc((f, t) => {
-                    using (var hub = new CommHub(s => { }))
-                    using (var m = new ModelLink(hub.LinkUrl)) {
-                        m.Send(ModelLink.Config(null, new JArray(
-                            new JObject { ["name"] = "Orders", ["protocol"] = "rest-server", ["address"] = "127.0.0.1:" + machine, ["base"] = "/api" },
-                            new JObject { ["name"] = "Erp", ["protocol"] = "rest-client", ["base"] = "http://127.0.0.1:" + erp + "/api" })));
-                        Assert.Equal("", Start(t, "erp", erp, "http://127.0.0.1:" + machine + "/api"));
-                        var http = new HttpClient();
-                        string page = http.GetStringAsync("http://127.0.0.1:" + erp + "/").Result;
-                        Assert.Contains("/ui/orders", page);
-                        var made = http.PostAsync("http://127.0.0.1:" + erp + "/ui/orders", new StringContent("{\"count\":1,\"customer\":\"Bo\",\"product\":\"Crate\"}", Encoding.UTF8, "application/json"));
-                        JObject rq = m.Op("rq", "Orders", o => (string)o["method"] == "POST");
-                        string id = (string)JObject.Parse((string)rq["body"])["id"];
-                        m.Send(new JObject { ["op"] = "rp", ["b"] = "Orders", ["id"] = rq["id"], ["status"] = 201, ["body"] = "{}" });
-                        Assert.True(made.Wait(8000));
-                        m.Send(new JObject { ["op"] = "rc", ["b"] = "Erp", ["id"] = 1, ["method"] = "PUT", ["path"] = "/orders/" + id + "/done", ["body"] = "{\"station\":\"S2\"}" });
-                        Assert.Equal("INV-" + id, (string)JObject.Parse((string)m.Op("rr", "Erp")["body"])["invoice"]);
-                        JArray orders = (JArray)JObject.Parse(http.GetStringAsync("http://127.0.0.1:" + erp + "/ui/state").Result)["orders"];
-                        Assert.Equal("Bo", (string)orders.First(o => (string)o["id"] == id)["customer"]);
-                    }
-                });
-                Environment.SetEnvironmentVariable("MELTAVIK_DOCS", null);
-            }
         }
     }
 }

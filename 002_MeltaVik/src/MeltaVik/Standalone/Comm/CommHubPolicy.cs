@@ -55,10 +55,10 @@ namespace MeltaVik.Standalone.Comm
             bool ws = a.StartsWith("ws", StringComparison.OrdinalIgnoreCase);
             if (c.Protocol == "TwinLink")
             {
-                // A TwinLink address that neither starts with ws nor contains a slash always adds
-                // 8710, even after an explicit port, so "host:9000" gives 9000 and 8710. A ws URL
-                // with no port gets 443 for wss and 80 otherwise.
-                if (!ws && a.IndexOf('/') < 0) o.Add(8710);
+                // A TwinLink address that neither starts with ws nor contains a slash is dialled at
+                // 8710 when it names no port, so "host" gives 8710 and "host:9000" gives 9000. A ws
+                // URL with no port gets 443 for wss and 80 otherwise.
+                if (!ws && a.IndexOf('/') < 0) { if (o.Count == 0) o.Add(8710); }
                 else if (o.Count == 0) o.Add(a.StartsWith("wss", StringComparison.OrdinalIgnoreCase) ? 443 : 80);
             }
             else if (o.Count == 0) o.Add(c.Protocol == "OPC UA" ? 4840 : c.Protocol == "S7" ? 102 : c.Protocol == "ADS" ? 48898
