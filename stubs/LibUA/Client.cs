@@ -27,7 +27,7 @@ namespace LibUA
         public virtual RSA ApplicationPrivateKey { get { return null; } }
         public bool IsConnected { get { return tcp != null && tcp.Connected; } }
 
-        /// <summary>opens the connection and reads the server's greeting</summary>
+        /// <summary>Opens the connection and reads the server's greeting.</summary>
         public StatusCode Connect()
         {
             try

@@ -27,7 +27,7 @@ namespace LibUA.Core
     public enum SecurityPolicy { Invalid = 0, None, Basic256, Basic128Rsa15, Basic256Sha256 }
     public static class Types
     {
-        /// <summary>indexed by SecurityPolicy</summary>
+        /// <summary>Indexed by SecurityPolicy.</summary>
         public static readonly string[] SLSecurityPolicyUris = {
             "invalid", "http://opcfoundation.org/UA/SecurityPolicy#None", "http://opcfoundation.org/UA/SecurityPolicy#Basic256",
             "http://opcfoundation.org/UA/SecurityPolicy#Basic128Rsa15", "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" };
@@ -231,7 +231,7 @@ namespace LibUA.Core
             byte[] body = m.ToArray();
             lock (s) { s.Write(BitConverter.GetBytes(body.Length), 0, 4); s.Write(body, 0, body.Length); s.Flush(); }
         }
-        /// <summary>the next message, or null when the stream ended</summary>
+        /// <summary>The next message, or null when the stream ended.</summary>
         public static object[] Receive(Stream s, int max)
         {
             byte[] n = Exactly(s, 4);

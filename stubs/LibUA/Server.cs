@@ -73,7 +73,7 @@ namespace LibUA.Server
         // The hierarchical reference types: HierarchicalReferences, HasChild, Organizes,
         // HasEventSource, Aggregates, HasSubtype, HasProperty, HasComponent, HasNotifier.
         static readonly uint[] Hierarchical = { 33, 34, 35, 36, 44, 45, 46, 47, 48 };
-        /// <summary>the forward references of each node, hierarchical ones when asked so, to targets of the classes in the mask</summary>
+        /// <summary>The forward references of each node, hierarchical ones when asked so, to targets of the classes in the mask.</summary>
         public virtual BrowseResult[] HandleBrowseRequest(object session, BrowseDescription[] what)
         {
             return what.Select(d =>

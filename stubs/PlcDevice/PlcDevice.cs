@@ -242,7 +242,7 @@ namespace PlcDevice
             return U32(0, (uint)all.Length).Concat(all).ToArray();
         }
 
-        /// <summary>the symbol upload: one entry per variable</summary>
+        /// <summary>The symbol upload: one entry per variable.</summary>
         static byte[] Table()
         {
             var m = new MemoryStream();
@@ -318,7 +318,7 @@ namespace PlcDevice
             finally { lock (watchers) watchers.RemoveAll(w => w.Key == s); }
         }
 
-        /// <summary>a var.update to every connection that subscribed the variable</summary>
+        /// <summary>A var.update to every connection that subscribed the variable.</summary>
         static void Push(Var v)
         {
             List<KeyValuePair<Stream, HashSet<string>>> to;

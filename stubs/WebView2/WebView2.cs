@@ -30,7 +30,7 @@ namespace Microsoft.Web.WebView2.Core
         public Stream Content { get; set; }
         public int StatusCode { get; set; }
         public string ReasonPhrase { get; set; }
-        /// <summary>stand-in's own: the headers as given, CRLF-separated</summary>
+        /// <summary>Stand-in's own: the headers as given, CRLF-separated.</summary>
         public string Headers { get; set; }
     }
     public class CoreWebView2HttpRequestHeaders
@@ -90,14 +90,14 @@ namespace Microsoft.Web.WebView2.Core
     {
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
-        /// <summary>stand-in's own: the frame starts to load uri; true when a handler cancelled it</summary>
+        /// <summary>Stand-in's own: the frame starts to load uri; true when a handler cancelled it.</summary>
         public bool RaiseNavigationStarting(string uri)
         {
             var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             var h = NavigationStarting; if (h != null) h(this, e);
             return e.Cancel;
         }
-        /// <summary>stand-in's own: the frame's load ended</summary>
+        /// <summary>Stand-in's own: the frame's load ended.</summary>
         public void RaiseNavigationCompleted(bool success, CoreWebView2WebErrorStatus status, int httpStatus)
         {
             var h = NavigationCompleted;
@@ -143,16 +143,16 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         // The stand-in's own members.
-        /// <summary>stand-in's own: every string the host posted to the page, oldest first</summary>
+        /// <summary>Stand-in's own: every string the host posted to the page, oldest first.</summary>
         public string[] Posted { get { lock (posted) return posted.ToArray(); } }
-        /// <summary>stand-in's own: the folder a virtual host name was mapped to, or null</summary>
+        /// <summary>Stand-in's own: the folder a virtual host name was mapped to, or null.</summary>
         public string FolderOf(string hostName) { string f; return folders.TryGetValue(hostName, out f) ? f : null; }
-        /// <summary>stand-in's own: the page posts a string to the host</summary>
+        /// <summary>Stand-in's own: the page posts a string to the host.</summary>
         public void DeliverFromPage(string message)
         {
             var h = WebMessageReceived; if (h != null) h(this, new CoreWebView2WebMessageReceivedEventArgs(message));
         }
-        /// <summary>stand-in's own: the page requests uri; the host's response when a filter takes it, else null</summary>
+        /// <summary>Stand-in's own: the page requests uri; the host's response when a filter takes it, else null.</summary>
         public CoreWebView2WebResourceResponse RaiseResourceRequest(string uri, string method = "GET", IDictionary<string, string> headers = null)
         {
             if (!filters.Any(f => f.IsMatch(uri))) return null;
@@ -160,7 +160,7 @@ namespace Microsoft.Web.WebView2.Core
             var h = WebResourceRequested; if (h != null) h(this, e);
             return e.Response;
         }
-        /// <summary>stand-in's own: the top-level document starts to load uri; true when a handler cancelled it</summary>
+        /// <summary>Stand-in's own: the top-level document starts to load uri; true when a handler cancelled it.</summary>
         public bool RaiseNavigationStarting(string uri)
         {
             var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
@@ -168,22 +168,22 @@ namespace Microsoft.Web.WebView2.Core
             if (!e.Cancel) Source = uri;
             return e.Cancel;
         }
-        /// <summary>stand-in's own: the page made an iframe</summary>
+        /// <summary>Stand-in's own: the page made an iframe.</summary>
         public CoreWebView2Frame RaiseFrameCreated()
         {
             var f = new CoreWebView2Frame();
             var h = FrameCreated; if (h != null) h(this, new CoreWebView2FrameCreatedEventArgs { Frame = f });
             return f;
         }
-        /// <summary>stand-in's own: a DevTools event, to the receiver of its name</summary>
+        /// <summary>Stand-in's own: a DevTools event, to the receiver of its name.</summary>
         public void RaiseDevToolsEvent(string eventName, string json, string sessionId = "")
         {
             CoreWebView2DevToolsProtocolEventReceiver r;
             if (receivers.TryGetValue(eventName, out r)) r.Raise(this, json, sessionId);
         }
-        /// <summary>stand-in's own: answers DevTools calls (session, method, parameters) with a JSON result; "{}" without it</summary>
+        /// <summary>Stand-in's own: answers DevTools calls (session, method, parameters) with a JSON result; "{}" without it.</summary>
         public Func<string, string, string, string> DevToolsAnswer;
-        /// <summary>stand-in's own: the DevTools calls made, as "method parameters"</summary>
+        /// <summary>Stand-in's own: the DevTools calls made, as "method parameters".</summary>
         public readonly List<string> DevToolsCalls = new List<string>();
     }
 }

@@ -10,11 +10,11 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class AdsTwinLinkTests {
-        /// <summary>the PLC device stand-in on free ports, as its README command starts it</summary>
+        /// <summary>The PLC device stand-in on free ports, as its README command starts it.</summary>
         sealed class Device : IDisposable {
             public readonly int Ads = Net.FreePort(), Ws = Net.FreePort();
             readonly Process p;
-            /// <summary>what the device said on its standard output</summary>
+            /// <summary>What the device said on its standard output.</summary>
             public readonly ConcurrentQueue<string> Said = new ConcurrentQueue<string>();
             public Device() {
                 p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(PlayerTests.Bin, "..", "PlcDevice", "PlcDevice.exe") + "\" --ads " + Ads + " --ws " + Ws + " MAIN.Speed:REAL MAIN.Run:BOOL GVL.Count:DINT")

@@ -26,7 +26,7 @@ namespace MeltaVik.Tests {
                 if (err != null) throw new Exception(err.Message, err);
             }, 120000);
         }
-        /// <summary>the page posts kind\tid\tpayload; the host's reply, waited for</summary>
+        /// <summary>The page posts kind\tid\tpayload; the host's reply, waited for.</summary>
         public static string Ask(MainForm f, string kind, string payload, int ms = 15000) {
             string id = Guid.NewGuid().ToString("N").Substring(0, 6), head = kind + "\t" + id + "\t";
             f.Web.CoreWebView2.DeliverFromPage(head + payload);
@@ -34,13 +34,13 @@ namespace MeltaVik.Tests {
             Assert.True(Ui.Until(() => (reply = f.Web.CoreWebView2.Posted.FirstOrDefault(p => p.StartsWith(head))) != null, ms), "no reply to " + kind);
             return reply.Substring(head.Length);
         }
-        /// <summary>the first thing the host said unasked of that kind that fits</summary>
+        /// <summary>The first thing the host said unasked of that kind that fits.</summary>
         public static string Told(MainForm f, string kind, Func<string, bool> fits, int ms = 15000) {
             string got = null;
             Assert.True(Ui.Until(() => (got = f.Web.CoreWebView2.Posted.FirstOrDefault(p => p.StartsWith(kind + "\t\t") && fits(p.Substring(kind.Length + 2)))) != null, ms), "nothing told as " + kind);
             return got.Substring(kind.Length + 2);
         }
-        /// <summary>from now on, acts on the next window with that caption and clicks the button act returns, null to wait (a timer: it runs inside the window's own loop)</summary>
+        /// <summary>From now on, acts on the next window with that caption and clicks the button act returns, null to wait (a timer: it runs inside the window's own loop).</summary>
         public static void On(string caption, Func<Form, Button> act) {
             var t = new Timer { Interval = 50 };
             t.Tick += (s, e) => {
@@ -51,7 +51,7 @@ namespace MeltaVik.Tests {
             };
             t.Start();
         }
-        /// <summary>from now on, clicks the button of the next message box with that caption</summary>
+        /// <summary>From now on, clicks the button of the next message box with that caption.</summary>
         public static void Answer(string caption, string button) => On(caption, q => Ui.Find<Button>(q, x => x.Text.Replace("&", "") == button));
     }
 }

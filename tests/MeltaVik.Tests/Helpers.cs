@@ -8,7 +8,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MeltaVik.Tests {
-    /// <summary>a temporary folder, deleted at the end</summary>
+    /// <summary>A temporary folder, deleted at the end.</summary>
     sealed class TempDir : IDisposable {
         public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mvtest-" + Guid.NewGuid().ToString("N").Substring(0, 10));
         public TempDir() { Directory.CreateDirectory(Path); }
@@ -25,7 +25,7 @@ namespace MeltaVik.Tests {
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
         }
-        /// <summary>runs body on the UI thread (WinForms), rethrowing what it throws</summary>
+        /// <summary>Runs body on the UI thread (WinForms), rethrowing what it throws.</summary>
         public static void Run(Action body, int timeoutMs = 60000) {
             Exception err = null;
             var done = new ManualResetEventSlim();
@@ -33,13 +33,13 @@ namespace MeltaVik.Tests {
             Assert.True(done.Wait(timeoutMs), "the UI thread did not end in time");
             if (err != null) throw new Exception("on the UI thread: " + err.Message, err);
         }
-        /// <summary>the first control of that kind under c that fits</summary>
+        /// <summary>The first control of that kind under c that fits.</summary>
         public static T Find<T>(System.Windows.Forms.Control c, Func<T, bool> fits = null) where T : System.Windows.Forms.Control {
             var todo = new System.Collections.Generic.Stack<System.Windows.Forms.Control>(new[] { c });
             while (todo.Count > 0) { var x = todo.Pop(); if (x is T y && (fits == null || fits(y))) return y; foreach (System.Windows.Forms.Control k in x.Controls) todo.Push(k); }
             return null;
         }
-        /// <summary>pumps messages until done() holds or the time runs out</summary>
+        /// <summary>Pumps messages until done() holds or the time runs out.</summary>
         public static bool Until(Func<bool> done, int timeoutMs = 10000) {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!done()) { if (DateTime.UtcNow > end) return false; System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }

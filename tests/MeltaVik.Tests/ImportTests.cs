@@ -15,7 +15,7 @@ namespace MeltaVik.Tests {
     public class ImportTests {
         static string Cell => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "cell.iphx"));
 
-        /// <summary>the JSON chunk of a GLB, after checking its header and chunks</summary>
+        /// <summary>The JSON chunk of a GLB, after checking its header and chunks.</summary>
         static JObject GlbJson(string file, out int binLength) {
             byte[] b = File.ReadAllBytes(file);
             Assert.Equal(0x46546C67u, BitConverter.ToUInt32(b, 0));

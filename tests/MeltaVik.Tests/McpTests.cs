@@ -16,7 +16,7 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class McpTests {
-        /// <summary>posts one JSON-RPC body while the UI thread pumps and the page answers the server's questions</summary>
+        /// <summary>Posts one JSON-RPC body while the UI thread pumps and the page answers the server's questions.</summary>
         static HttpResponseMessage Post(MainForm f, string token, string body, Func<string, string, string> page, string session = null) {
             var http = new HttpClient();
             var rq = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + f.McpPortNow + "/mcp") { Content = new StringContent(body, Encoding.UTF8, "application/json") };

@@ -32,7 +32,7 @@ namespace MeltaVik.Tests {
             lock (ws) ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(o.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         }
         public JObject[] All { get { lock (got) return got.ToArray(); } }
-        /// <summary>the first envelope that fits, waiting up to ms for it</summary>
+        /// <summary>The first envelope that fits, waiting up to ms for it.</summary>
         public JObject Wait(Func<JObject, bool> fits, int ms = 8000) {
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (DateTime.UtcNow < end) {

@@ -15,7 +15,7 @@ namespace MeltaVik.Tests {
     public class PlayerTests {
         internal static string Bin => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "MeltaVik"));
 
-        /// <summary>a bundle as the editor saves it: player.json and the model's page</summary>
+        /// <summary>A bundle as the editor saves it: player.json and the model's page.</summary>
         internal static byte[] Bundle(string name, string comm = "[]", int format = 1, string page = "<html>model</html>", bool info = true) {
             var m = new MemoryStream();
             using (var z = new ZipArchive(m, ZipArchiveMode.Create, true)) {
@@ -72,7 +72,7 @@ namespace MeltaVik.Tests {
             using (var d = new TempDir()) return Payload.FromFile(Zip(d, "x.zip", Bundle(name, comm))).Info;
         }
 
-        /// <summary>opens the player's window on info, answers its allow question (null: expects none) and hands the window to look</summary>
+        /// <summary>Opens the player's window on info, answers its allow question (null: expects none) and hands the window to look.</summary>
         static bool? Window(PlayerInfo info, bool? answer, Action<PlayerWindow> look = null) {
             bool? asked = null;
             Ui.Run(() => {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MeltaVik.Tests {
     public class TestPlcTests {
-        /// <summary>the editor with its Test PLC opened from Tools, handed to body</summary>
+        /// <summary>The editor with its Test PLC opened from Tools, handed to body.</summary>
         static void WithTestPlc(Action<MainForm, TestPlcForm> body) {
             Editor.Run(f => {
                 f.TestRun = true;

@@ -23,7 +23,7 @@ namespace MeltaVik.Standalone {
         McpServer mcp;
         string mcpError = "";
         readonly ConcurrentDictionary<string, TaskCompletionSource<string>> questions = new ConcurrentDictionary<string, TaskCompletionSource<string>>();
-        /// <summary>how long the page has to answer the MCP server's question</summary>
+        /// <summary>How long the page has to answer the MCP server's question.</summary>
         internal int McpWaitMs = 30000;
 
         JObject Settings {
@@ -79,7 +79,7 @@ namespace MeltaVik.Standalone {
             running = mcp != null && mcp.Running;
             return running ? "Running: http://127.0.0.1:" + McpPortNow + "/mcp" : McpOn ? "Not running: " + (mcpError.Length > 0 ? mcpError : "starting") : "Off: no agent can connect";
         }
-        /// <summary>the built-in skills the model in front needs, as the page says; null with no model</summary>
+        /// <summary>The built-in skills the model in front needs, as the page says; null with no model.</summary>
         public async Task<List<string>> McpModelSkills() {
             if (ModelFile.Length == 0) return null;
             return JArray.Parse(await AskPage("skills", "")).Select(x => (string)x).ToList();
@@ -92,7 +92,7 @@ namespace MeltaVik.Standalone {
             return (JObject)McpServer.ParseJson(await AskPage("call", new JObject { ["name"] = name, ["arguments"] = arguments, ["session"] = session }.ToString(Formatting.None)));
         }
 
-        /// <summary>asks the page; its answer, or an McpError when it gives none in time</summary>
+        /// <summary>Asks the page; its answer, or an McpError when it gives none in time.</summary>
         async Task<string> AskPage(string question, string payload) {
             string id = Guid.NewGuid().ToString("N").Substring(0, 12);
             var t = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -104,7 +104,7 @@ namespace MeltaVik.Standalone {
                 return t.Task.Result;
             } finally { questions.TryRemove(id, out t); }
         }
-        /// <summary>the page's answer to one of AskPage's questions</summary>
+        /// <summary>The page's answer to one of AskPage's questions.</summary>
         void PageAnswered(string id, string answer) {
             TaskCompletionSource<string> t;
             if (questions.TryGetValue(id, out t)) t.TrySetResult(answer);

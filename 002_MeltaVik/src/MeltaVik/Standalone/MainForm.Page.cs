@@ -28,7 +28,7 @@ namespace MeltaVik.Standalone {
         internal static string WebRoot => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web");
         internal readonly WebView2 Web = new WebView2 { Dock = DockStyle.Fill };
         internal CommHub Hub;
-        /// <summary>the model in front, as the page names it</summary>
+        /// <summary>The model in front, as the page names it.</summary>
         internal string ModelFile = "", ModelTitle = "";
         internal string ModelFolder => ModelFile.Length > 0 ? Path.GetDirectoryName(Path.GetFullPath(ModelFile)) : null;
         readonly GitRun git = new GitRun();
@@ -57,12 +57,12 @@ namespace MeltaVik.Standalone {
             };
         }
 
-        /// <summary>says something to the page unasked: "kind\t\tdetail"; from any thread</summary>
+        /// <summary>Says something to the page unasked: "kind\t\tdetail"; from any thread.</summary>
         internal void Tell(string kind, string detail) { Post(kind + "\t\t" + detail); }
         void Post(string text) {
             try { if (IsHandleCreated) BeginInvoke((Action)(() => { if (Web.CoreWebView2 != null) Web.CoreWebView2.PostWebMessageAsString(text); })); } catch (Exception) { }
         }
-        /// <summary>runs a dialog on the window's thread for a worker's question</summary>
+        /// <summary>Runs a dialog on the window's thread for a worker's question.</summary>
         Task<T> OnUi<T>(Func<T> ask) {
             var t = new TaskCompletionSource<T>();
             BeginInvoke((Action)(() => { try { t.SetResult(ask()); } catch (Exception x) { t.SetException(x); } }));
@@ -78,7 +78,7 @@ namespace MeltaVik.Standalone {
             if (reply != null) Post(kind + "\t" + id + "\t" + reply);
         }
 
-        /// <summary>the reply to one page message; null for none</summary>
+        /// <summary>The reply to one page message; null for none.</summary>
         async Task<string> Answer(string kind, string id, string payload) {
             switch (kind) {
                 case "model":
@@ -184,9 +184,9 @@ namespace MeltaVik.Standalone {
             return t.State();
         }
 
-        /// <summary>a file the model names, in the model's folder; null when the model has none</summary>
+        /// <summary>A file the model names, in the model's folder; null when the model has none.</summary>
         string Resolve(string name) { return ModelFolder == null ? null : Path.Combine(ModelFolder, name); }
-        /// <summary>the model's picture, beside it as &lt;model&gt;.png, for the program's icon; null when there is none</summary>
+        /// <summary>The model's picture, beside it as &lt;model&gt;.png, for the program's icon; null when there is none.</summary>
         string Picture() { string p = ModelFile.Length > 0 ? Path.ChangeExtension(ModelFile, ".png") : null; return p != null && File.Exists(p) ? p : null; }
 
         /// <summary>"sample\tguide\ttitle\tplc": a lesson made from a sample model, written beside it; the reply is its path</summary>

@@ -11,12 +11,12 @@ using MeltaVik.Standalone.TestPlc;
 
 namespace MeltaVik.Standalone {
     public partial class MainForm : Form, ITestPlcHost {
-        /// <summary>the folder of the editor's own files: the log, settings.json, testplc.txt</summary>
+        /// <summary>The folder of the editor's own files: the log, settings.json, testplc.txt.</summary>
         internal static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeltaVik", "Standalone");
         public static string LogFile => Path.Combine(Folder, "MeltaVik.log");
         static readonly object logGate = new object();
 
-        /// <summary>appends a line to the log file; callable from any thread, never throws</summary>
+        /// <summary>Appends a line to the log file; callable from any thread, never throws.</summary>
         public static void Log(string line) {
             lock (logGate) {
                 try {
@@ -66,7 +66,7 @@ namespace MeltaVik.Standalone {
             using (var d = new OpenFileDialog { Title = title, Filter = filter }) return d.ShowDialog(this) == DialogResult.OK ? d.FileName : null;
         }
 
-        /// <summary>a cell into a GLB and a .sim3d beside it; the page opens the model</summary>
+        /// <summary>A cell into a GLB and a .sim3d beside it; the page opens the model.</summary>
         internal VALVINOR.MeltaVik.Editor.IphxResult ImportCell(string src) {
             try {
                 var r = VALVINOR.MeltaVik.Editor.IphxImport.Convert(src, Path.ChangeExtension(src, ".glb"), null, null);
@@ -82,7 +82,7 @@ namespace MeltaVik.Standalone {
             }
         }
 
-        /// <summary>a Parasolid part into a GLB beside it; the page opens the GLB</summary>
+        /// <summary>A Parasolid part into a GLB beside it; the page opens the GLB.</summary>
         internal async System.Threading.Tasks.Task<ParasolidImport.Result> ImportParasolid(string xt) {
             string glb = Path.ChangeExtension(xt, ".glb");
             var r = await ParasolidImport.ConvertAsync(xt, glb, p => Log("parasolid: " + p), System.Threading.CancellationToken.None);
@@ -99,10 +99,10 @@ namespace MeltaVik.Standalone {
 
         void ShowTitle() { Text = "MeltaVik" + Licence.TitleSuffix; }
 
-        /// <summary>the right-hand side the Test PLC docks into; hidden until it does</summary>
+        /// <summary>The right-hand side the Test PLC docks into; hidden until it does.</summary>
         public Panel TestPlcSide { get; } = new Panel { Dock = DockStyle.Right, Width = 560, Visible = false };
         public void ShowTestPlcSide(bool on) { TestPlcSide.Visible = on; }
-        /// <summary>true while a test drives the editor: the Test PLC's docked or floating choice is then not saved</summary>
+        /// <summary>True while a test drives the editor: the Test PLC's docked or floating choice is then not saved.</summary>
         public bool TestRun { get; internal set; }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * The editor's start. The child process of a Parasolid import (--xt2glb) and the agents' stdio
- * bridge (--mcp-stdio) run before any window or output; a licence file given as the argument (a double-click on *.sim3dlic) is installed and
- * the user told; otherwise the main window runs.
+ * bridge (--mcp-stdio) run before any window or output; a licence file given as the argument (a
+ * double-click on *.sim3dlic) is installed and the user told; otherwise the main window runs.
  */
 using System;
 using System.Globalization;

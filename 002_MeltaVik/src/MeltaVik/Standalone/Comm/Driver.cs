@@ -215,7 +215,7 @@ namespace MeltaVik.Standalone.Comm
     public sealed class RawFrame
     {
         public byte[] Bytes;
-        /// <summary>when it arrived, on CommHub.Now</summary>
+        /// <summary>When it arrived, on CommHub.Now.</summary>
         public double At;
     }
 
@@ -236,12 +236,12 @@ namespace MeltaVik.Standalone.Comm
     public sealed class LoginQuestion
     {
         public string Block, Address, User;
-        /// <summary>the password given before was refused</summary>
+        /// <summary>The password given before was refused.</summary>
         public bool Refused;
     }
     public sealed class LoginAnswer
     {
-        /// <summary>null: forget the kept one</summary>
+        /// <summary>Null: forget the kept one.</summary>
         public string Password;
         public bool Remember;
     }

@@ -33,6 +33,8 @@ namespace MeltaVik.Standalone.Comm
             this.hub = hub; cfg = c;
             try
             {
+                // The address is read as TextServer reads its own: ":port" listens on every network
+                // card, and the state line says which.
                 IPEndPoint ep = TextServer.Endpoint(c.Address, DefaultPort);
                 where = (c.Address.StartsWith(":") ? "every network card" : ep.Address.ToString()) + ":" + ep.Port;
                 listener = new TcpListener(ep);
@@ -42,6 +44,8 @@ namespace MeltaVik.Standalone.Comm
             }
             catch (Exception ex)
             {
+                // A port in use or a bad address leaves the stream in error; the model is told
+                // once and nothing listens.
                 listener = null;
                 hub.Send(new JObject { ["op"] = "sstate", ["b"] = c.Name, ["state"] = "error", ["msg"] = ex.Message, ["clients"] = 0 });
                 hub.Log(c.Name + ": error - " + ex.Message);
@@ -55,6 +59,7 @@ namespace MeltaVik.Standalone.Comm
             {
                 TcpClient t;
                 try { t = await listener.AcceptTcpClientAsync(); } catch (Exception) { if (disposed) return; continue; }
+                // A client that stops reading holds a send for at most two seconds before it is dropped.
                 t.NoDelay = true; t.SendTimeout = 2000;
                 lock (gate) clients.Add(t);
                 hub.Log(cfg.Name + ": " + t.Client.RemoteEndPoint + " connected");
@@ -62,10 +67,12 @@ namespace MeltaVik.Standalone.Comm
             }
         }
 
-        /// <summary>sends the scan, as one line of JSON, to every client</summary>
+        /// <summary>Sends the scan, as one line of JSON, to every client.</summary>
         public void OnScan(JObject m)
         {
             byte[] line = Encoding.UTF8.GetBytes(m.ToString(Formatting.None) + "\n");
+            // The clients are written outside the lock; one that fails is dropped and the model
+            // told the new count.
             List<TcpClient> to;
             lock (gate) to = clients.ToList();
             foreach (TcpClient t in to)

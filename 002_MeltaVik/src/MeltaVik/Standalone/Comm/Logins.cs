@@ -25,6 +25,8 @@ namespace MeltaVik.Standalone.Comm
         /// <summary>The server of an address, for display and comparison: host:port of a URL, else the address.</summary>
         public static string Server(string address)
         {
+            // A REST block's key carries "rest:" before its URL; an address that is not a URL, such
+            // as "host:port", is its own server.
             string a = (address ?? "").Trim();
             if (a.StartsWith("rest:", StringComparison.Ordinal)) a = a.Substring(5);
             Uri u;
@@ -36,6 +38,7 @@ namespace MeltaVik.Standalone.Comm
 
         public static string Get(string address, string user)
         {
+            // This run's password wins over a kept one, so a password given without Remember is used.
             string k = Key(address, user), p;
             lock (gate) return run.TryGetValue(k, out p) || Saved().TryGetValue(k, out p) ? p : null;
         }
@@ -45,6 +48,8 @@ namespace MeltaVik.Standalone.Comm
             string k = Key(address, user);
             lock (gate)
             {
+                // A new password clears the refusal and the cancelled question; without Remember an
+                // older kept one is taken off the file too.
                 run[k] = password; refused.Remove(k); declined.Remove(k);
                 if (remember) Saved()[k] = password; else Saved().Remove(k);
                 Store();
@@ -64,6 +69,7 @@ namespace MeltaVik.Standalone.Comm
         static Dictionary<string, string> Saved()
         {
             if (saved != null) return saved;
+            // Read once; a file that cannot be decrypted (another user, another PC) counts as empty.
             saved = new Dictionary<string, string>();
             try
             {
@@ -76,6 +82,7 @@ namespace MeltaVik.Standalone.Comm
         }
         static void Store()
         {
+            // A failed write keeps the passwords for this run only.
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(File));

@@ -20,6 +20,7 @@ namespace MeltaVik.Standalone.Comm
             v[0] = fc; v[1] = (byte)(2 * qty);
             for (int i = 0; i < qty; i++)
             {
+                // The register areas follow the two bit areas, hence the index less 2.
                 ushort r;
                 regs[(int)a - 2].TryGetValue(start + i, out r);
                 v[2 + 2 * i] = (byte)(r >> 8); v[3 + 2 * i] = (byte)r;
@@ -33,12 +34,16 @@ namespace MeltaVik.Standalone.Comm
             lock (gate)
                 foreach (Signal s in read)
                 {
+                    // A signal whose address did not parse has no entry and is left out.
                     Addr a;
                     if (!addr.TryGetValue(s, out a)) continue;
                     if (IsBits(a.Area)) { bool b; bits[(int)a.Area].TryGetValue(a.Index, out b); r[s.Name] = ForPage(s.Type, b); continue; }
                     Dictionary<int, ushort> area = regs[(int)a.Area - 2];
                     ushort w;
+                    // An address with a bit (HR3.5) reads that bit of the register.
                     if (a.Bit >= 0) { area.TryGetValue(a.Index, out w); r[s.Name] = ForPage(s.Type, ((w >> a.Bit) & 1) != 0); continue; }
+                    // The registers are joined high word first (or reversed with swap=words), and a type
+                    // shorter than them is taken from the end, the low bytes.
                     int n = Regs(s, a);
                     var raw = new byte[2 * n];
                     for (int i = 0; i < n; i++)
@@ -62,11 +67,13 @@ namespace MeltaVik.Standalone.Comm
                     Dictionary<int, ushort> area = regs[(int)a.Area - 2];
                     if (a.Bit >= 0)
                     {
+                        // Only the bit changes; the rest of the register keeps what a master wrote.
                         ushort w; area.TryGetValue(a.Index, out w);
                         area[a.Index] = Bool(kv.Value) ? (ushort)(w | (1 << a.Bit)) : (ushort)(w & ~(1 << a.Bit));
                         continue;
                     }
                     int n = Regs(kv.Key, a);
+                    // The value is right-aligned in the registers, as ReadAsync reads it back.
                     byte[] v = Encode(kv.Key.Type, kv.Value, true);
                     var raw = new byte[2 * n];
                     Array.Copy(v, 0, raw, Math.Max(0, raw.Length - v.Length), Math.Min(v.Length, raw.Length));

@@ -23,9 +23,10 @@ namespace MeltaVik.Standalone.Comm
     {
         public X509Certificate2 Certificate;
         public string AppUri;
-        /// <summary>a fresh RSA object holding the certificate's private key</summary>
+        /// <summary>A fresh RSA object holding the certificate's private key.</summary>
         public RSA NewKey()
         {
+            // A copy, so a caller may dispose it without touching the certificate's own key.
             var r = RSA.Create();
             r.ImportParameters(((RSA)Certificate.PrivateKey).ExportParameters(true));
             return r;
@@ -34,21 +35,22 @@ namespace MeltaVik.Standalone.Comm
 
     public static class OpcCerts
     {
-        /// <summary>thumbprints accepted for this run (trusted, or "once")</summary>
+        /// <summary>Thumbprints accepted for this run (trusted, or "once").</summary>
         public static readonly ConcurrentDictionary<string, bool> Accepted = new ConcurrentDictionary<string, bool>();
-        /// <summary>thumbprints the user said no to in this run</summary>
+        /// <summary>Thumbprints the user said no to in this run.</summary>
         public static readonly ConcurrentDictionary<string, bool> Declined = new ConcurrentDictionary<string, bool>();
-        /// <summary>thumbprints let through without a question (Trust any, or no security)</summary>
+        /// <summary>Thumbprints let through without a question (Trust any, or no security).</summary>
         public static readonly ConcurrentDictionary<string, bool> Passed = new ConcurrentDictionary<string, bool>();
         static readonly object gate = new object();
 
         static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeltaVik", "pki");
-        /// <summary>"own", "trusted" or "rejected"</summary>
+        /// <summary>The folder of the "own", "trusted" or "rejected" certificates.</summary>
         public static string Folder(string which) { return Path.Combine(Root, which); }
 
         /// <summary>The program's certificate for appName, made with its key on first use (under pki, or the default folder).</summary>
         public static OwnCert Own(string appName, string pki = null)
         {
+            // One file per application name, with the characters a file name may not hold left out.
             string dir = pki != null ? Path.Combine(pki, "own") : Folder("own");
             string file = Path.Combine(dir, string.Concat(appName.Split(Path.GetInvalidFileNameChars())) + ".pfx");
             lock (gate)
@@ -58,6 +60,7 @@ namespace MeltaVik.Standalone.Comm
                     Directory.CreateDirectory(dir);
                     File.WriteAllBytes(file, Make(appName));
                 }
+                // Exportable, so NewKey can copy the private key out.
                 var c = new X509Certificate2(File.ReadAllBytes(file), "", X509KeyStorageFlags.Exportable);
                 return new OwnCert { Certificate = c, AppUri = AppUri(c) };
             }
@@ -67,13 +70,16 @@ namespace MeltaVik.Standalone.Comm
             string host = Dns.GetHostName();
             var rsa = new RSACryptoServiceProvider(2048);
             var b = new Mono.Security.X509.X509CertificateBuilder(3);
+            // The serial is random and kept positive (its top bit clear), as DER requires.
             byte[] serial = Guid.NewGuid().ToByteArray(); serial[0] &= 0x7F;
             b.SerialNumber = serial;
             b.IssuerName = b.SubjectName = "CN=" + appName.Replace(",", " ") + ", DC=" + host;
+            // Valid from yesterday, so a peer whose clock is a little behind still takes it.
             b.NotBefore = DateTime.UtcNow.AddDays(-1);
             b.NotAfter = DateTime.UtcNow.AddYears(5);
             b.SubjectPublicKey = rsa;
             b.Hash = "SHA256";
+            // OPC UA finds the application URI in the subject alternative name, beside the host name.
             b.Extensions.Add(new SubjectAltNameExtension(null, new[] { host }, null, new[] { "urn:" + host + ":" + appName.Replace(" ", "") }));
             var p12 = new Mono.Security.X509.PKCS12 { Password = "" };
             p12.AddCertificate(new Mono.Security.X509.X509Certificate(b.Sign(rsa)));
@@ -81,11 +87,12 @@ namespace MeltaVik.Standalone.Comm
             return p12.GetBytes();
         }
 
-        /// <summary>the application URI in the certificate's subject alternative name; "" when there is none</summary>
+        /// <summary>The application URI in the certificate's subject alternative name; "" when there is none.</summary>
         public static string AppUri(X509Certificate2 c)
         {
             try
             {
+                // 2.5.29.17 is the subject alternative name.
                 var ext = new Mono.Security.X509.X509Certificate(c.RawData).Extensions["2.5.29.17"];
                 return ext == null ? "" : new SubjectAltNameExtension(ext).UniformResourceIdentifiers.FirstOrDefault() ?? "";
             }
@@ -95,6 +102,8 @@ namespace MeltaVik.Standalone.Comm
         /// <summary>The first certificate of a DER chain (a server may send its whole chain).</summary>
         public static byte[] Leaf(byte[] chain)
         {
+            // The first DER SEQUENCE is cut out by its length: one byte, or 0x80 plus the count of
+            // the big-endian bytes that follow. Anything that is not a SEQUENCE is kept as it is.
             if (chain == null || chain.Length < 2 || chain[0] != 0x30) return chain;
             int len = chain[1], head = 2;
             if ((len & 0x80) != 0) { int n = len & 0x7F; len = 0; for (int i = 0; i < n; i++) len = (len << 8) | chain[2 + i]; head = 2 + n; }
@@ -112,6 +121,7 @@ namespace MeltaVik.Standalone.Comm
         {
             string dir = Folder(folder);
             if (!Directory.Exists(dir)) yield break;
+            // Files that are not certificates are passed over.
             foreach (string f in Directory.GetFiles(dir).OrderBy(x => x, StringComparer.Ordinal))
             {
                 X509Certificate2 c = null;
@@ -122,6 +132,7 @@ namespace MeltaVik.Standalone.Comm
 
         public static void Trust(X509Certificate2 c)
         {
+            // A certificate stands in one folder at a time, and this run's answer follows the file.
             Put("trusted", c); Drop("rejected", c);
             Declined.TryRemove(c.Thumbprint, out bool _); Accepted[c.Thumbprint] = true;
         }
@@ -138,7 +149,7 @@ namespace MeltaVik.Standalone.Comm
         static void Put(string folder, X509Certificate2 c) { Directory.CreateDirectory(Folder(folder)); File.WriteAllBytes(FileOf(folder, c.Thumbprint), c.RawData); }
         static void Drop(string folder, X509Certificate2 c) { string f = FileOf(folder, c.Thumbprint); if (File.Exists(f)) File.Delete(f); }
 
-        /// <summary>the certificate's common name, else its subject</summary>
+        /// <summary>The certificate's common name, else its subject.</summary>
         public static string Name(X509Certificate2 c)
         {
             string n = c.GetNameInfo(X509NameType.SimpleName, false);

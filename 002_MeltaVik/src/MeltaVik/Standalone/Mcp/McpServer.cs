@@ -28,6 +28,7 @@ namespace MeltaVik.Standalone.Mcp
         public McpServer(int port, Func<string> token, IMcpBackend backend, Action<string> log)
         {
             this.token = token; this.backend = backend; this.log = log;
+            // Loopback only: no other PC reaches it. A port in use throws here, to the caller.
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Task.Run(Accept);
@@ -46,6 +47,7 @@ namespace MeltaVik.Standalone.Mcp
             while (!disposed)
             {
                 TcpClient c;
+                // Dispose stops the listener, which ends the wait with an exception.
                 try { c = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch (Exception) { if (disposed) break; continue; }
                 var _ = Task.Run(() => Serve(c));
@@ -60,6 +62,8 @@ namespace MeltaVik.Standalone.Mcp
                 using (var ns = c.GetStream())
                 {
                     c.NoDelay = true;
+                    // Requests on a kept-alive connection are answered in turn; a malformed one gets 400
+                    // and ends the connection, and a fault in the handler 500.
                     var rd = new HttpWire.Reader(ns);
                     while (!disposed)
                     {
@@ -83,12 +87,16 @@ namespace MeltaVik.Standalone.Mcp
             string path = req.Path.Split('?')[0];
             if (path != "/mcp") return HttpWire.Json(404, "no " + path + " here: the MCP server is at /mcp");
             if (req.Method != "POST") return HttpWire.Json(405, "POST JSON-RPC to /mcp").Header("Allow", "POST");
+            // The token is read for each request, so a new one refuses the old at once; no token
+            // yet refuses every request.
             string now = token();
             if (string.IsNullOrEmpty(now) || !RestSecrets.Same(req.H("Authorization"), "Bearer " + now))
                 return HttpWire.Json(401, "wrong or missing token: copy the connection again from Tools > Connect an AI agent").Header("WWW-Authenticate", "Bearer");
             JToken body;
             try { body = ParseJson(System.Text.Encoding.UTF8.GetString(req.Body)); }
             catch (Exception e) { return Reply(Error(null, -32700, "not JSON: " + e.Message), null); }
+            // A batch is answered as an array in its order, a single request as one object; an
+            // initialize among them makes the session that goes back in the header.
             string session = req.H("Mcp-Session-Id"), made = null;
             JArray batch = body as JArray;
             var answers = new JArray();
@@ -101,6 +109,7 @@ namespace MeltaVik.Standalone.Mcp
                 JObject a = await Call(m, method, session).ConfigureAwait(false);
                 if (m["id"] != null) answers.Add(a);
             }
+            // Only notifications: accepted, with no body.
             if (answers.Count == 0) return new HttpWire.Response { Status = 202 };
             return Reply(batch != null ? (JToken)answers : answers[0], made);
         }
@@ -142,6 +151,7 @@ namespace MeltaVik.Standalone.Mcp
                 }
                 return new JObject { ["jsonrpc"] = "2.0", ["id"] = m["id"], ["result"] = result };
             }
+            // The backend's own errors keep their codes; anything else is logged and sent as an internal error.
             catch (McpError e) { return Error(m["id"], e.Code, e.Message); }
             catch (Exception e) { log("mcp " + method + ": " + e.Message); return Error(m["id"], -32603, e.Message); }
         }

@@ -31,7 +31,7 @@ namespace MeltaVik.Standalone.Mcp
             public bool BuiltIn;
         }
 
-        /// <summary>the user's folder; MELTAVIK_CLAUDE_HOME replaces it</summary>
+        /// <summary>The user's folder; MELTAVIK_CLAUDE_HOME replaces it.</summary>
         public static string Home
         {
             get { string h = Environment.GetEnvironmentVariable("MELTAVIK_CLAUDE_HOME"); return !string.IsNullOrEmpty(h) ? h : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); }
@@ -41,7 +41,7 @@ namespace MeltaVik.Standalone.Mcp
         public static IEnumerable<string> SectionTitles => new[] { "MeltaVik", "MeltaVik topics" };
         static string BuiltInRoot => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "skills");
 
-        /// <summary>an agent's skills folder: the user's (project null) or a project's</summary>
+        /// <summary>An agent's skills folder: the user's (project null) or a project's.</summary>
         public static string Root(string place, string project)
         {
             string top = project ?? Home;
@@ -59,6 +59,7 @@ namespace MeltaVik.Standalone.Mcp
 
         public static string[] Names()
         {
+            // The base skill comes first, the others in name order.
             return Directory.Exists(BuiltInRoot) ? Directory.GetDirectories(BuiltInRoot).Where(d => File.Exists(Path.Combine(d, "SKILL.md"))).Select(Path.GetFileName).OrderBy(n => n == Base ? "" : n, StringComparer.Ordinal).ToArray() : new string[0];
         }
         public static List<Item> BuiltIns()
@@ -76,11 +77,13 @@ namespace MeltaVik.Standalone.Mcp
             try { return JObject.Parse(File.ReadAllText(Path.Combine(dir, ".meltavik"))); } catch (Exception) { return null; }
         }
 
-        /// <summary>the copy in dir against the skill's source folder</summary>
+        /// <summary>The copy in dir against the skill's source folder.</summary>
         public static State OfFrom(string dir, string src)
         {
             string md = Path.Combine(dir, "SKILL.md");
             if (!File.Exists(md)) return State.None;
+            // No stamp, or a SKILL.md that no longer has the hash written, is the user's own; else
+            // the copy is current when it matches the source and older when it does not.
             JObject s = Stamp(dir);
             string now = Hash(md);
             if (s == null || (string)s["hash"] != now) return State.Changed;
@@ -90,7 +93,7 @@ namespace MeltaVik.Standalone.Mcp
         public static State Of(string dir) { return OfFrom(dir, Path.Combine(BuiltInRoot, Base)); }
         public static string InstalledVersion(string dir) { JObject s = Stamp(dir); return s != null ? (string)s["version"] ?? "" : ""; }
 
-        /// <summary>copies the skill in src into dir and stamps it; a changed copy is replaced only when asked (kept as SKILL.md.bak)</summary>
+        /// <summary>Copies the skill in src into dir and stamps it; a changed copy is replaced only when asked (kept as SKILL.md.bak).</summary>
         public static string InstallFrom(string dir, string src, bool replace, string version, string source, out string error)
         {
             error = "";
@@ -101,6 +104,8 @@ namespace MeltaVik.Standalone.Mcp
                 if (st == State.Current) return dir;
                 Directory.CreateDirectory(dir);
                 if (st == State.Changed) File.Copy(Path.Combine(dir, "SKILL.md"), Path.Combine(dir, "SKILL.md.bak"), true);
+                // Every file of the skill, its subfolders kept; the stamp records the hash of the
+                // SKILL.md now in place.
                 foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
                 {
                     string to = Path.Combine(dir, f.Substring(src.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
@@ -116,9 +121,10 @@ namespace MeltaVik.Standalone.Mcp
         {
             return InstallFrom(dir, Path.Combine(BuiltInRoot, Base), replace, Version, "MeltaVik", out error);
         }
-        /// <summary>every built-in skill into one root</summary>
+        /// <summary>Every built-in skill into one root.</summary>
         public static string InstallAll(string root, bool replace, out string error)
         {
+            // A skill that fails does not stop the others; the errors are joined into one text.
             var errors = new List<string>();
             int done = 0;
             List<Item> all = BuiltIns();
@@ -133,11 +139,12 @@ namespace MeltaVik.Standalone.Mcp
         }
 
         static string KnownFile => Path.Combine(MainForm.Folder, "skill-roots.txt");
-        /// <summary>remembers a folder skills were installed into, for UpdateInstalled</summary>
+        /// <summary>Remembers a folder skills were installed into, for UpdateInstalled.</summary>
         public static void MarkKnown(string root)
         {
             try
             {
+                // One folder a line, each once; a failed write only loses the reminder.
                 var known = File.Exists(KnownFile) ? File.ReadAllLines(KnownFile).ToList() : new List<string>();
                 if (known.Contains(root)) return;
                 known.Add(root);
@@ -146,9 +153,11 @@ namespace MeltaVik.Standalone.Mcp
             }
             catch (Exception) { }
         }
-        /// <summary>brings the built-in skills installed earlier (by an older MeltaVik) up to this version</summary>
+        /// <summary>Brings the built-in skills installed earlier (by an older MeltaVik) up to this version.</summary>
         public static string UpdateInstalled(string project)
         {
+            // The folders installed into before, and every agent's own folders; only an older copy
+            // is replaced, so the user's changes and other sources' skills stay.
             var roots = File.Exists(KnownFile) ? File.ReadAllLines(KnownFile).ToList() : new List<string>();
             foreach (string place in new[] { "claude", "agents", "copilot" }) { roots.Add(Root(place, null)); if (project != null) roots.Add(Root(place, project)); }
             int n = 0;
@@ -162,9 +171,10 @@ namespace MeltaVik.Standalone.Mcp
             return n == 0 ? "" : n + " skill" + (n == 1 ? "" : "s") + " brought up to " + Version;
         }
 
-        /// <summary>takes out a copy MeltaVik installed and nobody changed; "" and why when it stays</summary>
+        /// <summary>Takes out a copy MeltaVik installed and nobody changed; "" and why when it stays.</summary>
         public static string Remove(string dir, bool force, out string why)
         {
+            // Nothing there is nothing to do; a copy without a stamp or changed since stays unless forced.
             why = "";
             if (!File.Exists(Path.Combine(dir, "SKILL.md"))) return "";
             if (Stamp(dir) == null && !force) { why = dir + " was not installed by MeltaVik"; return ""; }
@@ -186,7 +196,7 @@ namespace MeltaVik.Standalone.Mcp
         public string Spec { get; set; }
         public bool On { get; set; } = true;
         public bool IsRepo => SkillSources.IsRepo(Spec);
-        /// <summary>the repository without its scheme and .git, or the folder</summary>
+        /// <summary>The repository without its scheme and .git, or the folder.</summary>
         public string Label => IsRepo ? Regex.Replace(Regex.Replace(Spec.Trim(), "^(https?://|git@)", ""), "(\\.git)?/*$", "").Replace(':', '/') : Spec;
         public string Dir => IsRepo ? Path.Combine(SkillSources.CacheRoot, Regex.Replace(Label, "[^A-Za-z0-9._-]+", "_")) : Spec;
         public string Version { get; set; } = "";
@@ -203,7 +213,7 @@ namespace MeltaVik.Standalone.Mcp
             return s.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || s.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                 || s.StartsWith("git@") || Regex.IsMatch(s, "^github\\.com/[^/]+/[^/]+", RegexOptions.IgnoreCase);
         }
-        /// <summary>the sources kept in the settings (a JSON list of {spec, on}); each one scanned</summary>
+        /// <summary>The sources kept in the settings (a JSON list of {spec, on}); each one scanned.</summary>
         public static List<SkillSource> Load(string saved)
         {
             var list = new List<SkillSource>();
@@ -211,6 +221,7 @@ namespace MeltaVik.Standalone.Mcp
             {
                 foreach (JObject o in JArray.Parse(string.IsNullOrEmpty(saved) ? "[]" : saved).OfType<JObject>())
                 {
+                    // An entry without a spec is passed over; text that is not a list gives no sources.
                     var s = new SkillSource { Spec = (string)o["spec"] ?? "", On = (bool?)o["on"] ?? true, Version = (string)o["version"] ?? "" };
                     if (s.Spec.Length == 0) continue;
                     Scan(s);
@@ -225,7 +236,7 @@ namespace MeltaVik.Standalone.Mcp
             return new JArray(list.Select(s => new JObject { ["spec"] = s.Spec, ["on"] = s.On, ["version"] = s.Version })).ToString(Formatting.None);
         }
 
-        /// <summary>reads the source's skills/&lt;name&gt;/SKILL.md</summary>
+        /// <summary>Reads the source's skills/&lt;name&gt;/SKILL.md.</summary>
         public static void Scan(SkillSource src)
         {
             string skills = Path.Combine(src.Dir, "skills");
@@ -235,6 +246,7 @@ namespace MeltaVik.Standalone.Mcp
                 src.State = !Directory.Exists(src.Dir) ? (src.IsRepo ? "not fetched yet" : "the folder is not there") : "no skills folder in it";
                 return;
             }
+            // A folder source's version is the date of its newest SKILL.md; a repository's is its commit.
             var found = Directory.GetDirectories(skills).Where(d => File.Exists(Path.Combine(d, "SKILL.md"))).OrderBy(d => d, StringComparer.OrdinalIgnoreCase).ToList();
             if (!src.IsRepo) src.Version = found.Count == 0 ? "" : found.Max(d => File.GetLastWriteTime(Path.Combine(d, "SKILL.md"))).ToString("yyyy-MM-dd");
             src.Skills = found.Select(d => new SkillInstaller.Item { Key = src.Label + ":" + Path.GetFileName(d), Name = Path.GetFileName(d), Source = src.Label,
@@ -242,11 +254,13 @@ namespace MeltaVik.Standalone.Mcp
             src.State = found.Count + " skill" + (found.Count == 1 ? "" : "s");
         }
 
-        /// <summary>clones or pulls a repository into its cache folder with git, then scans; a folder is only scanned</summary>
+        /// <summary>Clones or pulls a repository into its cache folder with git, then scans; a folder is only scanned.</summary>
         public static async Task Fetch(SkillSource src)
         {
             if (src.IsRepo)
             {
+                // A short github.com/owner/repo spec is cloned over https; a clone that exists is
+                // pulled, fast-forward only, and the first clone is shallow.
                 string url = Regex.IsMatch(src.Spec, "^github\\.com/", RegexOptions.IgnoreCase) ? "https://" + src.Label + ".git" : src.Spec.Trim();
                 bool there = Directory.Exists(Path.Combine(src.Dir, ".git"));
                 Directory.CreateDirectory(SkillSources.CacheRoot);
@@ -258,7 +272,7 @@ namespace MeltaVik.Standalone.Mcp
             Scan(src);
         }
 
-        /// <summary>deletes a folder, git's read-only objects included</summary>
+        /// <summary>Deletes a folder, git's read-only objects included.</summary>
         public static void DeleteTree(string dir)
         {
             foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);

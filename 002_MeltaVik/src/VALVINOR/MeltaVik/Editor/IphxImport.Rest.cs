@@ -24,7 +24,7 @@ namespace VALVINOR.MeltaVik.Editor
             readonly List<JObj> materials = new List<JObj>();
             readonly Dictionary<string, int> materialOf = new Dictionary<string, int>();
 
-            /// <summary>one material per colour: the same RGBA gives the same index</summary>
+            /// <summary>One material per colour: the same RGBA gives the same index.</summary>
             public int Material(double[] rgba)
             {
                 string key = string.Join(",", rgba.Select(G6));
@@ -36,7 +36,7 @@ namespace VALVINOR.MeltaVik.Editor
                 return materialOf[key] = materials.Count - 1;
             }
 
-            /// <summary>a SCALAR index accessor: 32-bit when wide, else 16-bit</summary>
+            /// <summary>A SCALAR index accessor: 32-bit when wide, else 16-bit.</summary>
             public int Indices(List<int> idx, bool wide)
             {
                 var bytes = new byte[idx.Count * (wide ? 4 : 2)];
@@ -47,7 +47,7 @@ namespace VALVINOR.MeltaVik.Editor
                 return Acc.Count - 1;
             }
 
-            /// <summary>the GLB: header, the JSON chunk (padded with spaces) and the BIN chunk (padded with zeros)</summary>
+            /// <summary>The GLB: header, the JSON chunk (padded with spaces) and the BIN chunk (padded with zeros).</summary>
             public void Write(string path, List<JObj> nodes, List<int> roots, JObj sceneExtras, SortedSet<string> extensionsUsed)
             {
                 Pad();
@@ -123,7 +123,7 @@ namespace VALVINOR.MeltaVik.Editor
                 Build();
             }
 
-            /// <summary>the item a path names from an item, and in prop the property after "?"; null when none</summary>
+            /// <summary>The item a path names from an item, and in prop the property after "?"; null when none.</summary>
             Rec Target(Rec from, string path, out string prop)
             {
                 path = path ?? "";
@@ -152,14 +152,14 @@ namespace VALVINOR.MeltaVik.Editor
             Pin PinOf(Rec r, string name) { Pin p; return r != null && name != null && r.Pins.TryGetValue(name, out p) ? p : null; }
             Pin NewPin(Rec r, string name) { return r.Pins[name] = new Pin(); }
             Comp NewComp(string type, string baseName) { var c = new Comp { Type = type, Name = Name(baseName) }; Comps.Add(c); return c; }
-            /// <summary>an identifier not handed out before: base, base_2, base_3, …</summary>
+            /// <summary>An identifier not handed out before: base, base_2, base_3, ….</summary>
             string Name(string baseName)
             {
                 string b = Ident(baseName ?? ""), n = b;
                 for (int i = 2; !names.Add(n); i++) n = b + "_" + i;
                 return n;
             }
-            /// <summary>the item moves with something other than its own axis: an ancestor has an axis, is chained or is driven</summary>
+            /// <summary>The item moves with something other than its own axis: an ancestor has an axis, is chained or is driven.</summary>
             bool Moved(Rec r)
             {
                 for (Rec p = r.Parent; p != null; p = p.Parent)
@@ -170,7 +170,7 @@ namespace VALVINOR.MeltaVik.Editor
                 return false;
             }
 
-            /// <summary>the model as the player reads it: its bodies, components, rails, points, edits and PLC signals</summary>
+            /// <summary>The model as the player reads it: its bodies, components, rails, points, edits and PLC signals.</summary>
             public string Sim3d(string title, string glbFileName, string up, string plc, string guideXml)
             {
                 var o = new List<string>();

@@ -24,7 +24,7 @@ namespace VALVINOR.MeltaVik.Editor
             public bool Tutor, Present, Worker;
         }
 
-        /// <summary>a file name: the extension kept, folders and characters a name may not hold dropped, never empty</summary>
+        /// <summary>A file name: the extension kept, folders and characters a name may not hold dropped, never empty.</summary>
         public static string SafeName(string name)
         {
             string n = (name ?? "").Replace('\\', '/').Split('/').Last();
