@@ -40,6 +40,8 @@ namespace MeltaVik.Standalone {
         public bool McpOn => (bool?)Settings["mcpEnabled"] == true;
         public int McpPortNow => Math.Max(1024, Math.Min(65535, (int?)Settings["mcpPort"] ?? 8765));
         public string McpTokenNow => (string)Settings["mcpToken"];
+        /// <summary>Where the server listens, as agents are given it.</summary>
+        internal string McpUrl => "http://127.0.0.1:" + McpPortNow + "/mcp";
         public void McpSetEnabled(bool on) {
             Store("mcpEnabled", on);
             if (on && string.IsNullOrEmpty(McpTokenNow)) McpNewToken();
@@ -56,7 +58,7 @@ namespace MeltaVik.Standalone {
             if (mcp != null) { mcp.Dispose(); mcp = null; McpLog("server stopped"); }
             mcpError = "";
             if (!McpOn) return;
-            try { mcp = new McpServer(McpPortNow, () => McpTokenNow, this, McpLog); McpLog("server at http://127.0.0.1:" + McpPortNow + "/mcp"); }
+            try { mcp = new McpServer(McpPortNow, () => McpTokenNow, this, McpLog); McpLog("server at " + McpUrl); }
             catch (Exception x) { mcpError = x.Message; McpLog("server not started: " + x.Message); }
         }
         public string McpAgent {
@@ -67,8 +69,8 @@ namespace MeltaVik.Standalone {
         public string McpSkillSources { get { return (string)Settings["mcpSkillSources"] ?? "[]"; } set { Store("mcpSkillSources", value); } }
         public void McpLog(string line) { Log("mcp: " + line); }
         public void McpHelp() {
-            McpDialog.ShowText(this, "MeltaVik - AI agents", "Connect an AI agent\n\n1. Tick Run the MCP server. MeltaVik then serves its tools at http://127.0.0.1:" + McpPortNow
-                + "/mcp to programs on this PC that give the token.\n2. Choose the agent and Add to it (or copy the text into its configuration).\n3. On the Skills page, install the skills the agent should read.\n4. Start a new session of the agent in your project's folder.\n\n"
+            McpDialog.ShowText(this, "MeltaVik - AI agents", "Connect an AI agent\n\n1. Tick Run the MCP server. MeltaVik then serves its tools at " + McpUrl
+                + " to programs on this PC that give the token.\n2. Choose the agent and Add to it (or copy the text into its configuration).\n3. On the Skills page, install the skills the agent should read.\n4. Start a new session of the agent in your project's folder.\n\n"
                 + "An agent that starts programs itself (Claude Desktop) runs MeltaVik.exe --mcp-stdio, which passes its requests on to the running editor.");
         }
         public string McpProjectNotes() {
@@ -77,7 +79,7 @@ namespace MeltaVik.Standalone {
         }
         public string McpStatus(out bool running) {
             running = mcp != null && mcp.Running;
-            return running ? "Running: http://127.0.0.1:" + McpPortNow + "/mcp" : McpOn ? "Not running: " + (mcpError.Length > 0 ? mcpError : "starting") : "Off: no agent can connect";
+            return running ? "Running: " + McpUrl : McpOn ? "Not running: " + (mcpError.Length > 0 ? mcpError : "starting") : "Off: no agent can connect";
         }
         /// <summary>The built-in skills the model in front needs, as the page says; null with no model.</summary>
         public async Task<List<string>> McpModelSkills() {

@@ -153,7 +153,7 @@ namespace MeltaVik.Standalone {
             Func<int, double> num = i => w.Length > i ? double.Parse(w[i], CultureInfo.InvariantCulture) : 0;
             switch (verb) {
                 case "skills": return await McpDialog.SourceStep(this, rest);
-                case "agent": return McpDialog.AgentStep(op, word(2), "http://127.0.0.1:" + McpPortNow + "/mcp", McpTokenNow);
+                case "agent": return McpDialog.AgentStep(op, word(2), McpUrl, McpTokenNow);
                 case "skill": return McpDialog.TestStep(op, word(2) ?? "user", word(3) ?? "no");
                 case "picture":
                     McpDialog.Picture(this, rest);
