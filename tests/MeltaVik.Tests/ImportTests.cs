@@ -112,24 +112,24 @@ namespace MeltaVik.Tests {
             }
         }
 
-        static ToolStripMenuItem FileItem(MainForm f, string text) => f.fileMenu.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
+        static ToolStripMenuItem MenuItem(ToolStripMenuItem menu, string text) => menu.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
 
         [Fact]
         public void TheParasolidMenuFollowsTheReaderAndKeepsTheDetailLevel() {
             string reader = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ParasolidImport.Library);
             bool hidden = false, shown = false;
             string again = null;
-            Editor.Run(f => hidden = !FileItem(f, "Import &Parasolid").Available && !FileItem(f, "Parasolid &detail").Available);
+            Editor.Run(f => hidden = !MenuItem(f.fileMenu, "Import &Parasolid").Available && !MenuItem(f.toolsMenu, "Parasolid &detail").Available);
             File.Copy(Path.Combine(PlayerTests.Bin, ParasolidImport.Library), reader, true);
             try {
                 Editor.Run(f => {
-                    shown = FileItem(f, "Import &Parasolid").Available;
-                    FileItem(f, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "coarse").PerformClick();
+                    shown = MenuItem(f.fileMenu, "Import &Parasolid").Available && !f.fileMenu.DropDownItems.Cast<ToolStripItem>().Any(i => i.Text.Contains("detail"));
+                    MenuItem(f.toolsMenu, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "coarse").PerformClick();
                 });
                 ParasolidImport.Setting = "auto";
                 Editor.Run(f => {
                     again = ParasolidImport.Setting;
-                    FileItem(f, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "auto").PerformClick();
+                    MenuItem(f.toolsMenu, "Parasolid &detail").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "auto").PerformClick();
                 });
             } finally { File.Delete(reader); }
             Assert.True(hidden);

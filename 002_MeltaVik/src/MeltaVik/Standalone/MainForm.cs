@@ -41,9 +41,9 @@ namespace MeltaVik.Standalone {
             var detail = new ToolStripMenuItem("Parasolid &detail") { Available = ParasolidImport.Available };
             foreach (string d in ParasolidImport.Details) detail.DropDownItems.Add(d, null, (s, e) => { ParasolidImport.Setting = d; Store("parasolidDetail", d); });
             detail.DropDownOpening += (s, e) => { foreach (ToolStripMenuItem i in detail.DropDownItems) i.Checked = i.Text == ParasolidImport.Setting; };
-            fileMenu.DropDownItems.Add(detail);
             toolsMenu.DropDownItems.Add("Test &PLC…", null, (s, e) => TestPlcForm.Open(this));
             toolsMenu.DropDownItems.Add("Connect an &AI agent…", null, (s, e) => Mcp.McpDialog.Open(this));
+            toolsMenu.DropDownItems.Add(detail);
             helpMenu.DropDownItems.Add("&Licence…", null, (s, e) => { using (Form f = Licence.Dialog(false, ShowTitle)) f.ShowDialog(this); });
             menu.Items.AddRange(new ToolStripItem[] { fileMenu, toolsMenu, helpMenu });
             MainMenuStrip = menu;
