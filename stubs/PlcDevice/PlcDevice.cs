@@ -123,12 +123,6 @@ namespace PlcDevice
                 default: return (double)BitConverter.ToSingle(b, 0);
             }
         }
-        static byte[] Exactly(Stream s, int n)
-        {
-            var b = new byte[n]; int got = 0;
-            while (got < n) { int r = s.Read(b, got, n - got); if (r <= 0) return null; got += r; }
-            return b;
-        }
         static byte[] U32(params uint[] v) => v.SelectMany(BitConverter.GetBytes).ToArray();
 
         static void ServeAds(TcpClient c)
@@ -137,11 +131,11 @@ namespace PlcDevice
             byte[] netId = { 127, 0, 0, 1, 1, 1 };
             while (true)
             {
-                byte[] head = Exactly(s, 6);
+                byte[] head = WebSocketFrames.Exactly(s, 6);
                 if (head == null) return;
                 ushort tcpCmd = BitConverter.ToUInt16(head, 0);
                 int len = (int)BitConverter.ToUInt32(head, 2);
-                byte[] body = Exactly(s, len);
+                byte[] body = WebSocketFrames.Exactly(s, len);
                 if (body == null) return;
                 if (tcpCmd == 0x1000)
                 {

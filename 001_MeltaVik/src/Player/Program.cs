@@ -9,7 +9,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using MeltaVik.Standalone.Comm;
 using Microsoft.Web.WebView2.WinForms;
@@ -80,8 +79,8 @@ internal sealed class PlayerWindow : Form
 		// Posts come from any thread, the hub's lock held: BeginInvoke, never a waiting Invoke.
 		Comm = new PlayerComm(info, s => { if (IsHandleCreated) BeginInvoke((Action)(() => { if (Web.CoreWebView2 != null) Web.CoreWebView2.PostWebMessageAsString(s); })); });
 		Comm.Out = Log.Write;   // what the links say goes to player.log too
-		Comm.Hub.AskTrust = q => OnUi(() => OpcUaDialogs.AskTrust(this, q));
-		Comm.Hub.AskLogin = q => OnUi(() => OpcUaDialogs.AskLogin(this, q));
+		Comm.Hub.AskTrust = q => OpcUaDialogs.OnUi(this, () => OpcUaDialogs.AskTrust(this, q));
+		Comm.Hub.AskLogin = q => OpcUaDialogs.OnUi(this, () => OpcUaDialogs.AskLogin(this, q));
 		ToolStrip bar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
 		ToolStripButton links = new ToolStripButton("⇄ Connections") { ToolTipText = "The model's links to other systems", Enabled = info.Comm.Count > 0 };
 		links.Click += (s, e) => { using (ConnectionsForm f = new ConnectionsForm(Comm, info.Title)) f.ShowDialog(this); };
@@ -109,14 +108,6 @@ internal sealed class PlayerWindow : Form
 			Comm.Allow(yes, yes);
 		};
 		FormClosed += (s, e) => Comm.Dispose();
-	}
-
-	/// <summary>Runs a dialog on the window's thread for a hub question.</summary>
-	Task<T> OnUi<T>(Func<T> ask)
-	{
-		TaskCompletionSource<T> t = new TaskCompletionSource<T>();
-		BeginInvoke((Action)(() => { try { t.SetResult(ask()); } catch (Exception x) { t.SetException(x); } }));
-		return t.Task;
 	}
 }
 }

@@ -40,10 +40,10 @@ namespace MeltaVik.Standalone {
             Controls.Add(Web);
             Web.BringToFront();
             Hub = new CommHub(s => Tell("comm", s)) { Log = s => Log("comm: " + s), Title = () => ModelTitle.Length > 0 ? ModelTitle : "the model in the editor" };
-            Hub.AskNet = what => OnUi(() => MessageBox.Show(this, "The model's REST blocks use the network:\n\n" + what + "\n\nAllow it? Allow it only for a model you trust.",
+            Hub.AskNet = what => OpcUaDialogs.OnUi(this, () => MessageBox.Show(this, "The model's REST blocks use the network:\n\n" + what + "\n\nAllow it? Allow it only for a model you trust.",
                 "MeltaVik - network", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
-            Hub.AskTrust = q => OnUi(() => OpcUaDialogs.AskTrust(this, q));
-            Hub.AskLogin = q => OnUi(() => OpcUaDialogs.AskLogin(this, q));
+            Hub.AskTrust = q => OpcUaDialogs.OnUi(this, () => OpcUaDialogs.AskTrust(this, q));
+            Hub.AskLogin = q => OpcUaDialogs.OnUi(this, () => OpcUaDialogs.AskLogin(this, q));
             FormClosed += (s, e) => { Hub.Dispose(); save.Dispose(); video.Dispose(); };
             Load += async (s, e) => {
                 await Web.EnsureCoreWebView2Async();
@@ -61,12 +61,6 @@ namespace MeltaVik.Standalone {
         internal void Tell(string kind, string detail) { Post(kind + "\t\t" + detail); }
         void Post(string text) {
             try { if (IsHandleCreated) BeginInvoke((Action)(() => { if (Web.CoreWebView2 != null) Web.CoreWebView2.PostWebMessageAsString(text); })); } catch (Exception) { }
-        }
-        /// <summary>Runs a dialog on the window's thread for a worker's question.</summary>
-        Task<T> OnUi<T>(Func<T> ask) {
-            var t = new TaskCompletionSource<T>();
-            BeginInvoke((Action)(() => { try { t.SetResult(ask()); } catch (Exception x) { t.SetException(x); } }));
-            return t.Task;
         }
 
         async void OnPage(string message) {

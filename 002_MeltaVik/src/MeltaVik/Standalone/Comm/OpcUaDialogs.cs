@@ -22,6 +22,14 @@ namespace MeltaVik.Standalone.Comm
     // certificate, log in to it, and the certificates kept on this PC.
     internal static class OpcUaDialogs
     {
+        /// <summary>Runs a dialog on the owner's thread for a worker's question (the hub's AskTrust, AskLogin).</summary>
+        public static Task<T> OnUi<T>(Control owner, Func<T> ask)
+        {
+            TaskCompletionSource<T> t = new TaskCompletionSource<T>();
+            owner.BeginInvoke((Action)(() => { try { t.SetResult(ask()); } catch (Exception x) { t.SetException(x); } }));
+            return t.Task;
+        }
+
         /// <summary>
         /// Shared frame for every dialog: a fixed border with no minimize or maximize button,
         /// centred on the owner, and AutoSize with GrowAndShrink so the form takes the size of

@@ -106,12 +106,7 @@ namespace MeltaVik.Standalone.Mcp
                 if (st == State.Changed) File.Copy(Path.Combine(dir, "SKILL.md"), Path.Combine(dir, "SKILL.md.bak"), true);
                 // Every file of the skill, its subfolders kept; the stamp records the hash of the
                 // SKILL.md now in place.
-                foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-                {
-                    string to = Path.Combine(dir, f.Substring(src.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
-                    Directory.CreateDirectory(Path.GetDirectoryName(to));
-                    File.Copy(f, to, true);
-                }
+                VALVINOR.MeltaVik.Editor.ViewerExport.CopyFolder(src, dir);
                 File.WriteAllText(Path.Combine(dir, ".meltavik"), new JObject { ["version"] = version ?? "", ["source"] = source ?? "", ["hash"] = Hash(Path.Combine(dir, "SKILL.md")) }.ToString());
                 return dir;
             }

@@ -49,16 +49,21 @@ namespace VALVINOR.MeltaVik.Editor
         // The endings of the files a model names (its geometry, pictures, films, sounds, pages).
         static readonly string[] Files = { ".glb", ".gltf", ".bin", ".png", ".jpg", ".jpeg", ".gif", ".svg", ".webp", ".mp4", ".webm", ".mp3", ".wav", ".ogg", ".html", ".pdf", ".json" };
 
+        /// <summary>Every file under from into the same place under to, subfolders made, files there replaced.</summary>
+        public static void CopyFolder(string from, string to)
+        {
+            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string at = Path.Combine(to, f.Substring(from.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(at));
+                File.Copy(f, at, true);
+            }
+        }
+
         public static void Export(string webRoot, string siteDir, Request r, Func<string, string> resolve, List<string> notes)
         {
             Directory.CreateDirectory(siteDir);
-            if (Directory.Exists(webRoot))
-                foreach (string f in Directory.GetFiles(webRoot, "*", SearchOption.AllDirectories))
-                {
-                    string to = Path.Combine(siteDir, f.Substring(webRoot.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
-                    Directory.CreateDirectory(Path.GetDirectoryName(to));
-                    File.Copy(f, to, true);
-                }
+            if (Directory.Exists(webRoot)) CopyFolder(webRoot, siteDir);
             else notes.Add("the viewer's files were not found (" + webRoot + ")");
             string model = r.Name + ".sim3d";
             File.WriteAllText(Path.Combine(siteDir, model), r.Text, new UTF8Encoding(false));
