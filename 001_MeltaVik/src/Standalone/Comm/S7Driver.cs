@@ -145,16 +145,16 @@ namespace MeltaVik.Standalone.Comm
             foreach (var kv in values)
             {
                 var it = Copy(Item(kv.Key));
-                // Every write uses a count of 1, strings included, overriding the 254 set when the
+                // Every write uses a count of 1, except strings, which keep the 254 set when the
                 // item was parsed.
-                it.Count = 1;
+                if (it.VarType != VarType.S7String) it.Count = 1;
                 double d = Num(kv.Value);
                 switch (it.VarType)
                 {
                     case VarType.Bit: it.Value = Bool(kv.Value); break;
                     // Numbers are rounded and clamped into the target range: 300 written to a Byte
                     // becomes 255, -5 to a Word becomes 0, and Math.Round sends 2.5 to 2.
-                    case VarType.Byte: it.Value = (byte)Math.Max(0, Math.Min(255, Math.Round(d))); break;
+                    case VarType.Byte: it.Value = kv.Key.Type == "SINT" ? (byte)(sbyte)Math.Max(sbyte.MinValue, Math.Min(sbyte.MaxValue, Math.Round(d))) : (byte)Math.Max(0, Math.Min(255, Math.Round(d))); break;
                     case VarType.Int: it.Value = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(d))); break;
                     case VarType.Word: it.Value = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(d))); break;
                     case VarType.DInt: it.Value = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(d))); break;
