@@ -711,6 +711,27 @@ namespace MeltaVik.Standalone.Comm
                         // signal, while any other exception ends the loop and the call.
                         uint h = await Handle(s.Address.Trim(), ct);
                         int n = Len(s);
+                        if (s.Type == "STRING" && !sizes.ContainsKey(s.Address.Trim()))
+                        {
+                            try
+                            {
+                                // symbol info by name: the symbol's size is its third four-byte field
+                                var info = await ReadWrite(0xF007, 0, 12, Encoding.ASCII.GetBytes(s.Address.Trim() + "\0"), ct);
+                                if (info.Length >= 12)
+                                {
+                                    sizes[s.Address.Trim()] = BitConverter.ToUInt32(info, 8);
+                                }
+                            }
+                            catch (AdsError)
+                            {
+                                // no size known: the text is read at its usual length
+                            }
+                        }
+                        // a text is asked for by its symbol's size when that is shorter than the 81 bytes a text is read with
+                        if (s.Type == "STRING" && sizes.TryGetValue(s.Address.Trim(), out uint size) && size > 0 && size < 81)
+                        {
+                            n = (int)size;
+                        }
                         var d = await Read(0xF005, h, (uint)n, ct);      // by value handle - offset is the handle, not an address
                         // a read shorter than the type is a wrong size, not a value
                         if (d.Length < (s.Type == "STRING" ? 1 : n))
