@@ -175,6 +175,17 @@ namespace MeltaVik.Tests {
                     Assert.Equal("INV-" + id, (string)JObject.Parse((string)rr["body"])["invoice"]);
                 }
                 erp.Stop();
+                // REST blocks the model dropped while the network question was open stay closed when it is answered
+                var answer = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                using (var hub = new CommHub(s => { }) { AskNet = what => answer.Task })
+                using (var m = new ModelLink(hub.LinkUrl)) {
+                    m.Send(ModelLink.Config(null, new JArray(new JObject { ["name"] = "Late", ["protocol"] = "rest-server", ["address"] = "127.0.0.1:" + Net.FreePort() })));
+                    m.Send(ModelLink.Config(null, new JArray(new JObject { ["name"] = "L", ["protocol"] = "lidar", ["address"] = "127.0.0.1:" + Net.FreePort() })));
+                    m.Op("sstate", "L", o => (string)o["state"] == "listening");
+                    answer.SetResult(true);
+                    Thread.Sleep(500);
+                    Assert.DoesNotContain(m.All, o => (string)o["b"] == "Late");
+                }
                 Environment.SetEnvironmentVariable("MELTAVIK_DOCS", null);
             }
         }

@@ -425,6 +425,7 @@ namespace MeltaVik.Standalone.Comm
                 });
                 return;
             }
+            restWaiting = null;
             ApplyRest(list);
         }
 
