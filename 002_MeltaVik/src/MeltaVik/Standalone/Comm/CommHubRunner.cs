@@ -237,7 +237,7 @@ public sealed partial class CommHub
                         problems = null; Problems(drv);
                         if (drv.RawFrames)
                         {
-                            // RawLoop returns only on cancellation. continue still runs finally,
+                            // RawLoop returns on cancellation or relink. continue still runs finally,
                             // which disposes the driver, and skips the retry wait.
                             await RawLoop(drv, ct);
                             continue;
@@ -344,7 +344,7 @@ public sealed partial class CommHub
                 // deadline.
                 double last = Now, next = last + Cfg.Cycle;
                 Stats(true);
-                while (!ct.IsCancellationRequested)
+                while (!ct.IsCancellationRequested && !relink)
                 {
                     double cyc = Cfg.Cycle;   // re-read each pass — the model may re-tune it
                     double now = Now;
