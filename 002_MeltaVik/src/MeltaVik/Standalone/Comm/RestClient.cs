@@ -499,11 +499,11 @@ namespace MeltaVik.Standalone.Comm
             var x = System.Text.Encoding.UTF8.GetBytes(a ?? "");
             var y = System.Text.Encoding.UTF8.GetBytes(b ?? "");
             // Different lengths already make r nonzero. The loop always runs over all of x,
-            // wherever a difference lies, and i % Math.Max(1, y.Length) keeps the index inside y
-            // even when y is shorter or empty. "ab" against "ab" gives 0; "ab" against "abc" gives
+            // wherever a difference lies, and i % y.Length keeps the index inside y when y is
+            // shorter; an empty y is read as zeros. "ab" against "ab" gives 0; "ab" against "abc" gives
             // 2 ^ 3 = 1.
             int r = x.Length ^ y.Length;
-            for (int i = 0; i < x.Length; i++) r |= x[i] ^ y[i % Math.Max(1, y.Length)];
+            for (int i = 0; i < x.Length; i++) r |= x[i] ^ (y.Length > 0 ? y[i % y.Length] : 0);
             return r == 0;
         }
     }
