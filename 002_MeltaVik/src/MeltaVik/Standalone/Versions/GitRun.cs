@@ -107,6 +107,7 @@ namespace MeltaVik.Standalone.Versions {
       // compete with other git processes for the index.
       if (NoLocks) psi.EnvironmentVariables["GIT_OPTIONAL_LOCKS"]="0";
 
+      stopped=false;
       var done=new TaskCompletionSource<GitResult>();
       var o=new StringBuilder(); var e=new StringBuilder();
       try {
@@ -138,7 +139,8 @@ namespace MeltaVik.Standalone.Versions {
         outText=p.StandardOutput.ReadToEndAsync();
         errText=p.StandardError.ReadToEndAsync();
       }
-      try { if (stdin != null) p.StandardInput.Write(stdin);
+      // stdin goes as UTF-8 bytes, as StandardInput writes in the console's code page
+      try { if (stdin != null) { byte[] b=new UTF8Encoding(false).GetBytes(stdin); p.StandardInput.BaseStream.Write(b, 0, b.Length); }
             p.StandardInput.Close(); } catch (Exception) {}   // ALWAYS close: git must not wait on a redirected stdin
 
       Task.Run(async () => {
