@@ -71,6 +71,7 @@ namespace VALVINOR.MeltaVik.Editor
                 var locl = new List<string>();
                 var local = new List<string>();
                 var dropped = new HashSet<string>();
+                var claims = new List<string>();
                 foreach (var d in sc.Decls)
                 {
                     string name2 = d.Key;
@@ -127,7 +128,7 @@ namespace VALVINOR.MeltaVik.Editor
                                             // with a newline. A later script that writes the same
                                             // cell gets a note, and its write is left out while
                                             // its body still assigns the local.
-                                            if (Regex.IsMatch(body, @"\b" + rn + @"\s*:=")) { var rd = pin.PoseW[k]; string tk = rd.C.Name + "\n" + rd.Pin; string own; if (!writers.TryGetValue(tk, out own)) writers[tk] = own = name; if (own != name) Notes.Add("script " + name + ": " + rd.C.Name + "." + rd.Pin + " is written by the script of " + own + " already - this write is left out"); else outs.Add(rd.C.Name + "." + rd.Pin + " := " + ReplaceFirst(rd.Conv, "a", rn) + ";"); }
+                                            if (Regex.IsMatch(body, @"\b" + rn + @"\s*:=")) { var rd = pin.PoseW[k]; string tk = rd.C.Name + "\n" + rd.Pin; string own; if (!writers.TryGetValue(tk, out own)) { own = name; claims.Add(tk); } if (own != name) Notes.Add("script " + name + ": " + rd.C.Name + "." + rd.Pin + " is written by the script of " + own + " already - this write is left out"); else outs.Add(rd.C.Name + "." + rd.Pin + " := " + ReplaceFirst(rd.Conv, "a", rn) + ";"); }
                                         }
                                     }
                                 }
@@ -190,8 +191,8 @@ namespace VALVINOR.MeltaVik.Editor
                             {
                                 if (!pin.CanWrite) { Notes.Add("script " + name + ": " + fac.Leaf + "?" + prop + " cannot be written"); return; }
                                 // Direct is called only for the write the script owns. The claim
-                                // in writers is kept even if a later declaration stops the script.
-                                string k = pin.WriteC.Name + "\n" + pin.WriteK; string own; if (!writers.TryGetValue(k, out own)) writers[k] = own = name; if (own != name) Notes.Add("script " + name + ": " + pin.WriteC.Name + "." + pin.WriteK + " is written by the script of " + own + " already - this write is left out"); else { outs.Add(pin.WriteC.Name + "." + pin.WriteK + " := " + (pin.WConv != null ? ReplaceFirst(pin.WConv, "a", name2) : name2) + ";"); Direct(pin.WriteC, pin.WriteK); }
+                                // goes into writers only when the component is emitted.
+                                string k = pin.WriteC.Name + "\n" + pin.WriteK; string own; if (!writers.TryGetValue(k, out own)) { own = name; claims.Add(k); } if (own != name) Notes.Add("script " + name + ": " + pin.WriteC.Name + "." + pin.WriteK + " is written by the script of " + own + " already - this write is left out"); else { outs.Add(pin.WriteC.Name + "." + pin.WriteK + " := " + (pin.WConv != null ? ReplaceFirst(pin.WConv, "a", name2) : name2) + ";"); Direct(pin.WriteC, pin.WriteK); }
                                 // A write cell with no Drive property counts as position.
                                 var dv = pin.WriteC.Props.Get("Drive") as string ?? "position";
                                 // For a Set pin whose cell is driven by position or forward/back
@@ -358,6 +359,7 @@ namespace VALVINOR.MeltaVik.Editor
                 s.Props.Put("Code", string.Join("\n", code) + "\n");
                 // A script that controls the plant runs with the io-image.
                 if (sc.IsControl) s.Props.Put("IoImage", true);
+                foreach (var ck in claims) writers[ck] = name;
                 Comps.Add(s); sc.Comp = s;
             }
             /// <summary>
