@@ -214,14 +214,15 @@ namespace VALVINOR.MeltaVik.Editor
             OMap<List<Rec>> groups = new OMap<List<Rec>>();
             foreach (Rec r in recs)
             {
-                if (!groups.Has(r.LName)) groups.Put(r.LName, new List<Rec>());
-                groups.Get(r.LName).Add(r);
+                string leaf = LoaderDrop.Replace(Blank.Replace(r.Leaf, "_"), "");
+                if (!groups.Has(leaf)) groups.Put(leaf, new List<Rec>());
+                groups.Get(leaf).Add(r);
             }
             foreach (KeyValuePair<string, List<Rec>> kv in groups)
             {
                 string name = kv.Key;
                 List<Rec> grp = kv.Value;
-                if (grp.Count == 1) { grp[0].Key = name; continue; }
+                if (grp.Count == 1) { grp[0].Key = grp[0].LName; continue; }
                 List<List<string>> anc = new List<List<string>>();
                 foreach (Rec r in grp)
                 {
