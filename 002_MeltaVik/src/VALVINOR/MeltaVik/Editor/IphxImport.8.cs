@@ -534,7 +534,7 @@ namespace VALVINOR.MeltaVik.Editor
                         dispatch.Length > 0 ? "\t" + dispatch + " END_IF" : "",
                         "\tIF step > 0 THEN AutoBusy := TRUE; AutoCurProg := AutoTgtProg; END_IF",
                         "END_IF",
-                        "IF NOT AutoEnable THEN step := 0; AutoBusy := FALSE; END_IF",
+                        "IF NOT AutoEnable THEN step := 0; AutoBusy := FALSE; issued := FALSE; END_IF",
                         "CASE step OF"
                     });
                     code.AddRange(body.Select(l => "\t" + l));
