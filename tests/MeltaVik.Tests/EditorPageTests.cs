@@ -109,7 +109,8 @@ namespace MeltaVik.Tests {
                 Licence.Reload();
                 File.WriteAllText(d["Crank.sim3d"], "<MeltaVik Title=\"Crank\" Plc=\"\">\n  <Part Name=\"A\"/>\n  <Timeline>\n    <Key T=\"1\"/>\n  </Timeline>\n  <Guide/>\n</MeltaVik>\n");
                 File.WriteAllText(d["Broken.sim3d"], "<MeltaVik Title=\"Broken\">");
-                string licence = null, made = null, broken = null, badge = null, copied = null, title = null;
+                File.WriteAllText(d["Press.sim3d"], "<MeltaVik Title=\"Press\">\n  <Timeline/>\n  <Part Name=\"B\"/>\n</MeltaVik>\n");
+                string licence = null, made = null, broken = null, badge = null, copied = null, title = null, press = null;
                 Editor.Run(f => {
                     licence = Editor.Ask(f, "licence", "");
                     badge = Editor.Ask(f, "licence", "badge");
@@ -122,6 +123,7 @@ namespace MeltaVik.Tests {
                     copied = Editor.Ask(f, "licence", "");
                     made = Editor.Ask(f, "tutorial", d["Crank.sim3d"] + "\tguide.html\tCrank lesson\tOPC UA");
                     broken = Editor.Ask(f, "tutorial", d["Broken.sim3d"] + "\tguide.html\tB\t");
+                    press = Editor.Ask(f, "tutorial", d["Press.sim3d"] + "\tguide.html\tIn > out\tS7");
                 });
                 Environment.SetEnvironmentVariable("MELTAVIK_LICENCE_DIR", null);
                 Licence.Reload();
@@ -135,6 +137,10 @@ namespace MeltaVik.Tests {
                 Assert.Contains("Plc=\"OPC UA\"", text);
                 Assert.Contains("<Guide Show=\"guide.html\" Open=\"true\" />", text);
                 Assert.StartsWith("!", broken);
+                // an empty Timeline goes alone, and a '>' in the title leaves the root whole for the PLC name
+                var lesson = System.Xml.Linq.XDocument.Load(press).Root;
+                Assert.Equal(new[] { "Part", "Guide" }, lesson.Elements().Select(x => x.Name.LocalName).ToArray());
+                Assert.Equal("S7", (string)lesson.Attribute("Plc"));
             }
         }
 

@@ -19,7 +19,7 @@ namespace VALVINOR.MeltaVik.Editor {
         public static string FromSample(string text, string guide, string title, string plc) {
             // Removes each Timeline element together with the line break and indentation before
             // it; the lazy match stops at the first closing tag.
-            string t = Regex.Replace(text, "\\r?\\n[ \\t]*<Timeline\\b[\\s\\S]*?</Timeline>", "");
+            string t = Regex.Replace(text, "\\r?\\n[ \\t]*<Timeline\\b(?:[^>]*?/>|[\\s\\S]*?</Timeline>)", "");
             // Only self-closing Guide elements are removed.
             t = Regex.Replace(t, "\\r?\\n[ \\t]*<Guide\\b[^>]*/>", "");
             t = Attr(t, "Title", title);
@@ -35,7 +35,7 @@ namespace VALVINOR.MeltaVik.Editor {
         /// <summary>Sets an attribute of the document's root element, adding it when it is not there; an empty value is left alone.</summary>
         private static string Attr(string t, string name, string value) {
             if (string.IsNullOrEmpty(value)) return t;
-            Match m = Regex.Match(t, "<MeltaVik\\b[^>]*>");
+            Match m = Regex.Match(t, "<MeltaVik\\b(?:[^>\"']|\"[^\"]*\"|'[^']*')*>");
             if (!m.Success) return t;
             string tag = m.Value;
             // Escapes the characters that would break a double-quoted attribute.
