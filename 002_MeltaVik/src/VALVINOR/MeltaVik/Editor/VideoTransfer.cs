@@ -133,10 +133,12 @@ namespace VALVINOR.MeltaVik.Editor {
                     return "done\t" + path + "\t" + frames;
                 }
                 if (kind == "abort") {
+                    // A path that is already the last finished video belongs to no video in progress.
+                    bool current = w != null || !string.Equals(path, last, StringComparison.Ordinal);
                     Dispose();
                     // Errors while deleting are ignored, so abort answers cancel whether or not
                     // the file could be removed.
-                    try { if (path != null && File.Exists(path)) File.Delete(path); } catch (Exception) { }
+                    try { if (current && path != null && File.Exists(path)) File.Delete(path); } catch (Exception) { }
                     return "cancel";
                 }
                 return "fail\tunknown video message " + kind;
