@@ -5,7 +5,7 @@
  * the body and writes to cells placed after it, and drops connections the twin lacks along with
  * their assignments. The body is then rewritten into twin syntax and checked for constructs that
  * cannot be translated. Writes to a cell go through the shared writers map, so each cell is
- * written only by the first script that claims it.
+ * written only by the first script that claims it and is emitted.
  */
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,7 @@ namespace VALVINOR.MeltaVik.Editor {
         /// <summary>The sample's model text with Timeline out, Guide set to <paramref name="guide"/> (the attribute value, e.g. <c>SingleAgent</c>) and Title/Plc from the assignment.</summary>
         public static string FromSample(string text, string guide, string title, string plc) {
             // Removes each Timeline element together with the line break and indentation before
-            // it; the lazy match stops at the first closing tag.
+            // it; an empty one ends at its own />, any other at the first closing tag.
             string t = Regex.Replace(text, "\\r?\\n[ \\t]*<Timeline\\b(?:[^>]*?/>|[\\s\\S]*?</Timeline>)", "");
             // Only self-closing Guide elements are removed.
             t = Regex.Replace(t, "\\r?\\n[ \\t]*<Guide\\b[^>]*/>", "");
