@@ -643,6 +643,13 @@ namespace MeltaVik.Standalone.Comm
             return s.Type == "STRING" ? 81 : SizeOf(s.Type);
         }
 
+        /// <summary>What a read asks for: a text its symbol's size when that is shorter than the 81 bytes a text is read with, else Len.</summary>
+        int ReadLen(Signal s)
+        {
+            uint n;
+            return s.Type == "STRING" && sizes.TryGetValue(s.Address.Trim(), out n) && n > 0 && n < 81 ? (int)n : Len(s);
+        }
+
         /// <summary>One symbol's value off the bytes read of it - a text stops at its first nul.</summary>
         static object Value(Signal s, byte[] b, int at, int n)
         {
@@ -710,7 +717,6 @@ namespace MeltaVik.Standalone.Comm
                         // Each signal is read on its own, in order; an AdsError affects only that
                         // signal, while any other exception ends the loop and the call.
                         uint h = await Handle(s.Address.Trim(), ct);
-                        int n = Len(s);
                         if (s.Type == "STRING" && !sizes.ContainsKey(s.Address.Trim()))
                         {
                             try
@@ -727,11 +733,7 @@ namespace MeltaVik.Standalone.Comm
                                 // no size known: the text is read at its usual length
                             }
                         }
-                        // a text is asked for by its symbol's size when that is shorter than the 81 bytes a text is read with
-                        if (s.Type == "STRING" && sizes.TryGetValue(s.Address.Trim(), out uint size) && size > 0 && size < 81)
-                        {
-                            n = (int)size;
-                        }
+                        int n = ReadLen(s);
                         var d = await Read(0xF005, h, (uint)n, ct);      // by value handle - offset is the handle, not an address
                         // a read shorter than the type is a wrong size, not a value
                         if (d.Length < (s.Type == "STRING" ? 1 : n))
@@ -796,8 +798,7 @@ namespace MeltaVik.Standalone.Comm
             for (int at = 0; at < ask.Count; at += SumMax)
             {
                 var part = ask.GetRange(at, Math.Min(SumMax, ask.Count - at));
-                // a text is asked for by its symbol's size when that is shorter than the 81 bytes a text is read with
-                var len = part.Select(s => s.Type == "STRING" && sizes.TryGetValue(s.Address.Trim(), out uint n) && n > 0 && n < 81 ? (int)n : Len(s)).ToArray();
+                var len = part.Select(ReadLen).ToArray();
                 // Each request entry is 12 bytes: group, handle and the length to read.
                 int all = len.Sum();
                 var req = new byte[part.Count * 12];
