@@ -195,10 +195,12 @@ namespace VALVINOR.MeltaVik.Editor
         static void NodeKeys(List<Rec> recs, string rootName)
         {
             Dictionary<string, int> used = new Dictionary<string, int>();
+            // A name cleaned for a key: blanks become underscores, and [ ] . : / are dropped.
+            Func<string, string> Clean = name => LoaderDrop.Replace(Blank.Replace(name, "_"), "");
             // Key yields the cleaned name the first time it is seen, then name_1, name_2 and so on
             // for repeats.
             Func<string, string> Key = name => {
-                string k = LoaderDrop.Replace(Blank.Replace(name, "_"), "");
+                string k = Clean(name);
                 int n;
                 if (used.TryGetValue(k, out n)) return (used[k] = n + 1) > 0 ? k + "_" + (n + 1) : k;
                 used[k] = 0;
@@ -214,7 +216,7 @@ namespace VALVINOR.MeltaVik.Editor
             OMap<List<Rec>> groups = new OMap<List<Rec>>();
             foreach (Rec r in recs)
             {
-                string leaf = LoaderDrop.Replace(Blank.Replace(r.Leaf, "_"), "");
+                string leaf = Clean(r.Leaf);
                 if (!groups.Has(leaf)) groups.Put(leaf, new List<Rec>());
                 groups.Get(leaf).Add(r);
             }
