@@ -3,7 +3,8 @@
  * the S7 PLC itself, which is not here either. It carries only the members MeltaVik's S7 driver
  * calls. A Plc at a loopback address reaches a PLC memory kept in this process, one per host and
  * port, that outlives each Plc: inputs, outputs, flags and data blocks, zero-filled and grown on
- * demand. Values are big-endian as in an S7; a string is [max, length, characters]. Any other
+ * demand. Values are big-endian as in an S7; a string is [max, length, characters]. It agrees to a
+ * PDU of 960 bytes, and a read whose response would pass that fails as a whole. Any other
  * address fails at OpenAsync: this build speaks no ISO-on-TCP.
  */
 using System;
@@ -33,6 +34,7 @@ namespace S7.Net
         public Plc(CpuType cpu, string ip, int port, short rack, short slot) { this.ip = ip; this.port = port; }
         public int ReadTimeout { get; set; }
         public int WriteTimeout { get; set; }
+        public int MaxPDUSize { get; private set; }
 
         public Task OpenAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
@@ -44,12 +46,16 @@ namespace S7.Net
                 string key = ip.ToLowerInvariant() + ":" + port;
                 if (!plcs.TryGetValue(key, out memory)) plcs[key] = memory = new Dictionary<string, List<byte>>();
             }
+            MaxPDUSize = 960;
             return Task.FromResult(0);
         }
         public void Close() { memory = null; }
 
         public Task<List<DataItem>> ReadMultipleVarsAsync(List<DataItem> dataItems, CancellationToken cancellationToken = default(CancellationToken))
         {
+            // a response: 14 bytes, then per item 4 and its data, padded to even
+            int size = 14 + dataItems.Sum(d => 4 + (Size(d) + 1 & ~1));
+            if (size > MaxPDUSize) throw new PlcException("the response of " + size + " bytes is larger than the PDU of " + MaxPDUSize);
             lock (plcs) foreach (DataItem d in dataItems) d.Value = Get(d);
             return Task.FromResult(dataItems);
         }

@@ -14,7 +14,9 @@ namespace MeltaVik.Tests {
             int port = Net.FreePort();
             var pairs = new[] {
                 new[] { "DB1.DBX0.0", "BOOL" }, new[] { "DB1.DBW2", "INT" }, new[] { "DB1.DBD4", "REAL" },
-                new[] { "DB1.DBB8", "SINT" }, new[] { "DB1.DBB10", "STRING" }, new[] { "M10.3", "BOOL" }, new[] { "QW4", "WORD" } };
+                new[] { "DB1.DBB8", "SINT" }, new[] { "DB1.DBB10", "STRING" }, new[] { "M10.3", "BOOL" }, new[] { "QW4", "WORD" },
+                // with three more texts the reads no longer fit one PDU, and go out as two
+                new[] { "DB2.DBB0", "STRING" }, new[] { "DB2.DBB256", "STRING" }, new[] { "DB2.DBB512", "STRING" } };
             var sigs = new JArray();
             for (int i = 0; i < pairs.Length; i++) { sigs.Add(ModelLink.Sig("w" + i, pairs[i][0], pairs[i][1], "write")); sigs.Add(ModelLink.Sig("r" + i, pairs[i][0], pairs[i][1], "read")); }
             using (var hub = new CommHub(s => { }))
@@ -22,7 +24,7 @@ namespace MeltaVik.Tests {
                 m.Send(ModelLink.Config(new JArray(ModelLink.Block("P", "S7", "127.0.0.1:" + port, new { options = "cpu=300;rack=0;slot=2", signals = sigs }))));
                 m.Op("state", "P", o => (string)o["state"] == "connected");
                 m.Send(new JObject { ["op"] = "write", ["b"] = "P", ["d"] = new JObject {
-                    ["w0"] = true, ["w1"] = -1234, ["w2"] = 2.5, ["w3"] = -5, ["w4"] = "hello S7", ["w5"] = true, ["w6"] = 65535 } });
+                    ["w0"] = true, ["w1"] = -1234, ["w2"] = 2.5, ["w3"] = -5, ["w4"] = "hello S7", ["w5"] = true, ["w6"] = 65535, ["w7"] = "two", ["w8"] = "three", ["w9"] = "four" } });
                 JObject d = (JObject)m.Op("data", "P", o => (string)o["d"]["r4"] == "hello S7")["d"];
                 Assert.True((bool)d["r0"]);
                 Assert.Equal(-1234, (double)d["r1"]);
@@ -30,6 +32,7 @@ namespace MeltaVik.Tests {
                 Assert.Equal(-5, (double)d["r3"]);
                 Assert.True((bool)d["r5"]);
                 Assert.Equal(65535, (double)d["r6"]);
+                Assert.Equal(new[] { "two", "three", "four" }, new[] { (string)d["r7"], (string)d["r8"], (string)d["r9"] });
             }
             // the memory outlives the block: a Plc of the test's own sees the same bytes
             var plc = new Plc(CpuType.S71500, "127.0.0.1", port, 0, 1);

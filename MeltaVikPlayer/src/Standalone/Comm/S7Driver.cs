@@ -2,9 +2,9 @@
  * Connects the simulation to a Siemens S7 controller and moves signal values in both directions.
  * ConnectAsync opens the session and parses every configured signal address into a cached
  * DataItem, so a bad address fails at connect time; ReadAsync and WriteAsync then look items up by
- * address and type and work on copies, leaving the cache untouched. Reads go out in batches of 16
- * and each value passes through ForPage; writes go one at a time with the value clamped to the
- * target type's range. Close ends the session.
+ * address and type and work on copies, leaving the cache untouched. Reads go out in batches of up
+ * to 16 that fit the PDU and each value passes through ForPage; writes go one at a time with the
+ * value clamped to the target type's range. Close ends the session.
  */
 using S7.Net;
 using S7.Net.Types;
@@ -121,21 +121,29 @@ namespace MeltaVik.Standalone.Comm
             return new DataItem { DataType = it.DataType, DB = it.DB, StartByteAdr = it.StartByteAdr, BitAdr = it.BitAdr, VarType = it.VarType, Count = it.Count };
         }
 
+        /// <summary>
+        /// The bytes an item takes in a read's response: 4 of header and its data, made even.
+        /// </summary>
+        private static int Bytes(DataItem it) => 4 + ((it.VarType == VarType.S7String ? it.Count + 2 : it.VarType == VarType.LReal ? 8 : it.VarType == VarType.Word || it.VarType == VarType.Int ? 2 : it.VarType == VarType.Bit || it.VarType == VarType.Byte ? 1 : 4) + 1 & ~1);
+
         public override async Task<Dictionary<string, object>> ReadAsync(IList<Signal> read, System.Threading.CancellationToken ct)
         {
             var outp = new Dictionary<string, object>();
             var list = read.ToList();
-            // Signals go out 16 per request, e.g. 40 signals make requests of 16, 16 and 8;
-            // results are keyed by signal name, so a later signal with the same name overwrites an
-            // earlier one.
-            for (int i = 0; i < list.Count; i += 16)
+            // Signals go out up to 16 per request, e.g. 40 signals make requests of 16, 16 and 8,
+            // and fewer where the response (14 bytes, then 4 a item and its data, made even) would
+            // pass the PDU the PLC agreed to; results are keyed by signal name, so a later signal
+            // with the same name overwrites an earlier one.
+            for (int i = 0, n; i < list.Count; i += n)
             {
-                var batch = list.Skip(i).Take(16).ToList();
+                int size = 14;
+                for (n = 0; n < 16 && i + n < list.Count && (n == 0 || size + Bytes(Item(list[i + n])) <= plc.MaxPDUSize); n++) size += Bytes(Item(list[i + n]));
+                var batch = list.Skip(i).Take(n).ToList();
                 var reqs = batch.Select(s => Copy(Item(s))).ToList();
                 // A failing batch throws out of the method, discarding results already gathered
                 // from earlier batches.
                 await plc.ReadMultipleVarsAsync(reqs, ct);
-                for (int j = 0; j < batch.Count; j++) outp[batch[j].Name] = ForPage(batch[j].Type, reqs[j].Value);
+                for (int j = 0; j < batch.Count; j++) outp[batch[j].Name] = ForPage(batch[j].Type, batch[j].Type == "SINT" && reqs[j].Value is byte ? (sbyte)(byte)reqs[j].Value : reqs[j].Value);
             }
             return outp;
         }

@@ -2,7 +2,7 @@
  * Reads and writes values in an S7 PLC through S7.Net, translating each signal's text address into
  * a cached DataItem. ConnectAsync opens the connection and then parses every configured signal, so
  * a bad address fails at connect time. ReadAsync copies the cached items and reads them in pages
- * of 16. WriteAsync clamps each value to its item's type and writes it on its own. Close drops the
+ * of up to 16 that fit the PDU. WriteAsync clamps each value to its item's type and writes it on its own. Close drops the
  * connection, but the item cache stays until the next connect.
  */
 using System;
@@ -118,10 +118,13 @@ namespace MeltaVik.Standalone.Comm
             // Fresh DataItems per read — S7.Net stores the read Value into them, so sharing the
             // cached ones across concurrent reads would tear.
             var list = read.ToList();
-            // Read in pages of 16 items per request.
-            for (int p = 0; p < list.Count; p += 16)
+            // Read in pages of up to 16 items per request. A page ends sooner where its response (14
+            // bytes, then 4 a item and its data, made even) would pass the PDU the PLC agreed to.
+            for (int p = 0, n; p < list.Count; p += n)
             {
-                var part = list.Skip(p).Take(16).ToList();
+                int size = 14;
+                for (n = 0; n < 16 && p + n < list.Count && (n == 0 || size + Bytes(Item(list[p + n])) <= plc.MaxPDUSize); n++) size += Bytes(Item(list[p + n]));
+                var part = list.Skip(p).Take(n).ToList();
                 var di = part.Select(s => { var b = Item(s); return new DataItem { DataType = b.DataType, DB = b.DB, StartByteAdr = b.StartByteAdr, BitAdr = b.BitAdr, VarType = b.VarType, Count = b.Count }; }).ToList();
                 await plc.ReadMultipleVarsAsync(di, ct);
                 // Results are stored by signal name, so a later signal with the same name
@@ -130,6 +133,11 @@ namespace MeltaVik.Standalone.Comm
             }
             return vals;
         }
+
+        /// <summary>
+        /// The bytes an item takes in a read's response: 4 of header and its data, made even.
+        /// </summary>
+        static int Bytes(DataItem d) => 4 + ((d.VarType == VarType.S7String ? d.Count + 2 : d.VarType == VarType.LReal ? 8 : d.VarType == VarType.Word || d.VarType == VarType.Int ? 2 : d.VarType == VarType.Bit || d.VarType == VarType.Byte ? 1 : 4) + 1 & ~1);
 
         public override async Task WriteAsync(IList<KeyValuePair<Signal, object>> values, CancellationToken ct)
         {
