@@ -124,7 +124,19 @@ namespace MeltaVik.Standalone.Comm
         /// <summary>
         /// The bytes an item takes in a read's response: 4 of header and its data, made even.
         /// </summary>
-        private static int Bytes(DataItem it) => 4 + ((it.VarType == VarType.S7String ? it.Count + 2 : it.VarType == VarType.LReal ? 8 : it.VarType == VarType.Word || it.VarType == VarType.Int ? 2 : it.VarType == VarType.Bit || it.VarType == VarType.Byte ? 1 : 4) + 1 & ~1);
+        private static int Bytes(DataItem it)
+        {
+            int n;
+            switch (it.VarType)
+            {
+                case VarType.Bit: case VarType.Byte: n = 1; break;
+                case VarType.Word: case VarType.Int: n = 2; break;
+                case VarType.LReal: n = 8; break;
+                case VarType.S7String: n = it.Count + 2; break;
+                default: n = 4; break;
+            }
+            return 4 + (n + 1 & ~1);
+        }
 
         public override async Task<Dictionary<string, object>> ReadAsync(IList<Signal> read, System.Threading.CancellationToken ct)
         {
@@ -137,7 +149,12 @@ namespace MeltaVik.Standalone.Comm
             for (int i = 0, n; i < list.Count; i += n)
             {
                 int size = 14;
-                for (n = 0; n < 16 && i + n < list.Count && (n == 0 || size + Bytes(Item(list[i + n])) <= plc.MaxPDUSize); n++) size += Bytes(Item(list[i + n]));
+                for (n = 0; n < 16 && i + n < list.Count; n++)
+                {
+                    int b = Bytes(Item(list[i + n]));
+                    if (n > 0 && size + b > plc.MaxPDUSize) break;
+                    size += b;
+                }
                 var batch = list.Skip(i).Take(n).ToList();
                 var reqs = batch.Select(s => Copy(Item(s))).ToList();
                 // A failing batch throws out of the method, discarding results already gathered

@@ -2,8 +2,8 @@
  * Reads and writes values in an S7 PLC through S7.Net, translating each signal's text address into
  * a cached DataItem. ConnectAsync opens the connection and then parses every configured signal, so
  * a bad address fails at connect time. ReadAsync copies the cached items and reads them in pages
- * of up to 16 that fit the PDU. WriteAsync clamps each value to its item's type and writes it on its own. Close drops the
- * connection, but the item cache stays until the next connect.
+ * of up to 16 that fit the PDU. WriteAsync clamps each value to its item's type and writes it on
+ * its own. Close drops the connection, but the item cache stays until the next connect.
  */
 using System;
 using System.Collections.Generic;
@@ -123,7 +123,12 @@ namespace MeltaVik.Standalone.Comm
             for (int p = 0, n; p < list.Count; p += n)
             {
                 int size = 14;
-                for (n = 0; n < 16 && p + n < list.Count && (n == 0 || size + Bytes(Item(list[p + n])) <= plc.MaxPDUSize); n++) size += Bytes(Item(list[p + n]));
+                for (n = 0; n < 16 && p + n < list.Count; n++)
+                {
+                    int b = Bytes(Item(list[p + n]));
+                    if (n > 0 && size + b > plc.MaxPDUSize) break;
+                    size += b;
+                }
                 var part = list.Skip(p).Take(n).ToList();
                 var di = part.Select(s => { var b = Item(s); return new DataItem { DataType = b.DataType, DB = b.DB, StartByteAdr = b.StartByteAdr, BitAdr = b.BitAdr, VarType = b.VarType, Count = b.Count }; }).ToList();
                 await plc.ReadMultipleVarsAsync(di, ct);
@@ -137,7 +142,19 @@ namespace MeltaVik.Standalone.Comm
         /// <summary>
         /// The bytes an item takes in a read's response: 4 of header and its data, made even.
         /// </summary>
-        static int Bytes(DataItem d) => 4 + ((d.VarType == VarType.S7String ? d.Count + 2 : d.VarType == VarType.LReal ? 8 : d.VarType == VarType.Word || d.VarType == VarType.Int ? 2 : d.VarType == VarType.Bit || d.VarType == VarType.Byte ? 1 : 4) + 1 & ~1);
+        static int Bytes(DataItem d)
+        {
+            int n;
+            switch (d.VarType)
+            {
+                case VarType.Bit: case VarType.Byte: n = 1; break;
+                case VarType.Word: case VarType.Int: n = 2; break;
+                case VarType.LReal: n = 8; break;
+                case VarType.S7String: n = d.Count + 2; break;
+                default: n = 4; break;
+            }
+            return 4 + (n + 1 & ~1);
+        }
 
         public override async Task WriteAsync(IList<KeyValuePair<Signal, object>> values, CancellationToken ct)
         {
